@@ -1,0 +1,176 @@
+using Global;
+using System.Collections.Generic;
+using Unit;
+
+namespace NordeTo
+{
+    partial class Different_1c:Unit1c
+    {
+        /// <summary>
+        /// Runs one acquiring operation chosen by Command: 0 pay, 1 refund, 2 cancel payment, 3
+        /// pre-authorise, 4 confirm pre-authorisation, 5 cancel pre-authorisation. Any other value
+        /// calls no driver method, so the result of Open is checked again instead.
+        /// </summary>
+        [System.Reflection.Obfuscation(Exclude = false, Feature = "virtualization")]
+        public override void CommandPayTerminal(DataCommand DataCommand, RezultCommandProcessing RezultCommand, int Command)
+        {
+            WriteParametsToUnits();
+            // Single-slot array passed by ref so Open can write the device identifier back into
+            // slot 0.
+            dynamic[] SchemaProcessing = new dynamic[] { "" };
+
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
+                return;
+            DeviceID = SchemaProcessing[0];
+
+            Dictionary<string, dynamic> param;
+            // A new payment or pre-authorisation has no prior transaction, so RRN and
+            // authorisation code go out empty; the other commands must refer to an earlier
+            // transaction through these codes.
+            if (Command == 0 || Command == 3)
+            {
+                param = new Dictionary<string, dynamic>
+                {
+                    {"DeviceID", DeviceID},
+                    {"CardNumber", DataCommand.CardNumber},
+                    {"Amount", (double)DataCommand.Amount},
+                    {"ReceiptNumber", DataCommand.ReceiptNumber},
+                    {"RRNCode", ""},
+                    {"AuthorizationCode", ""},
+                    {"Slip", ""}
+                };
+            }
+            else
+            {
+                param = new Dictionary<string, dynamic>
+                {
+                    {"DeviceID", DeviceID},
+                    {"CardNumber", DataCommand.CardNumber},
+                    {"Amount", (double)DataCommand.Amount},
+                    {"ReceiptNumber", DataCommand.ReceiptNumber},
+                    {"RRNCode", DataCommand.RRNCode},
+                    {"AuthorizationCode", DataCommand.AuthorizationCode},
+                    {"Slip", ""}
+                };
+            }
+
+            switch (Command)
+            {
+                case 0:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "PayByPaymentCard", param);
+                    break;
+                case 1:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "ReturnPaymentByPaymentCard", param);
+                    break;
+                case 2:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "CancelPaymentByPaymentCard", param);
+                    break;
+                case 3:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "AuthorisationByPaymentCard", param);
+                    break;
+                case 4:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "AuthConfirmationByPaymentCard", param);
+                    break;
+                case 5:
+                    Result = Global.DllManger.ExecuteMethod(DllClass, "CancelAuthorisationByPaymentCard", param);
+                    break;
+
+            }
+
+            // On error the method returns before Close, so the device is left open on this path.
+            if (CheckError(RezultCommand, Result, "Ошибка выполнения команды эквайрингового терминала"))
+                return;
+
+            // Values are read back from the same dictionary, so the driver is expected to
+            // overwrite its entries with card number, receipt number and slip text.
+            RezultCommand.CardNumber = param["CardNumber"];
+            RezultCommand.ReceiptNumber = param["ReceiptNumber"];
+            RezultCommand.Slip = param["Slip"];
+            RezultCommand.Amount = DataCommand.Amount;
+
+            // RRN and authorisation code are copied back only for commands 0 to 3; for 4 and 5
+            // they stay as they were in RezultCommand.
+            if (Command == 0 || Command == 1
+                || Command == 2 || Command == 3)
+            {
+                RezultCommand.RRNCode = param["RRNCode"];
+                RezultCommand.AuthorizationCode = param["AuthorizationCode"];
+            }
+
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
+
+            // Post-processing runs only after the terminal reported success and the device was
+            // closed.
+            ComDevice.PostCheck(RezultCommand, this, false, false, false);
+            RezultCommand.Status = ExecuteStatus.Ok;
+        }
+
+        public override void EmergencyReversal(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
+        {
+            WriteParametsToUnits();
+            dynamic[] SchemaProcessing = new dynamic[] { "" };
+         
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
+                return;
+            DeviceID = SchemaProcessing[0];
+
+            // Emergency reversal needs only the device identifier and returns no slip or codes.
+            var param = new Dictionary<string, object>
+                {
+                    {"DeviceID", DeviceID}
+                };
+
+            Result = Global.DllManger.ExecuteMethod(DllClass, "EmergencyReversal", param);
+
+            if (CheckError(RezultCommand, Result, "Ошибка аварийной отмены транзакции"))
+                return;
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
+            RezultCommand.Status = ExecuteStatus.Ok;
+        }
+
+        public override void Settlement(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
+        {
+            WriteParametsToUnits();
+            dynamic[] SchemaProcessing = new dynamic[] { "" };
+
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
+                return;
+            DeviceID = SchemaProcessing[0];
+
+            var param = new Dictionary<string, dynamic>
+                {
+                    {"DeviceID", DeviceID},
+                    {"Slip", ""}
+                };
+
+            // The driver fills the Slip entry with the end-of-day card totals text.
+            Result = Global.DllManger.ExecuteMethod(DllClass, "Settlement", param);
+
+            if (CheckError(RezultCommand, Result, "Ошибка получения итогов по картам"))
+                return;
+            RezultCommand.Slip = param["Slip"];
+
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
+            RezultCommand.Status = ExecuteStatus.Ok;
+        }
+
+        /// <summary>
+        /// Unlike the other operations, this opens no device and passes an empty parameter set.
+        /// </summary>
+        public override void PrintSlipOnTerminal(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
+        {
+            WriteParametsToUnits();
+            var param = new Dictionary<string, object>();
+
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "PrintSlipOnTerminal", param);
+            if (CheckError(RezultCommand, Result, "Ошибка получения данных о дисплее"))
+                return;
+            // The driver's return value itself is the answer here, so it must be a bool or the
+            // cast throws.
+            RezultCommand.PrintSlipOnTerminal = (bool)Result;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+
+namespace NordeTo
+{
+    class ExecuteDll
+    {
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern IntPtr LoadLibrary(string lpFileName);
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern bool FreeLibrary(IntPtr hModule);
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern System.UInt32 GetLastError();
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
+        private static extern IntPtr GlobalFree(IntPtr hMem);
+
+        public static void RunDLL(ref IntPtr Dllptr, string NameDll, ref bool DllIsLosd)
+        {
+            // обнуление 
+            if (DllIsLosd == true)
+            {
+                // A failed unload is ignored so it cannot block loading the new file.
+                try
+                {
+                    StopDll(ref Dllptr, ref DllIsLosd);
+                }
+                catch
+                {
+                }
+            }
+
+            // Cleared before any check, so if loading throws, the caller's flag reports that no
+            // library is loaded.
+            DllIsLosd = false;
+            if (System.IO.File.Exists(NameDll) == false)
+                throw new ArgumentException(string.Format("Не найден файл '{0}'.", NameDll));
+            Dllptr = LoadLibrary(NameDll);
+            if (Dllptr == IntPtr.Zero)
+                throw new ArgumentException(string.Format("Ошибка загрузки dll '{0}'.", NameDll));
+
+            // Set only after LoadLibrary returned a non-zero handle.
+            DllIsLosd = true;
+        }
+
+        public static Delegate CreareFunctionDelegae(IntPtr Dllptr, Type TypeDelegate, string FuncName)
+        {
+            IntPtr fprt = GetProcAddress(Dllptr, FuncName);
+            if (fprt == IntPtr.Zero)
+                throw new ArgumentException(string.Format("Ошибка получения адреса функции '{0}' в dll", FuncName));
+
+            // TypeDelegate must be a delegate type whose signature matches the export. The
+            // delegate must not be called after StopDll frees the library.
+            try { return System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(fprt, TypeDelegate); }
+            catch (Exception ex)
+            { throw new ArgumentException(string.Format("Ошибка маршалинга адреса функции '{0}' в dll, Error # {1}.", FuncName, ex.Message)); }
+
+        }
+
+        public static void StopDll(ref IntPtr Dllptr, ref bool DllIsLosd)
+        {
+            if (DllIsLosd == true)
+            {
+                FreeLibrary(Dllptr);
+                // Reset to zero so the freed handle is not passed on.
+                Dllptr = new IntPtr();
+            }
+        }
+    }
+
+}
