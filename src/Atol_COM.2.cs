@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using Unit;
+using static NordeTo.Unit;
 
 namespace NordeTo
 {

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace NordeTo
 {
-    public class Atol_COM : UnitPort
+    public partial class Atol_COM : UnitPort
     {
         //Печать чека
         [System.Reflection.Obfuscation(Feature = "virtualization", Exclude = false)]

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace NordeTo
 {
-    class Different_1c : Unit1c
+    partial class Different_1c : Unit1c
     {
         #region Перева
         /// <summary>

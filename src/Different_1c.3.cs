@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using Unit;
+using static NordeTo.Unit;
 
 namespace NordeTo
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace NordeTo
 {
     // Выполнение действий для промежуточной библиотеки для работы с оборудованием на клиенте
-    class Different_1c : Unit1c
+    partial class Different_1c : Unit1c
     {
         //Запрос очиска весов
         public override void ClearGoods(Unit.DataCommand DataCommand, Unit.RezultCommand RezultCommand)

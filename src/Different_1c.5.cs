@@ -1,6 +1,6 @@
-using Global;
+using static NordeTo.Global;
 using System.Collections.Generic;
-using Unit;
+using static NordeTo.Unit;
 
 namespace NordeTo
 {

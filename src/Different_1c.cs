@@ -9,7 +9,7 @@ namespace NordeTo
     /// <summary>
     /// Драйвер Штрихкода (1С)
     /// </summary>
-    class Different_1c : Unit1c 
+    partial class Different_1c : Unit1c 
     {
         public Different_1c(Global.DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit)  { }
         

@@ -10,8 +10,6 @@ namespace NordeTo
     public partial class DllManger : IDisposable
     {
 
-        [DllImport("kernel32.dll")]
-        private static extern UInt32 GetLastError();
         
         
         public object GetProperty(DllManger.DllClass DllClass, string PropNаме)

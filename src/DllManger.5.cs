@@ -6,13 +6,10 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 
-using Atol.Drivers10.Fptr;
-using static Atol.Drivers10.Fptr.Constants;
 using System.Net.NetworkInformation;
 using System.Security.Policy;
 using System.Net;
 
-using Spire.Barcode;
 using System.Drawing;
 using System.Net.WebSockets;
 using System.Net.Http;

@@ -1,16 +1,9 @@
-using AtolDto;
-using CSharpGen;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Web;
 using System.Web.UI;
-using UnitServer.App.Dto;
-using UnitServer.ServerEngine;
-using UnitService.Dto;
-using XprinterF;
-using static DualConnector.DualConnector;
 using static NordeTo.DllManger;
 using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 

@@ -1,4 +1,4 @@
-using Global;
+using static NordeTo.Global;
 using System;
 using System.Collections.Generic;
 using System.Linq;

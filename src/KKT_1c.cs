@@ -1,4 +1,4 @@
-using Global;
+using static NordeTo.Global;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using Unit;
+using static NordeTo.Unit;
 
 namespace NordeTo
 {

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Procces;
-using Global;
+using static NordeTo.Global;
 using Microsoft.CSharp.RuntimeBinder;
-using Atol.Drivers10.Fptr;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 

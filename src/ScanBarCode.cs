@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Unit;
+using static NordeTo.Unit;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Unit;
+using static NordeTo.Unit;
 
 namespace NordeTo
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-using Global;
+using static NordeTo.Global;
 using System.Runtime.CompilerServices;
 
 namespace NordeTo

@@ -76,7 +76,7 @@ namespace NordeTo
             // returns.
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Js, "");
 
-            if (r.Status == Unit.ExecuteStatus.OK)
+            if (r.Status == Unit.ExecuteStatus.Ok)
             {
                 rez.ok = true;
                 rez.fiscal_drive_number = r.Info.FnNumber;
@@ -141,7 +141,7 @@ namespace NordeTo
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Js, "");
 
-            if (r.Status == Unit.ExecuteStatus.OK)
+            if (r.Status == Unit.ExecuteStatus.Ok)
             {
                 rez.dateTime = r.Info.DateTimeKKT;
                 rez.ofdHost = r.Info.UrlServerOfd;
@@ -208,7 +208,7 @@ namespace NordeTo
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Js, "");
 
-            if (r.Status != Unit.ExecuteStatus.OK) return new HttpResponse(Request, HttpStatusCode.InternalServerError, r.Error, "text/html");
+            if (r.Status != Unit.ExecuteStatus.Ok) return new HttpResponse(Request, HttpStatusCode.InternalServerError, r.Error, "text/html");
             // Settings may be changed only when SessionState is 1. Any other state returns 409
             // Conflict, and no change command is sent.
             if (r.Info.SessionState != 1) return new HttpResponse(Request, HttpStatusCode.Conflict, "Необходимо закрыть смену перед внесением изменений!", "text/html");
@@ -286,7 +286,7 @@ namespace NordeTo
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Js, "");
 
-            if (r.Status != Unit.ExecuteStatus.OK) return new HttpResponse(Request, HttpStatusCode.InternalServerError, r.Error, "text/html");
+            if (r.Status != Unit.ExecuteStatus.Ok) return new HttpResponse(Request, HttpStatusCode.InternalServerError, r.Error, "text/html");
             if (r.Info.SessionState != 1) return new HttpResponse(Request, HttpStatusCode.Conflict, "Необходимо закрыть смену перед перерегистрацией!", "text/html");
 
             // Регистрация
@@ -351,7 +351,7 @@ namespace NordeTo
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
-            if (r.Status == Unit.ExecuteStatus.OK)
+            if (r.Status == Unit.ExecuteStatus.Ok)
             {
                 rez.ok = true;
                 // On success the client receives the device's document number for the registration
@@ -424,7 +424,7 @@ namespace NordeTo
             string Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
-            if (r.Status == Unit.ExecuteStatus.OK)
+            if (r.Status == Unit.ExecuteStatus.Ok)
             {
                 rez.ok = true;
                 rez.document_number = r.CheckNumber;
@@ -493,7 +493,7 @@ namespace NordeTo
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
 
             RezShiftOpen rez = new RezShiftOpen();
-            if (r.Status != Unit.ExecuteStatus.OK)
+            if (r.Status != Unit.ExecuteStatus.Ok)
             {
                 rez.ok = false;
                 rez.code = 9;
@@ -584,7 +584,7 @@ namespace NordeTo
             // The shift-open result type is reused so both shift endpoints return an identical
             // JSON layout.
             RezShiftOpen rez = new RezShiftOpen();
-            if (r.Status != Unit.ExecuteStatus.OK)
+            if (r.Status != Unit.ExecuteStatus.Ok)
             {
                 rez.ok = false;
                 rez.code = 9;

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace NordeTo
+{
+    /// <summary>
+    /// Устройства из настроек и выполнение команд на них
+    /// </summary>
+    public class UnitManager
+    {
+        public Dictionary<int, Unit> Units = new Dictionary<int, Unit>();
+
+        /// <summary>
+        /// Создает устройства по настройкам; NumUnit - порядковый номер устройства, начиная с 1
+        /// </summary>
+        public void InitUnits(List<Global.DeviceSettings> Devices)
+        {
+            lock (Units)
+            {
+                foreach (Unit Unit in Units.Values) { Unit.Destroy(); }
+                Units.Clear();
+                foreach (Global.DeviceSettings SettDr in Devices)
+                {
+                    Unit Unit = CreateUnit(SettDr, Units.Count + 1);
+                    try
+                    {
+                        Unit.InitDll();
+                        Unit.LoadParamets();
+                    }
+                    catch (Exception ex)
+                    {
+                        Unit.Error = Global.GetInnerErrorMessagee(ex);
+                        Global.Logers.AddError("InitUnit", Unit.Error, SettDr.NumDevice.ToString(), "");
+                    }
+                    Units[SettDr.NumDevice] = Unit;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Класс устройства по его драйверу (TypeDevice.UnitDevice)
+        /// </summary>
+        public static Unit CreateUnit(Global.DeviceSettings SettDr, int NumUnit)
+        {
+            switch (SettDr.TypeDevice.UnitDevice)
+            {
+                default:
+                    return new Unit(SettDr, NumUnit);
+            }
+        }
+
+        /// <summary>
+        /// Выполняет команду на устройстве DataCommand.NumDevice не дольше DataCommand.Timeout секунд.
+        /// Команда и результат пишутся в журнал команд, ошибки - в журнал ошибок.
+        /// </summary>
+        public Unit.RezultCommand AddCommand(Unit.DataCommand DataCommand, string Mode, string TextCommand, string TextRezult = "")
+        {
+            Logers.Logs.ItemLog Log = Global.Logers.AddCommand(TextCommand);
+            Unit.RezultCommand Rezult = new Unit.RezultCommand { Command = DataCommand.Command, IdCommand = DataCommand.IdCommand, NumDevice = DataCommand.NumDevice };
+            Unit Unit;
+            lock (Units) { Units.TryGetValue(DataCommand.NumDevice, out Unit); }
+
+            if (Unit == null)
+            {
+                Rezult.Status = Unit.ExecuteStatus.Error;
+                Rezult.Error = "Устройство " + DataCommand.NumDevice + " не найдено";
+            }
+            else
+            {
+                Task<Unit.RezultCommand> Run = Task.Run(() =>
+                {
+                    Unit.RezultCommand R = Rezult;
+                    lock (Unit)
+                    {
+                        Unit.ExecuteCommand(DataCommand, ref R);
+                    }
+                    return R;
+                });
+                try
+                {
+                    if (Run.Wait(TimeSpan.FromSeconds(DataCommand.Timeout)))
+                    {
+                        Rezult = Run.Result;
+                    }
+                    else
+                    {
+                        Rezult.Status = Unit.ExecuteStatus.Error;
+                        Rezult.Error = "Превышено время ожидания выполнения команды (" + DataCommand.Timeout + " сек.)";
+                    }
+                }
+                catch (AggregateException ex)
+                {
+                    Rezult.Status = Unit.ExecuteStatus.Error;
+                    Rezult.Error = Global.GetInnerErrorMessagee(ex.InnerException);
+                }
+            }
+
+            string TextRez = JsonConvert.SerializeObject(Rezult);
+            Log.Rezult = TextRezult + TextRez;
+            if (Rezult.Status == Unit.ExecuteStatus.Error)
+            {
+                Global.Logers.AddError(DataCommand.Command, Rezult.Error, TextCommand, TextRez);
+            }
+            return Rezult;
+        }
+    }
+}
