@@ -116,6 +116,14 @@ namespace NordeTo
         public virtual void WriteParametsToUnits() { }
 
         /// <summary>
+        /// Обмен с ЕГАИС перед чеком. Команда не несет данных ЕГАИС, поэтому чек продолжается без изменений
+        /// </summary>
+        public virtual bool WorkEGAIS(ref DataCommand DataCommand, ref RezultCommandKKm RezultCommand)
+        {
+            return true;
+        }
+
+        /// <summary>
         /// Состояние ККТ, прочитанное устройством, в результат команды
         /// </summary>
         public virtual void GetDataKKT(DataCommand DataCommand, RezultCommandKKm RezultCommand)
