@@ -59,6 +59,12 @@ namespace NordeTo
         public PortLog PortLogs = new PortLog();
         public int PortReadTimeout = 1000;
         public int PortWriteTimeout = 1000;
+        // Пароль доступа к регистратору
+        public string AccessPassword = "";
+        // Ставка налога (процент, -1 - без НДС) -> номер налога в регистраторе
+        public System.Collections.Generic.Dictionary<int, byte> Nalogs = new System.Collections.Generic.Dictionary<int, byte>();
+        // Ошибка завершившейся команды переносится в Warning, статус результата не меняется
+        public bool IsNotErrorStatus = false;
 
         private SerialPort Serial;
         private TcpClient Tcp;
