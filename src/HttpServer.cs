@@ -135,7 +135,7 @@ namespace NordeTo
     }
 
     /// <summary>
-    /// HTTP-сервер: страница версии (GET /) и выполнение команд (POST /Execute с DataCommand в JSON)
+    /// HTTP-сервер: страница версии (GET /), выполнение команд (POST /Execute с DataCommand в JSON) и API icash (/icash/...)
     /// </summary>
     public class HttpServer
     {
@@ -185,11 +185,25 @@ namespace NordeTo
             {
                 return Execute(Request);
             }
+            if (Request.Paths.Length > 1 && Request.Paths[0] == "icash")
+            {
+                return icash.Execute(Request, UnitPassword(Request));
+            }
             if (Request.Method == "GET" && Request.Paths.Length == 0)
             {
                 return new HttpResponse(Request, HttpStatusCode.OK, HttpService.VersionPage(), "text/html");
             }
             return new HttpResponse(Request, HttpStatusCode.NotFound, "", "text/html");
+        }
+
+        /// <summary>
+        /// Пароль устройства из авторизации Basic (пустой, если ее нет)
+        /// </summary>
+        public static string UnitPassword(HttpRequest Request)
+        {
+            if (!Request.Headers.TryGetValue("Authorization", out string Auth) || !Auth.StartsWith("Basic ")) { return ""; }
+            string UserPassword = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Auth.Substring(6).Trim()));
+            return UserPassword.Substring(UserPassword.IndexOf(':') + 1);
         }
 
         /// <summary>

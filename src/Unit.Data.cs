@@ -296,7 +296,6 @@ namespace NordeTo
 
         public class RezultCommandCheck : RezultCommand
         {
-            public DataCommand Check = null;
         }
 
         public class RezultCommandBarCode : RezultCommand

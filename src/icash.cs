@@ -189,11 +189,11 @@ namespace NordeTo
             }
             catch (Exception exc)
             {
-                Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
-                rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                Unit.RezultCommand rezError = new Unit.RezultCommand();
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Status = Unit.ExecuteStatus.Error;
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
 
@@ -228,8 +228,9 @@ namespace NordeTo
             typeRegKkmOfd.UrlOfd = r.Info.UrlOfd;
             typeRegKkmOfd.InnOfd = r.Info.InnOfd;
             dataPost.RegKkmOfd = typeRegKkmOfd;
-            // The log text is the raw client body, then the separator, then the earlier GetDataKKT
+            // The log text is the raw client body, then the separator, then the change command
             // JSON. This response returns ok=true without checking the device result.
+            Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             rez.ok = true;
@@ -267,11 +268,11 @@ namespace NordeTo
             }
             catch (Exception exc)
             {
-                Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
-                rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                Unit.RezultCommand rezError = new Unit.RezultCommand();
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Status = Unit.ExecuteStatus.Error;
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
 
@@ -399,11 +400,11 @@ namespace NordeTo
             }
             catch (Exception exc)
             {
-                Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
-                rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                Unit.RezultCommand rezError = new Unit.RezultCommand();
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Status = Unit.ExecuteStatus.Error;
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
 
@@ -470,11 +471,11 @@ namespace NordeTo
             }
             catch (Exception exc)
             {
-                Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
-                rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                Unit.RezultCommand rezError = new Unit.RezultCommand();
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Status = Unit.ExecuteStatus.Error;
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
 
@@ -559,11 +560,11 @@ namespace NordeTo
             }
             catch (Exception exc)
             {
-                Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
-                rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                Unit.RezultCommand rezError = new Unit.RezultCommand();
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Status = Unit.ExecuteStatus.Error;
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
 
