@@ -105,12 +105,12 @@ namespace NordeTo
                 // Every native allocation made while building the variants is collected here, so
                 // that tVariantGetValue and FreetVariant can release them in the finally block.
                 List<IntPtr> autoClear = new List<IntPtr>();
-                var RetPtr = tVariantSetValue(null, autoClear, 0, -1);
+                var RetPtr = tVariantSetValue(null, autoClear, IntPtr.Zero, -1);
                 // These pointers refer to locals on this stack frame. They stay valid only while
                 // this method runs, which is why the native call and the read-back both happen
                 // inside this block.
                 var PtrRetPtr = new IntPtr(&RetPtr);
-                var ParamertsPtr = tVariantSetValue(Paramerts, autoClear, 0, -1);
+                var ParamertsPtr = tVariantSetValue(Paramerts, autoClear, IntPtr.Zero, -1);
                 var PtrParamertsPtr = new IntPtr(&ParamertsPtr);
                 int res;
                 

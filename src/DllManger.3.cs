@@ -43,7 +43,7 @@ namespace NordeTo
 
                 // ppInts collects the native buffers allocated while the variant is built, so
                 // tVariantGetValue can release them afterwards.
-                IntPtr PtrVariant = tVariantSetValue(null, ppInts, 0);
+                IntPtr PtrVariant = tVariantSetValue(null, ppInts, IntPtr.Zero);
 
                 unsafe
                 {
@@ -319,7 +319,7 @@ namespace NordeTo
         /// Dictionary form: the values go in as an ordered array and any by-ref results are copied
         /// back into the same dictionary.
         /// </summary>
-        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, System.Collections.Generic.Dictionary<string, object> oParams)
+        public dynamic ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, System.Collections.Generic.Dictionary<string, object> oParams)
         {
             object[] Params = CreateParams(oParams);
 

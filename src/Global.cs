@@ -21,6 +21,7 @@ namespace NordeTo
         public static string ErrorLicense = "";
         public static SettingsServer Settings = new SettingsServer();
         public static UnitManager UnitManager;
+        public static DllManger DllManger = new DllManger();
         public static Logers.Loger Logers = new Logers.Loger();
 
         /// <summary>

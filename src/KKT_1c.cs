@@ -20,7 +20,7 @@ namespace NordeTo
         /// before any driver call. This is so code that checks the flag sees it even if
         /// initialization later fails.
         /// </summary>
-        public Kkt_1c(DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit) { Kkm.IsKKT = true; }
+        public Kkt_1c(DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit) { Kkm.IsKKT = true; UnitParamets["NoReadQrCode"] = false; }
         /// <summary>
         /// Opens the driver once to get the device handle and the printable line width, then closes
         /// it before reading fiscal status. ReadStatusOFD opens its own connection. Returns false

@@ -30,7 +30,9 @@ namespace NordeTo
         {
             None,
             Evotor,
-            KktUmka
+            KktUmka,
+            Kkt_1c,
+            Kkm_1c
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

@@ -343,7 +343,7 @@ namespace NordeTo
         /// <summary>
         /// Состояние фискального регистратора (Kkm), его отдает GetDataKKT
         /// </summary>
-        public class KkmInfo
+        public partial class KkmInfo
         {
             public bool IsKKT = false;
             public int SessionState = 0;

@@ -113,8 +113,6 @@ namespace NordeTo
             return true;
         }
 
-        public virtual void WriteParametsToUnits() { }
-
         /// <summary>
         /// Обмен с ЕГАИС перед чеком. Команда не несет данных ЕГАИС, поэтому чек продолжается без изменений
         /// </summary>
@@ -138,7 +136,6 @@ namespace NordeTo
         public virtual void RegisterCheck(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void OpenShift(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void CloseShift(DataCommand DataCommand, RezultCommandKKm RezultCommand, bool ClearText = false) { NotSupported(RezultCommand); }
-        public virtual void XReport(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void OfdReport(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void OpenCashDrawer(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void DepositingCash(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }

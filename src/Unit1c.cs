@@ -27,6 +27,12 @@ namespace NordeTo
 
         public override void InitDll()
         {
+            // Библиотека менеджера компонент загружается с первым устройством, которое через нее работает
+            if (!DllManger.isLoad)
+            {
+                try { DllManger.Load(); }
+                catch (Exception ex) { throw new ArgumentException(string.Format("Не загружена библиотека менеджера компонент '{0}'", DllManger.NameDll), ex); }
+            }
             DllClass = DllManger.GetClassObject(SettDr);
         }
 
@@ -217,6 +223,14 @@ namespace NordeTo
         {
             // The network log is cleared so that it holds only entries from this command.
             NetLogs.Clear();
+
+            // Компонента не создана при старте: команда отвечает ошибкой, с которой не удалось ее загрузить
+            if (DllClass == null)
+            {
+                RezultCommand.Status = ExecuteStatus.Error;
+                RezultCommand.Error = Error;
+                return;
+            }
 
             base.ExecuteCommand(DataCommand, ref RezultCommand);
         }

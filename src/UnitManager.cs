@@ -46,6 +46,10 @@ namespace NordeTo
         {
             switch (SettDr.TypeDevice.UnitDevice)
             {
+                case TypeDevice.enUnitDevice.Kkt_1c:
+                    return new Kkt_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Kkm_1c:
+                    return new Kkm_1c(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
