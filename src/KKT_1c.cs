@@ -924,14 +924,12 @@ namespace NordeTo
         {
             XmlSerializer Serializer = new XmlSerializer(TypeData, new XmlRootAttribute(RootAttribute));
             MemoryStream MStream = new MemoryStream();
-            XmlTextWriter TWriter = new XmlTextWriter(MStream, Encoding.UTF8);
+            XmlTextWriter TWriter = new XmlTextWriter(MStream, new UTF8Encoding(false));
 
             Serializer.Serialize(TWriter, Data);
 
             TWriter.Flush();
-            // GetBuffer returns the whole internal buffer, which can be longer than the written
-            // data, and Encoding.UTF8 decodes all of it.
-            byte[] buffer = MStream.GetBuffer();
+            byte[] buffer = MStream.ToArray();
             string xmlDoc = Encoding.UTF8.GetString(buffer);
             TWriter.Close();
 
