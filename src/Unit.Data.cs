@@ -55,7 +55,7 @@ namespace NordeTo
             public string AdditionalAttribute = "";
             public UserAttributeType UserAttribute = null;
             public List<AdditionalProp> AdditionalProps = null;
-            public List<CheckProp> CheckProps = null;
+            public List<CheckProp> CheckProps = new List<CheckProp>();
             public CheckString[] CheckStrings = new CheckString[0];
             public bool Sound = false;
             public int FiscalNumber = 0;
