@@ -12,6 +12,14 @@ namespace NordeTo
     partial class Different_1c : Unit1c 
     {
         public Different_1c(Global.DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit)  { }
+
+        /// <summary>
+        /// CheckError с результатом команды первым аргументом, как его зовут команды этого драйвера
+        /// </summary>
+        public bool CheckError(RezultCommand RezultCommand, dynamic Rez, string Descr, bool SetIsInit = false)
+        {
+            return base.CheckError((object)Rez, RezultCommand, Descr, SetIsInit);
+        }
         
         #region Обязательные пораметры конструктора.
 

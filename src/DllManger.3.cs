@@ -12,7 +12,7 @@ namespace NordeTo
 
         
         
-        public object GetProperty(DllManger.DllClass DllClass, string PropNаме)
+        public dynamic GetProperty(DllManger.DllClass DllClass, string PropNаме)
         {
             object Value = null;
             // Locking on the DllClass instance serialises all property and name calls on one
@@ -230,7 +230,7 @@ namespace NordeTo
         /// The error is read by running the native GetLastError method with one by-ref parameter;
         /// Params[0] starts as an empty string and holds whatever the method writes back.
         /// </summary>
-        public object GetLastError(DllManger.DllClass DllClass)
+        public dynamic GetLastError(DllManger.DllClass DllClass)
         {
 
             object[] Params = new object[1];

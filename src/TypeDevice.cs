@@ -32,7 +32,10 @@ namespace NordeTo
             Evotor,
             KktUmka,
             Kkt_1c,
-            Kkm_1c
+            Kkm_1c,
+            Different_1c,
+            GateSbRf1c,
+            ScanBarCode
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

@@ -100,7 +100,7 @@ namespace NordeTo
             public bool IsXML = false;
             public string XML = "";
             public List<GoodsRecord> GoodsTable = null;
-            public List<Dictionary<string, object>> UploadGoods = null;
+            public List<GoodsScales> UploadGoods = null;
             public List<Label> Labels = null;
             public Formattings LabelFormattings = null;
             public string PackageStatus = "";
@@ -251,7 +251,7 @@ namespace NordeTo
                 {
                     public string FieldName = "";
                     public string Type = "";
-                    public object Value = null;
+                    public string Value = "";
                 }
             }
 
@@ -261,12 +261,37 @@ namespace NordeTo
                 public int Height = 0;
                 public List<Field> Fields = new List<Field>();
 
+                // Элемент макета этикетки: поля с значением по умолчанию (0, "", false) в XML не выводятся
                 public class Field
                 {
                     public string FieldName = "";
                     public string Type = "";
                     public object Value = null;
+                    public int X = 0;
+                    public int Y = 0;
+                    public int Width = 0;
+                    public int Height = 0;
+                    public string Align = "";
+                    public string VAlign = "";
+                    public bool Border = false;
+                    public int BorderWidth = 0;
+                    public string BorderStyle = "";
+                    public bool Multiline = false;
+                    public string TypeBarCode = "";
+                    public bool PrintHRI = false;
+                    public bool CheckSymbol = false;
                 }
+            }
+
+            // Товар для весов с печатью этикеток: каждое поле - атрибут записи выгрузки
+            public class GoodsScales
+            {
+                public int PLU = 0;
+                public string Code = "";
+                public string Name = "";
+                public string Description = "";
+                public decimal Price = 0;
+                public int ShelfLife = 0;
             }
         }
 
@@ -337,7 +362,14 @@ namespace NordeTo
         {
             public bool IsXML = false;
             public string XML = "";
-            public List<DataCommand.GoodsRecord> GoodsTable = new List<DataCommand.GoodsRecord>();
+            public GoodsRecord[] GoodsTable = new GoodsRecord[0];
+
+            // Запись, прочитанная из ТСД: штрихкод и количество, как их прислал терминал
+            public class GoodsRecord
+            {
+                public string BarCode = "";
+                public string Quantity = "";
+            }
         }
 
         /// <summary>

@@ -42,6 +42,21 @@ namespace NordeTo
 
         // Идентификатор устройства, выданный драйвером при подключении (Open)
         public string DeviceID = "";
+        // Число команд, которые держат устройство открытым (чтение штрихкода)
+        public int UnitOpen = 0;
+
+        /// <summary>
+        /// Номер команды эквайринга в CommandPayTerminal (порядок PayTerminalCommands); отмена платежа - EmergencyReversal
+        /// </summary>
+        public enum CommandBank
+        {
+            Payment = 0,
+            Refund = 1,
+            EmergencyReversal = 2,
+            Authorisation = 3,
+            AuthConfirmation = 4,
+            CancelAuthorisation = 5
+        }
         // Данные ККТ и ОФД прочитаны (ReadStatusOFD)
         public bool IsInitOfd = false;
 

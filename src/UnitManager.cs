@@ -50,6 +50,12 @@ namespace NordeTo
                     return new Kkt_1c(SettDr, NumUnit);
                 case TypeDevice.enUnitDevice.Kkm_1c:
                     return new Kkm_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Different_1c:
+                    return new Different_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.GateSbRf1c:
+                    return new GateSbRf1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.ScanBarCode:
+                    return new ScanBarCode(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
