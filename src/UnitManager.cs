@@ -28,6 +28,7 @@ namespace NordeTo
                     {
                         Unit.InitDll();
                         Unit.LoadParamets();
+                        Unit.WriteParametsToUnits();
                     }
                     catch (Exception ex)
                     {
