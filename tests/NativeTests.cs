@@ -270,19 +270,19 @@ namespace UnitServer.Tests
         [Fact]
         public void StartWithoutTheManagerLibrary()
         {
-            string Url = CoreTests.StartServer(Device(3, TypeDevice.enUnitDevice.Kkt_1c), Device(4, TypeDevice.enUnitDevice.Kkm_1c), new Global.DeviceSettings { NumDevice = 5 });
+            string Url = CoreTests.StartServer(Device(3, TypeDevice.enUnitDevice.Kkt_1c), Device(4, TypeDevice.enUnitDevice.Kkm_1c), new Global.DeviceSettings { NumDevice = 5 },
+                Device(6, TypeDevice.enUnitDevice.Different_1c, TypeDevice.enType.ЭлектронныеВесы), Device(7, TypeDevice.enUnitDevice.GateSbRf1c, TypeDevice.enType.ЭквайринговыйТерминал),
+                Device(8, TypeDevice.enUnitDevice.ScanBarCode, TypeDevice.enType.СканерШтрихкода));
             Assert.False(Global.DllManger.isLoad);
             Assert.Contains("ManagerDriver.dll", Global.UnitManager.Units[3].Error);
 
-            foreach (string Command in new[] { "RegisterCheck", "XReport", "DeviceTest" })
-                foreach (int Num in new[] { 3, 4 })
-                {
-                    JObject Rez = CoreTests.Post(Url, "{\"Command\":\"" + Command + "\",\"NumDevice\":" + Num + "}");
-                    Assert.Equal((int)Unit.ExecuteStatus.Error, (int)Rez["Status"]);
-                    Assert.Contains("ManagerDriver.dll", (string)Rez["Error"]);
-                }
-            Assert.IsType<Kkt_1c>(Global.UnitManager.Units[3]);
-            Assert.IsType<Kkm_1c>(Global.UnitManager.Units[4]);
+            foreach (string Command in new[] { "RegisterCheck 3", "XReport 3", "DeviceTest 3", "RegisterCheck 4", "XReport 4", "GetWeight 6", "PayByPaymentCard 6", "PayByPaymentCard 7", "Settlement 7", "GetBarcode 8" })
+            {
+                JObject Rez = CoreTests.Post(Url, "{\"Command\":\"" + Command.Split(' ')[0] + "\",\"NumDevice\":" + Command.Split(' ')[1] + "}");
+                Assert.Equal((int)Unit.ExecuteStatus.Error, (int)Rez["Status"]);
+                Assert.Contains("ManagerDriver.dll", (string)Rez["Error"]);
+            }
+            Assert.Equal(new[] { "Kkt_1c", "Kkm_1c", "Unit", "Different_1c", "GateSbRf1c", "ScanBarCode" }, Global.UnitManager.Units.Values.Select(U => U.GetType().Name));
             Assert.Equal((int)Unit.ExecuteStatus.Ok, (int)CoreTests.Post(Url, "{\"Command\":\"GetDataKKT\",\"NumDevice\":5}")["Status"]);
         }
     }
