@@ -30,7 +30,8 @@ namespace NordeTo
         {
             None,
             Evotor,
-            KktUmka
+            KktUmka,
+            StarRus
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

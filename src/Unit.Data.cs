@@ -141,6 +141,9 @@ namespace NordeTo
                 public AgentDataType AgentData = null;
                 public PurveyorDataType PurveyorData = null;
                 public GoodCodeDataType GoodCodeData = null;
+                // Скидка строки и ее подпись, которые драйвер печатает отдельно (StarRus.SplitRegisterString)
+                public decimal Skidka = 0;
+                public string StSkidka = "";
             }
 
             public class GoodCodeDataType
