@@ -35,7 +35,8 @@ namespace NordeTo
             Kkm_1c,
             Different_1c,
             GateSbRf1c,
-            ScanBarCode
+            ScanBarCode,
+            StarRus
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

@@ -57,6 +57,8 @@ namespace NordeTo
                     return new GateSbRf1c(SettDr, NumUnit);
                 case TypeDevice.enUnitDevice.ScanBarCode:
                     return new ScanBarCode(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.StarRus:
+                    return new StarRus(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
