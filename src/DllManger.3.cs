@@ -12,7 +12,7 @@ namespace NordeTo
 
         
         
-        public object GetProperty(DllManger.DllClass DllClass, string PropNаме)
+        public dynamic GetProperty(DllManger.DllClass DllClass, string PropNаме)
         {
             object Value = null;
             // Locking on the DllClass instance serialises all property and name calls on one
@@ -43,7 +43,7 @@ namespace NordeTo
 
                 // ppInts collects the native buffers allocated while the variant is built, so
                 // tVariantGetValue can release them afterwards.
-                IntPtr PtrVariant = tVariantSetValue(null, ppInts, 0);
+                IntPtr PtrVariant = tVariantSetValue(null, ppInts, IntPtr.Zero);
 
                 unsafe
                 {
@@ -230,7 +230,7 @@ namespace NordeTo
         /// The error is read by running the native GetLastError method with one by-ref parameter;
         /// Params[0] starts as an empty string and holds whatever the method writes back.
         /// </summary>
-        public object GetLastError(DllManger.DllClass DllClass)
+        public dynamic GetLastError(DllManger.DllClass DllClass)
         {
 
             object[] Params = new object[1];
@@ -319,7 +319,7 @@ namespace NordeTo
         /// Dictionary form: the values go in as an ordered array and any by-ref results are copied
         /// back into the same dictionary.
         /// </summary>
-        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, System.Collections.Generic.Dictionary<string, object> oParams)
+        public dynamic ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, System.Collections.Generic.Dictionary<string, object> oParams)
         {
             object[] Params = CreateParams(oParams);
 

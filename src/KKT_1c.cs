@@ -20,7 +20,7 @@ namespace NordeTo
         /// before any driver call. This is so code that checks the flag sees it even if
         /// initialization later fails.
         /// </summary>
-        public Kkt_1c(DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit) { Kkm.IsKKT = true; }
+        public Kkt_1c(DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit) { Kkm.IsKKT = true; UnitParamets["NoReadQrCode"] = false; }
         /// <summary>
         /// Opens the driver once to get the device handle and the printable line width, then closes
         /// it before reading fiscal status. ReadStatusOFD opens its own connection. Returns false
@@ -924,14 +924,12 @@ namespace NordeTo
         {
             XmlSerializer Serializer = new XmlSerializer(TypeData, new XmlRootAttribute(RootAttribute));
             MemoryStream MStream = new MemoryStream();
-            XmlTextWriter TWriter = new XmlTextWriter(MStream, Encoding.UTF8);
+            XmlTextWriter TWriter = new XmlTextWriter(MStream, new UTF8Encoding(false));
 
             Serializer.Serialize(TWriter, Data);
 
             TWriter.Flush();
-            // GetBuffer returns the whole internal buffer, which can be longer than the written
-            // data, and Encoding.UTF8 decodes all of it.
-            byte[] buffer = MStream.GetBuffer();
+            byte[] buffer = MStream.ToArray();
             string xmlDoc = Encoding.UTF8.GetString(buffer);
             TWriter.Close();
 

@@ -30,7 +30,13 @@ namespace NordeTo
         {
             None,
             Evotor,
-            KktUmka
+            KktUmka,
+            Kkt_1c,
+            Kkm_1c,
+            Different_1c,
+            GateSbRf1c,
+            ScanBarCode,
+            StarRus
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

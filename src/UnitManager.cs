@@ -28,6 +28,7 @@ namespace NordeTo
                     {
                         Unit.InitDll();
                         Unit.LoadParamets();
+                        Unit.WriteParametsToUnits();
                     }
                     catch (Exception ex)
                     {
@@ -46,6 +47,18 @@ namespace NordeTo
         {
             switch (SettDr.TypeDevice.UnitDevice)
             {
+                case TypeDevice.enUnitDevice.Kkt_1c:
+                    return new Kkt_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Kkm_1c:
+                    return new Kkm_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Different_1c:
+                    return new Different_1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.GateSbRf1c:
+                    return new GateSbRf1c(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.ScanBarCode:
+                    return new ScanBarCode(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.StarRus:
+                    return new StarRus(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
