@@ -46,6 +46,8 @@ namespace NordeTo
         {
             switch (SettDr.TypeDevice.UnitDevice)
             {
+                case TypeDevice.enUnitDevice.KktMicroteh:
+                    return new KktMicroteh(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
