@@ -36,7 +36,8 @@ namespace NordeTo
             Different_1c,
             GateSbRf1c,
             ScanBarCode,
-            StarRus
+            StarRus,
+            KktMicroteh
         }
 
         [JsonConverter(typeof(StringEnumConverter))]
