@@ -59,6 +59,8 @@ namespace NordeTo
                     return new ScanBarCode(SettDr, NumUnit);
                 case TypeDevice.enUnitDevice.StarRus:
                     return new StarRus(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.KktMicroteh:
+                    return new KktMicroteh(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
