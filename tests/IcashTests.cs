@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using NordeTo;
+using MicrotehStandIn;
 using StarRusStandIn;
 using Xunit;
 
@@ -63,11 +64,13 @@ namespace UnitServer.Tests
                 lock (Global.Logers.Log)
                     Assert.Contains(Global.Logers.Log.CommandLogs, L => L.TextCommand.Contains("\"RegisterCheck\"") && L.Rezult.Contains("\"document_number\":" + Number));
 
-                int Before = Device.DocNumber;
+                // the licence warning receipt prints in the background: wait until the register is idle
+                int Before = -1;
+                for (int i = 0; i < 20 && Before != Device.Commands.Count; i++) { Before = Device.Commands.Count; System.Threading.Thread.Sleep(500); }
                 Assert.True((bool)JObject.Parse(Send(HttpMethod.Get, Url + "search/" + Number).Body)["ok"]);
-                Assert.Equal(Before, Device.DocNumber);
+                Assert.Equal(Before, Device.Commands.Count);
                 Assert.True((bool)JObject.Parse(Send(HttpMethod.Post, Url + "print/" + Number).Body)["ok"]);
-                Assert.Equal(Before + 1, Device.DocNumber);
+                Assert.True(Device.Commands.Count > Before);
                 JObject Missing = JObject.Parse(Send(HttpMethod.Get, Url + "search/777").Body);
                 Assert.False((bool)Missing["ok"]);
                 Assert.Equal(9, (int)Missing["code"]);
@@ -76,6 +79,50 @@ namespace UnitServer.Tests
                 JObject Close = JObject.Parse(Send(HttpMethod.Post, Url + "shift/close", "{}").Body);
                 Assert.False((bool)Close["ok"]);
                 Assert.Contains("CloseShift", (string)Close["message"]);
+            }
+            finally { Device.Stop(); }
+        }
+
+        [Fact]
+        public void RegisterStatusSettingsAndFinalizeOnTheRegister()
+        {
+            int Port = CoreTests.FreePort();
+            MicrotehDevice Device = new MicrotehDevice();
+            Device.Start(Port);
+            string Url = CoreTests.StartServer(new Global.DeviceSettings
+            {
+                NumDevice = 0,
+                TypeDevice = new TypeDevice { UnitDevice = TypeDevice.enUnitDevice.KktMicroteh },
+                Paramets = { { "IP", "127.0.0.1" }, { "Port", Port.ToString() } }
+            }) + "icash/";
+            const string Register = "{\"T1048\":\"ООО Ромашка\",\"T1018\":\"7701234567\",\"T1037\":\"0000000001012345\",\"T1009\":\"Москва\",\"T1046\":\"ОФД\",\"T1017\":\"7709364346\",\"T1062\":[1,3],\"T1057\":[2]}";
+            try
+            {
+                JObject Rez = JObject.Parse(Send(HttpMethod.Post, Url + "register", Register).Body);
+                Assert.True((bool)Rez["ok"], (string)Rez["message"]);
+                Assert.True(Device.Fiscal);
+                Assert.Equal("ООО Ромашка", (string)Device.Registration["user"]);
+                Assert.Equal(5, (int)Device.Registration["taxationType"]);
+
+                JObject Status = JObject.Parse(Send(HttpMethod.Get, Url + "status").Body);
+                Assert.True((bool)Status["ok"]);
+                Assert.Equal(Device.FnNumber.ToString(), (string)Status["fiscal_drive_number"]);
+                Assert.Equal(3, (int)Status["state"]);
+                Assert.Equal(0, (int)Status["shift_status"]);
+
+                Assert.True((bool)JObject.Parse(Send(HttpMethod.Post, Url + "settings", "{\"ofdHost\":\"127.0.0.1\",\"ofdPort\":7398}").Body)["ok"]);
+                JObject Settings = JObject.Parse(Send(HttpMethod.Get, Url + "settings").Body);
+                Assert.Equal("127.0.0.1", (string)Settings["ofdHost"]);
+                Assert.Equal(7398, (int)Settings["ofdPort"]);
+
+                Device.ShiftOpen = true;
+                Assert.Equal(HttpStatusCode.Conflict, Send(HttpMethod.Post, Url + "settings", "{\"ofdHost\":\"127.0.0.1\",\"ofdPort\":1}").Code);
+                Assert.Equal(HttpStatusCode.Conflict, Send(HttpMethod.Post, Url + "register", Register).Code);
+                Device.ShiftOpen = false;
+
+                JObject Finalize = JObject.Parse(Send(HttpMethod.Post, Url + "finalize", "{\"T1021\":\"Иванов\"}").Body);
+                Assert.True((bool)Finalize["ok"], (string)Finalize["message"]);
+                Assert.True(Device.ArchiveClosed);
             }
             finally { Device.Stop(); }
         }
