@@ -39,6 +39,8 @@ namespace NordeTo
             public string Marke = "";
             public string IdSSLProtocol = "";
             public string SerialNumber = "";
+            public bool Https = false;
+            public string ServerSertificate = "";
             public List<DeviceSettings> Devices = new List<DeviceSettings>();
         }
 

@@ -17,7 +17,7 @@ namespace NordeTo
         {
             var subject = new X500DistinguishedName(certPrimary);
 
-            var algorithm = RSA.Create(4096);
+            var algorithm = new RSACryptoServiceProvider(4096);
 
             var certificateRequest = new CertificateRequest(subject, algorithm, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
             // CA flag set with no path length limit, marked critical, so this certificate may sign
@@ -33,7 +33,9 @@ namespace NordeTo
                 notBefore: new DateTimeOffset(DateTime.UtcNow.AddDays(-2)),
                 notAfter: new DateTimeOffset(DateTime.UtcNow.AddYears(101)));
 
-            TmpRootSer.FriendlyName = "UnitServer";
+            // A friendly name can be set only on Windows; Mono on Unix throws PlatformNotSupportedException.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                TmpRootSer.FriendlyName = "UnitServer";
             // Recreate X509Certificate2 instance to work around platform-differences in loading self-signed certs.
             return new X509Certificate2(TmpRootSer.Export(X509ContentType.Pfx, ""), "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
         }
@@ -53,7 +55,7 @@ namespace NordeTo
 
             var subject = new X500DistinguishedName("CN=" + Name + "," + certIds + ",OU=UnitServer: Domain Address Certificate");
 
-            var algorithm = RSA.Create(4096);
+            var algorithm = new RSACryptoServiceProvider(4096);
 
             var certificateRequest = new CertificateRequest(subject, algorithm, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
             // Not a CA; the server certificate cannot sign others.
@@ -70,7 +72,8 @@ namespace NordeTo
                 notAfter: new DateTimeOffset(DateTime.UtcNow.AddYears(100)),
                 serialNumber: BitConverter.GetBytes(2357567892562565235L));
 
-            server.FriendlyName = "localhost";
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                server.FriendlyName = "localhost";
 
             //То же что и mmc сертификат-Экспорт-ай да
             return new X509Certificate2(server.CopyWithPrivateKey(algorithm).Export(X509ContentType.Pfx, ""), "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
