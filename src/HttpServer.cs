@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -135,14 +137,19 @@ namespace NordeTo
     }
 
     /// <summary>
-    /// HTTP-сервер: страница версии (GET /) и выполнение команд (POST /Execute с DataCommand в JSON)
+    /// HTTP-сервер: страница версии (GET /) и выполнение команд (POST /Execute с DataCommand в JSON);
+    /// с Settings.Https - по TLS с сертификатом UtilSertificate.GetCertAndKey()
     /// </summary>
     public class HttpServer
     {
         private TcpListener Listener;
+        private bool Https;
+        private X509Certificate2 Certificate;
 
         public void Start(string IP, int Port)
         {
+            Https = Global.Settings.Https;
+            if (Https) { Certificate = UtilSertificate.GetCertAndKey(); }
             Listener = new TcpListener(IPAddress.Parse(IP), Port);
             Listener.Start();
             Task.Run(() =>
@@ -169,6 +176,12 @@ namespace NordeTo
                 try
                 {
                     Stream Stream = Client.GetStream();
+                    if (Https)
+                    {
+                        SslStream Ssl = new SslStream(Stream);
+                        Ssl.AuthenticateAsServer(Certificate);
+                        Stream = Ssl;
+                    }
                     HttpRequest Request = HttpRequest.Read(Stream, Client.Client.RemoteEndPoint);
                     if (Request != null) { Route(Request).Write(Stream); }
                 }
