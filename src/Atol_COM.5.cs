@@ -909,7 +909,7 @@ namespace NordeTo
         /// Buffers shorter than 2 bytes count as failure. With IsNotErrorStatus, the error text is
         /// moved into Warning and Error is cleared.
         /// </summary>
-        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial, bool fClearCheck, string ErrorText, Boolean ErrorInFistByte = false)
+        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", Boolean ErrorInFistByte = false)
         {
             // ErrorInFistByte - код ошибки в первом байте ответа, иначе во втором
             // Проверка сообщения на ошибку
@@ -1074,7 +1074,7 @@ namespace NordeTo
         // *********************************************
         // **** Чтения целого числа из потока
         // *********************************************
-        public long IntFromStream(byte[] Data, int Pos, int Length)
+        public long IntFromStream(byte[] Data, int Pos, int Length = 1)
         {
             // Reads packed BCD, most significant byte first. Example: 0x12 0x34 gives 1234.
             // Nibbles above 9 are not rejected and give wrong values.

@@ -30,7 +30,8 @@ namespace NordeTo
         {
             None,
             Evotor,
-            KktUmka
+            KktUmka,
+            Atol
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

@@ -286,7 +286,7 @@ namespace NordeTo
 
         public class RezultCommandKKm : RezultCommand
         {
-            public int CheckNumber = 0;
+            public long CheckNumber = 0;
             public int SessionNumber = 0;
             public int SessionCheckNumber = 0;
             public int LineLength = 0;
@@ -390,7 +390,7 @@ namespace NordeTo
             public DateTime FN_DateStart = new DateTime();
             public DateTime FN_DateEnd = new DateTime();
             public int FN_Status = 0;
-            public bool OFD_Error = false;
+            public string OFD_Error = "";
             public int OFD_NumErrorDoc = 0;
             public DateTime OFD_DateErrorDoc = new DateTime();
         }

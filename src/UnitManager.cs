@@ -46,6 +46,8 @@ namespace NordeTo
         {
             switch (SettDr.TypeDevice.UnitDevice)
             {
+                case TypeDevice.enUnitDevice.Atol: return new Atol_COM(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.KktUmka: return new Atol_COM(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }

@@ -171,5 +171,32 @@ namespace NordeTo
             PortClose();
             base.Destroy();
         }
+
+        // IsNotErrorStatus действует только в пределах одной команды
+        public override void ExecuteCommand(DataCommand DataCommand, ref RezultCommand RezultCommand)
+        {
+            IsNotErrorStatus = false;
+            base.ExecuteCommand(DataCommand, ref RezultCommand);
+        }
+    }
+
+    public partial class Unit
+    {
+        // Данные ОФД (регистрация, ФН) прочитаны
+        public bool IsInitOfd = false;
+
+        /// <summary>
+        /// Текст для печати строками по Width символов: каждая строка текста дополняется пробелами до целого числа строк печати
+        /// </summary>
+        public static string GetPringString(string Text, int Width)
+        {
+            if (Width <= 0) { return Text; }
+            string[] Lines = (Text ?? "").Replace("\r\n", "\n").Split('\n');
+            for (int i = 0; i < Lines.Length - 1; i++)
+            {
+                Lines[i] = Lines[i].PadRight(Math.Max(1, (Lines[i].Length + Width - 1) / Width) * Width);
+            }
+            return string.Concat(Lines);
+        }
     }
 }
