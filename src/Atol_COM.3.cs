@@ -469,6 +469,7 @@ namespace NordeTo
                         break;
                 }
                 // A bare line break is treated as no error text.
+                Kkm.OFD_Error = errText.ToString();
                 if (Kkm.OFD_Error == "\r\n")
                 {
                     Kkm.OFD_Error = "";
