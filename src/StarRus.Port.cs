@@ -45,13 +45,6 @@ namespace NordeTo
             AccessPassword = "30";
         }
 
-        public override void ExecuteCommand(DataCommand DataCommand, ref RezultCommand RezultCommand)
-        {
-            // Ошибки переносятся в Warning только после закрытия чека той же команды
-            IsNotErrorStatus = false;
-            base.ExecuteCommand(DataCommand, ref RezultCommand);
-        }
-
         /// <summary>
         /// Кадр команды: STX, длина, тело (команда, пароль, данные), LRC
         /// </summary>

@@ -37,7 +37,8 @@ namespace NordeTo
             GateSbRf1c,
             ScanBarCode,
             StarRus,
-            KktMicroteh
+            KktMicroteh,
+            Atol
         }
 
         [JsonConverter(typeof(StringEnumConverter))]

@@ -148,22 +148,28 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// Строка для печати шириной Width: слова, не входящие в строку, переносятся, перенесенная строка дополняется пробелами до Width
+        /// Строка для печати шириной Width: каждая строка текста переносится по словам, перенесенные строки дополняются пробелами до Width
         /// </summary>
         public static string GetPringString(string Text, int Width)
         {
             Text = Text ?? "";
-            if (Width <= 0 || Text.Length <= Width) return Text;
+            if (Width <= 0) return Text;
 
             StringBuilder Rezult = new StringBuilder();
-            while (Text.Length > Width)
+            string[] Lines = Text.Replace("\r\n", "\n").Split('\n');
+            for (int i = 0; i < Lines.Length; i++)
             {
-                int Cut = Text.LastIndexOf(' ', Width);
-                if (Cut <= 0) Cut = Width;
-                Rezult.Append(Text.Substring(0, Cut).PadRight(Width));
-                Text = Text.Substring(Cut).TrimStart(' ');
+                string Line = Lines[i];
+                while (Line.Length > Width)
+                {
+                    int Cut = Line.LastIndexOf(' ', Width);
+                    if (Cut <= 0) Cut = Width;
+                    Rezult.Append(Line.Substring(0, Cut).PadRight(Width));
+                    Line = Line.Substring(Cut).TrimStart(' ');
+                }
+                Rezult.Append(i < Lines.Length - 1 ? Line.PadRight(Width) : Line);
             }
-            return Rezult.Append(Text).ToString();
+            return Rezult.ToString();
         }
 
         public partial class KkmInfo

@@ -61,6 +61,8 @@ namespace NordeTo
                     return new StarRus(SettDr, NumUnit);
                 case TypeDevice.enUnitDevice.KktMicroteh:
                     return new KktMicroteh(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Atol: return new Atol_COM(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.KktUmka: return new Atol_COM(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }

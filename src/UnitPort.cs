@@ -171,5 +171,12 @@ namespace NordeTo
             PortClose();
             base.Destroy();
         }
+
+        // IsNotErrorStatus действует только в пределах одной команды
+        public override void ExecuteCommand(DataCommand DataCommand, ref RezultCommand RezultCommand)
+        {
+            IsNotErrorStatus = false;
+            base.ExecuteCommand(DataCommand, ref RezultCommand);
+        }
     }
 }
