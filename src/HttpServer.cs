@@ -152,7 +152,7 @@ namespace NordeTo
             if (Https) { Certificate = UtilSertificate.GetCertAndKey(); }
             Listener = new TcpListener(IPAddress.Parse(IP), Port);
             Listener.Start();
-            Task.Run(() =>
+            Task.Factory.StartNew(() =>
             {
                 while (true)
                 {
@@ -161,7 +161,7 @@ namespace NordeTo
                     catch (Exception) { return; }
                     Task.Run(() => Serve(Client));
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         public void Stop()

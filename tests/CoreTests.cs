@@ -32,13 +32,18 @@ namespace UnitServer.Tests
             return Port;
         }
 
+        static HttpServer Server;
+
         /// <summary>Starts the server as Main does, with the given devices; returns its base address.</summary>
         public static string StartServer(params Global.DeviceSettings[] Devices)
         {
             Global.UnitManager = new UnitManager();
             Global.Settings = new Global.SettingsServer { Devices = new List<Global.DeviceSettings>(Devices), Port = FreePort() };
             Global.UnitManager.InitUnits(Global.Settings.Devices);
-            new HttpServer().Start(Global.Settings.IP, Global.Settings.Port);
+            // one server at a time: the previous test's server stops, and its threads with it
+            Server?.Stop();
+            Server = new HttpServer();
+            Server.Start(Global.Settings.IP, Global.Settings.Port);
             return "http://127.0.0.1:" + Global.Settings.Port + "/";
         }
 
