@@ -132,7 +132,7 @@ namespace NordeTo
             Kkm.IsKKT = true;
             Kkm.DateTimeKKT = DateFromStream(Response, "dateTime");
             Kkm.NumberKkm = Text("serialNumber");
-            Kkm.FnNumber = Kkm.Fn_Number = Text("fnNumber");
+            Kkm.Fn_Number = Text("fnNumber");
             Kkm.FN_IsFiscal = Flag("fiscal");
 
             Kkm.Organization = Text("user");

@@ -417,7 +417,6 @@ namespace NordeTo
             public int FfdMinimumVersion = 0;
             public string Firmware_Version = "";
             public int Firmware_Status = 0;
-            public string FnNumber = "";
             public string Fn_Number = "";
             public bool FN_IsFiscal = false;
             public bool FN_MemOverflowl = false;

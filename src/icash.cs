@@ -79,7 +79,7 @@ namespace NordeTo
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
                 rez.ok = true;
-                rez.fiscal_drive_number = r.Info.FnNumber;
+                rez.fiscal_drive_number = r.Info.Fn_Number;
                 // The device's fiscal flag maps to state 3 (fiscal) or 1 (not fiscal). No other
                 // value is produced here.
                 rez.state = r.Info.FN_IsFiscal ? 3 : 1;

@@ -65,7 +65,7 @@ namespace UnitServer.Tests
             string Url = Start(Device);
             JObject Info = MicrotehTests.Info(Url);
             Assert.Equal(Device.SerialNumber, (string)Info["NumberKkm"]);
-            Assert.Equal("9999078900004321", (string)Info["FnNumber"]);
+            Assert.Equal("9999078900004321", (string)Info["Fn_Number"]);
             Assert.Equal(2, (int)Info["SessionState"]);
             Assert.False((bool)Info["FN_IsFiscal"]);
 
