@@ -63,7 +63,6 @@ namespace NordeTo
 
         /// <summary>
         /// true, если команда не выполнена: нет ответа или регистратор вернул ошибку. Текст ошибки - в Error
-        /// (с IsNotErrorStatus - в Warning)
         /// </summary>
         public bool IsCommandBad(Unit.RezultCommand RezultCommand, Dictionary<string, object> Response, string ErrorText)
         {
@@ -78,16 +77,6 @@ namespace NordeTo
             else
             {
                 return false;
-            }
-            if (RezultCommand != null && !IsNotErrorStatus)
-            {
-                RezultCommand.Status = Unit.ExecuteStatus.Error;
-                RezultCommand.Error = Error;
-            }
-            if (IsNotErrorStatus)
-            {
-                Warning += Error;
-                Error = "";
             }
             return true;
         }

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using static NordeTo.Unit;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("UnitServer.Tests")]
-
 namespace NordeTo
 {
     /// <summary>
@@ -157,11 +155,6 @@ namespace NordeTo
             if (!ErrorsText.TryGetValue(Code, out string Description))
                 Description = "Неизвестная ошибка";
             Error = (String.IsNullOrEmpty(Text) ? "" : Text + " ") + "Ошибка " + Code + " (0x" + Code.ToString("X2") + "): " + Description;
-            if (RezultCommand != null)
-            {
-                RezultCommand.Status = ExecuteStatus.Error;
-                RezultCommand.Error = Error;
-            }
         }
 
         /// <summary>

@@ -61,15 +61,18 @@ namespace NordeTo
                     return new StarRus(SettDr, NumUnit);
                 case TypeDevice.enUnitDevice.KktMicroteh:
                     return new KktMicroteh(SettDr, NumUnit);
-                case TypeDevice.enUnitDevice.Atol: return new Atol_COM(SettDr, NumUnit);
-                case TypeDevice.enUnitDevice.KktUmka: return new Atol_COM(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.Atol:
+                    return new Atol_COM(SettDr, NumUnit);
+                case TypeDevice.enUnitDevice.KktUmka:
+                    return new Atol_COM(SettDr, NumUnit);
                 default:
                     return new Unit(SettDr, NumUnit);
             }
         }
 
         /// <summary>
-        /// Выполняет команду на устройстве DataCommand.NumDevice не дольше DataCommand.Timeout секунд.
+        /// Выполняет команду на устройстве DataCommand.NumDevice не дольше DataCommand.Timeout секунд;
+        /// если в настройках устройства задан UnitPassword, команда с другим паролем не выполняется.
         /// Команда и результат пишутся в журнал команд, ошибки - в журнал ошибок.
         /// </summary>
         public Unit.RezultCommand AddCommand(Unit.DataCommand DataCommand, string Mode, string TextCommand, string TextRezult = "")
