@@ -192,21 +192,33 @@ namespace NordeTo
             }
         }
 
+        /// <summary>
+        /// Ответ на запрос; исключение обработчика дает ответ 500 с текстом ошибки
+        /// </summary>
         public static HttpResponse Route(HttpRequest Request)
         {
-            if (Request.Method == "POST" && Request.Paths.Length == 1 && Request.Paths[0] == "Execute")
+            try
             {
-                return Execute(Request);
+                if (Request.Method == "POST" && Request.Paths.Length == 1 && Request.Paths[0] == "Execute")
+                {
+                    return Execute(Request);
+                }
+                if (Request.Paths.Length > 1 && Request.Paths[0] == "icash")
+                {
+                    return icash.Execute(Request, UnitPassword(Request));
+                }
+                if (Request.Method == "GET" && Request.Paths.Length == 0)
+                {
+                    return new HttpResponse(Request, HttpStatusCode.OK, HttpService.VersionPage(), "text/html");
+                }
+                return new HttpResponse(Request, HttpStatusCode.NotFound, "", "text/html");
             }
-            if (Request.Paths.Length > 1 && Request.Paths[0] == "icash")
+            catch (Exception ex)
             {
-                return icash.Execute(Request, UnitPassword(Request));
+                string Error = Global.GetInnerErrorMessagee(ex);
+                Global.Logers.AddError(Request.Url, Error, Request.GetBodyAsString(), "");
+                return new HttpResponse(Request, HttpStatusCode.InternalServerError, Error, "text/plain");
             }
-            if (Request.Method == "GET" && Request.Paths.Length == 0)
-            {
-                return new HttpResponse(Request, HttpStatusCode.OK, HttpService.VersionPage(), "text/html");
-            }
-            return new HttpResponse(Request, HttpStatusCode.NotFound, "", "text/html");
         }
 
         /// <summary>
@@ -238,7 +250,18 @@ namespace NordeTo
                 return new HttpResponse(Request, HttpStatusCode.OK, Error);
             }
             DataCommand.IP_client = Request.RemoteEndPoint?.ToString();
-            return new HttpResponse(Request, HttpStatusCode.OK, Global.UnitManager.AddCommand(DataCommand, "sync", Text));
+            // RunComPort = false только у предупреждения о лицензии, которое печатает сам сервер
+            DataCommand.RunComPort = true;
+            try
+            {
+                return new HttpResponse(Request, HttpStatusCode.OK, Global.UnitManager.AddCommand(DataCommand, "sync", Text));
+            }
+            catch (Exception ex)
+            {
+                Unit.RezultCommand Error = new Unit.RezultCommand { Command = DataCommand.Command, IdCommand = DataCommand.IdCommand, NumDevice = DataCommand.NumDevice, Status = Unit.ExecuteStatus.Error, Error = Global.GetInnerErrorMessagee(ex) };
+                Global.Logers.AddError(DataCommand.Command, Error.Error, Text, "");
+                return new HttpResponse(Request, HttpStatusCode.InternalServerError, Error);
+            }
         }
     }
 }

@@ -31,7 +31,7 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// Выполняет DataCommand.Command методом с тем же именем; RezultCommand создается по типу результата метода
+        /// Выполняет DataCommand.Command методом команды с тем же именем (не самим ExecuteCommand); RezultCommand создается по типу результата метода
         /// </summary>
         public virtual void ExecuteCommand(DataCommand DataCommand, ref RezultCommand RezultCommand)
         {
@@ -40,7 +40,7 @@ namespace NordeTo
             if (PayCommand != -1) { Name = "CommandPayTerminal"; }
             if (Name == "GetCodeCard") { Name = "GetBarcode"; }
 
-            MethodInfo Method = GetType().GetMethods().FirstOrDefault(M => M.Name == Name && M.GetParameters().Length >= 2
+            MethodInfo Method = GetType().GetMethods().FirstOrDefault(M => M.Name == Name && M.Name != nameof(ExecuteCommand) && M.GetParameters().Length >= 2
                 && M.GetParameters()[0].ParameterType == typeof(DataCommand) && typeof(RezultCommand).IsAssignableFrom(M.GetParameters()[1].ParameterType.IsByRef ? M.GetParameters()[1].ParameterType.GetElementType() : M.GetParameters()[1].ParameterType));
             if (Method == null)
             {

@@ -87,6 +87,11 @@ namespace NordeTo
                 Rezult.Status = Unit.ExecuteStatus.Error;
                 Rezult.Error = "Устройство " + DataCommand.NumDevice + " не найдено";
             }
+            else if (Unit.SettDr.Paramets.TryGetValue("UnitPassword", out string Password) && Password != "" && DataCommand.UnitPassword != Password)
+            {
+                Rezult.Status = Unit.ExecuteStatus.Error;
+                Rezult.Error = "Неверный пароль устройства " + DataCommand.NumDevice;
+            }
             else
             {
                 Task<Unit.RezultCommand> Run = Task.Run(() =>

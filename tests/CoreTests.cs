@@ -94,6 +94,16 @@ namespace UnitServer.Tests
         }
 
         [Fact]
+        public void DevicePasswordMustMatch()
+        {
+            string Url = StartServer(new Global.DeviceSettings { NumDevice = 0, Paramets = { { "UnitPassword", "s3cret" } } });
+            Assert.Equal(0, (int)Post(Url, "{\"Command\":\"GetDataKKT\",\"NumDevice\":0,\"UnitPassword\":\"s3cret\"}")["Status"]);
+            JObject Rez = Post(Url, "{\"Command\":\"GetDataKKT\",\"NumDevice\":0,\"UnitPassword\":\"nope\"}");
+            Assert.Equal(2, (int)Rez["Status"]);
+            Assert.Contains("пароль", (string)Rez["Error"]);
+        }
+
+        [Fact]
         public void SettingsRoundTripThroughTheFile()
         {
             Global.UnitManager = new UnitManager();
