@@ -14,10 +14,12 @@ namespace NordeTo
         public Different_1c(Global.DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit)  { }
 
         /// <summary>
-        /// CheckError с результатом команды первым аргументом, как его зовут команды этого драйвера
+        /// CheckError с результатом команды первым аргументом, как его зовут команды этого драйвера.
+        /// Сюда же приходит вызов в порядке Unit1c (ответ, результат команды), когда ответ драйвера null
         /// </summary>
         public bool CheckError(RezultCommand RezultCommand, dynamic Rez, string Descr, bool SetIsInit = false)
         {
+            if ((object)Rez is RezultCommand Swapped) { return base.CheckError((object)RezultCommand, Swapped, Descr, SetIsInit); }
             return base.CheckError((object)Rez, RezultCommand, Descr, SetIsInit);
         }
         
