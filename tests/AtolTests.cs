@@ -129,6 +129,34 @@ namespace UnitServer.Tests
         }
 
         [Fact]
+        public void RunComPortFromTheRequestKeepsTheLicenceCheck()
+        {
+            string Url = Start(out AtolDevice Device);
+            JObject Rez = CoreTests.Post(Url, "{\"Command\":\"RegisterCheck\",\"NumDevice\":0,\"RunComPort\":false,\"CheckStrings\":[" + Item("Хлеб", "45.50", "1", "45.50", 20) + "],\"Cash\":45.50}");
+            Assert.Equal(0, (int)Rez["Status"]);
+            Assert.Contains("НЕТ ЛИЦЕНЗИИ", Tape(Device));
+            Assert.DoesNotContain("Хлеб", Tape(Device));
+            Device.Stop();
+        }
+
+        [Fact]
+        public void CorrectionIsRegisteredAndAShortPaymentRefused()
+        {
+            string Url = Start(out AtolDevice Device);
+            string Correction = "{\"Command\":\"RegisterCheck\",\"NumDevice\":0,\"TypeCheck\":2,\"CorrectionBaseNumber\":\"12\",\"Amount\":150,\"Cash\":";
+            JObject Rez = CoreTests.Post(Url, Correction + "150}");
+            Assert.Equal(0, (int)Rez["Status"]);
+            Assert.Contains("1 x 150 = 150", Tape(Device));
+
+            Rez = CoreTests.Post(Url, Correction + "100}");
+            Assert.Equal(2, (int)Rez["Status"]);
+            Assert.Contains("134", (string)Rez["Error"]);
+            Assert.Equal(1, Device.ReceiptCount);
+            Assert.Contains("ЧЕК АННУЛИРОВАН", Tape(Device));
+            Device.Stop();
+        }
+
+        [Fact]
         public void StoppedDeviceGivesAnErrorAndTheServerKeepsServing()
         {
             string Url = Start(out AtolDevice Device);

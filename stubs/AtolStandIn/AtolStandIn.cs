@@ -296,6 +296,17 @@ namespace AtolStandIn
                             Tape.Add("  " + Bcd(D, 8, 5) / 1000m + " x " + Bcd(D, 1, 7) / 100m + " = " + Amount / 100m + " (налог " + D[20] + ", предмет " + Bcd(D, 29, 1) + ", способ " + Bcd(D, 30, 1) + ")");
                             return Ok();
                         }
+                    case 0xE6: // an item: flags, name, price(6), quantity(5), discount type, sign, discount(6), tax, department, 0; read from the end, as Atol_COM pads no name
+                        {
+                            if (Open == null) return Err(154);
+                            int P = D.Length - 22;
+                            long Discount = Bcd(D, P + 13, 6) * (D[P + 12] == 0 ? 1 : -1);
+                            long Amount = (Bcd(D, P, 6) * Bcd(D, P + 6, 5) + 500) / 1000 - Discount;
+                            Open.Total += Amount;
+                            Tape.Add(Cp866.GetString(D, 1, P - 1));
+                            Tape.Add("  " + Bcd(D, P + 6, 5) / 1000m + " x " + Bcd(D, P, 6) / 100m + " = " + Amount / 100m + " (налог " + D[P + 19] + ", отдел " + D[P + 20] + ")");
+                            return Ok();
+                        }
                     case 0x99: // a payment: flags, type, sum(5); answer: remainder, change
                         {
                             if (Open == null) return Err(154);
@@ -309,6 +320,7 @@ namespace AtolStandIn
                         {
                             if (Open == null) return Err(154);
                             long Sum = Bcd(D, 2, 5);
+                            if (Open.Paid + Sum < Open.Total) return Err(134); // paid short of the total
                             Open.Paid += Sum;
                             if (D[1] == 1) Open.CashPaid += Sum;
                             long Change = Math.Min(Open.CashPaid, Math.Max(0, Open.Paid - Open.Total));
