@@ -25,10 +25,10 @@ namespace NordeTo
                 byte b;
 
                 // v2 frame is STX(2), then the 2-byte BCD password, the command and the data, then
-                // ETX(3). Data bytes 16 (DLE) and 3 are preceded by DLE so ETX cannot appear
-                // inside the frame.
+                // ETX(3). Password and data bytes 16 (DLE) and 3 are preceded by DLE so ETX cannot
+                // appear inside the frame.
                 bw.Write((byte)2);
-                IntToStream(bw, Global.IntParse(AccessPassword), 2);
+                foreach (byte bt in IntToStream(new BinaryWriter(new MemoryStream()), Global.IntParse(AccessPassword), 2, true)) { if (bt == 16 || bt == 3) { bw.Write((byte)16); } bw.Write(bt); }
                 bw.Write(Command);
                 foreach (byte bt in Msg.ToArray())
                 {
@@ -233,6 +233,7 @@ namespace NordeTo
 
                 PortReadTimeout = 500;
                 // Принимаем кадр сообщения
+                ms1.SetLength(0);
                 b1 = false;
                 // Reads until an ETX that is not preceded by an unpaired DLE. b1 tracks whether
                 // the previous byte was an escaping DLE, so DLE DLE does not escape what follows.
