@@ -54,7 +54,7 @@ namespace NordeTo
 
                 // Table 19 is read only after EnterMode(0x04); mode 0 is restored right after,
                 // before the register and command reads.
-                if (!EnterMode(0x04)) return;
+                if (!EnterMode(0x04)) { if (portClosed) PortClose(); return; }
 
                 Kkm.UrlOfd = GetValueInTable(19, 1, 6).Trim();
                 Kkm.UrlServerOfd = GetValueInTable(19, 1, 1).Trim();
@@ -155,8 +155,8 @@ namespace NordeTo
                         dt = dt1;
                     }
                     Error = "";
-                    // Bytes 39 and 40 are read only when the reply is at least 40 bytes long.
-                    if (dt.Length >= 40)
+                    // Bytes 39 and 40 are read only when the reply is at least 41 bytes long.
+                    if (dt.Length > 40)
                     {
                         Kkm.TaxVariant = "";
                         byte sys_byte = dt[39];
@@ -302,8 +302,9 @@ namespace NordeTo
                 {
                     Kkm.FN_Status = 0;
                     // Without storage status the rest is skipped: OfdStatusFullRead and
-                    // LastReadErrorOFD stay unchanged, and the port is still closed below when
-                    // this call opened it.
+                    // LastReadErrorOFD stay unchanged, and the port is closed when this call
+                    // opened it.
+                    if (portClosed) PortClose();
                     return;
                 }
 
