@@ -34,6 +34,7 @@ namespace NordeTo
 
             // The loop only repeats through the continue below. Every other path ends in return,
             // so after one full pass the method has exited.
+            int CancelTries = 0;
             while (true)
             {
                 BufByte = RunCommand(0x11, AccessPassword, new System.IO.MemoryStream(), 40000, 10);
@@ -45,9 +46,9 @@ namespace NordeTo
                 // values pass.
                 int RegimStat = BufByte[14] & 0x0F;
 
-                // Modes 8 to 15 make the loop send 0x88 and poll the status again. There is no
-                // retry limit, so a device that stays in such a mode keeps this loop running.
-                if (RegimStat >= 8 && RegimStat != 255)//если выдался неопределенный статус и регистрация чека уже открыта, то повторить вызов до интервала
+                // Modes 8 to 15 make the loop send 0x88 and poll the status again, at most 10
+                // times; a device that stays in such a mode then refuses the commands below.
+                if (RegimStat >= 8 && RegimStat != 255 && CancelTries++ < 10)//если выдался неопределенный статус и регистрация чека уже открыта, то повторить вызов до интервала
                 {
                     RunCommand(0x88, AccessPassword, new System.IO.MemoryStream(), 40000, 10);
                     continue;
@@ -348,13 +349,15 @@ namespace NordeTo
                                 BinaryWriter.Write((byte)(int)Element.Register.SignMethodCalculation);
                             else
                                 BinaryWriter.Write((byte)(1));
-                            // When the tax rate is not in Nalogs, only Error is set and no tax
-                            // byte is written. The frame is one byte shorter but is sent anyway.
+                            // When the tax rate is not in Nalogs, the line is not sent: the receipt
+                            // is cancelled and the error names the rate.
                             if (Nalogs.ContainsKey((int)Element.Register.Tax))
                                 BinaryWriter.Write(Nalogs[(int)Element.Register.Tax]);
                                     else
                             {
                                 Error = String.Format("Ставка налога \"{0}\" не запрограммирована в ККМ", Element.Register.Tax);
+                                IsCommandBad(RezultCommand, null, IsNotRestartDevice, true, "Не удалось зарегистрировать фискальную строку");
+                                return;
                             }
                             BinaryWriter.Write((byte)0x00);
                             BinaryWriter.Write((byte)0x00);
@@ -738,6 +741,7 @@ namespace NordeTo
             if (IsCommandBad(RezultCommand, null, IsNotRestartDevice))
                 return;
 
+            int CancelTries = 0;
             while (true)
             {
                 //проверка статуса перед открытием смены
@@ -747,7 +751,7 @@ namespace NordeTo
 
                 int RegimStat = BufByte[14] & 0x0F;
 
-                if (RegimStat >= 8 && RegimStat != 255)//если выдался неопределенный статус и статус снятия показаний с гашением уже открыт, то повторить вызов до интервала
+                if (RegimStat >= 8 && RegimStat != 255 && CancelTries++ < 10)//если выдался неопределенный статус и статус снятия показаний с гашением уже открыт, то повторить вызов до интервала
                 {
                     RunCommand(0x88, AccessPassword, new System.IO.MemoryStream(), 40000, 10);
                     continue;
