@@ -223,7 +223,11 @@ namespace NordeTo
                         {
                             // With this check, a call for mode 1 never returns true from here.
                             if (OutputMode != "1.0")
+                            {
+                                if (Close)
+                                    PortClose();
                                 return true;
+                            }
                         }
                     switch (OutputMode)
                     {
@@ -322,7 +326,8 @@ namespace NordeTo
                     {
                         // Command 0x59 is sent at most once per pass. Reply code 103 means no
                         // paper, and the code then stops trying and tries to exit anyway.
-                        if (RunCommand(0x59, new MemoryStream())[1] == 103)
+                        byte[] Vyplata = RunCommand(0x59, new MemoryStream());
+                        if (Vyplata.Length >= 2 && Vyplata[1] == 103)
                         {
                             this.Error = "103: Нет бумаги";
                             break;
@@ -372,6 +377,8 @@ namespace NordeTo
                     {
                         if (Error == "")
                             continue;
+                        if (Close)
+                            PortClose();
                         this.Error = Error;
                         return false;
                     }
@@ -388,9 +395,11 @@ namespace NordeTo
                             // attempt.
                             if (Answer[1] == 137)
                             {
-                                RunCommand(0x59, new MemoryStream());
-                                if (Answer[1] == 103)
+                                Answer = RunCommand(0x59, new MemoryStream());
+                                if (Answer.Length >= 2 && Answer[1] == 103)
                                 {
+                                    if (Close)
+                                        PortClose();
                                     this.Error = "103: Нет бумаги";
                                     return false;
                                 }
@@ -414,9 +423,11 @@ namespace NordeTo
                         //Проверка не вышло ли из режима.
                         if (Answer[1] != 0)
                         {
-                            RunCommand(0x59, new MemoryStream());
-                            if (Answer[1] == 103)
+                            Answer = RunCommand(0x59, new MemoryStream());
+                            if (Answer.Length >= 2 && Answer[1] == 103)
                             {
+                                if (Close)
+                                    PortClose();
                                 this.Error = "103: Нет бумаги";
                                 return false;
                             }
@@ -469,11 +480,11 @@ namespace NordeTo
                         CreateTextError(Answer[1], "Не выполнен вход в режим " + pMode.ToString());
                         return false;
                     }
-                    else if (Answer[1] != 0)
+                    else if (Answer.Length == 0)
                     {
                         if (Close)
                             PortClose();
-                        CreateTextError(Answer[1], "Не выполнен вход в режим " + pMode.ToString());
+                        Error = "Не выполнен вход в режим " + pMode.ToString() + " (" + Error + ")";
                         return false;
                     }
                 }
@@ -773,8 +784,8 @@ namespace NordeTo
             System.IO.MemoryStream ms = new System.IO.MemoryStream(ArrayBytes, 0, ArrayBytes.Length);
             ms.Write(ArrayBytes, 0, ArrayBytes.Length);
 
-            Image Image = Image.FromStream(ms, true);
-            Bitmap Bitmap = new Bitmap(Image);
+            using Image Image = Image.FromStream(ms, true);
+            using Bitmap Bitmap = new Bitmap(Image);
 
             // Width is cut to whole bytes, so up to 7 pixels on the right are dropped. For
             // example, a width of 203 sends 25 bytes covering 200 pixels.
