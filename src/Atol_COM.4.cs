@@ -8,8 +8,8 @@ namespace NordeTo
         //Метод получает номер чека и номер смены
         public override void GetCheckAndSession(RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true)
         {
-            // Stays 0 if register 52 answers with fewer than 8 bytes; Find is still set, so the
-            // fallback read is skipped and 0 is reported.
+            // A register 52 answer of fewer than 8 bytes leaves Find unset, so the fallback read
+            // below gives the number.
             Int64 CheckNumber = 0;
             bool Find = false;
 
@@ -25,8 +25,7 @@ namespace NordeTo
                     if (Error != "") { Error = ""; }
                     else
                     {
-                        if (cc.Length >= 8) CheckNumber = IntFromStream(cc, 2, 5);
-                        Find = true;
+                        if (cc.Length >= 8) { CheckNumber = IntFromStream(cc, 2, 5); Find = true; }
                     }
                 }
             }

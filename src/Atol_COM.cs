@@ -40,7 +40,7 @@ namespace NordeTo
                 if (DataCommand.TaxVariant == "" || DataCommand.TaxVariant == null)
                 {
                     string[] ts = Kkm.TaxVariant.Split(',');
-                    if (!EnterMode(4)) { if (OpenPort) { PortClose(); } new Exception(Error); }
+                    if (!EnterMode(4)) { if (OpenPort) { PortClose(); } throw new Exception(Error); }
                     Byte Res = GetValueInTable(2, 1, 110, typeof(byte));
                     if (IsCommandBad(RezultCommand, null, OpenPort, false, "Ошибка установки СНО по умолчанию: ")) { return; }
                     EnterMode(0);
@@ -79,13 +79,13 @@ namespace NordeTo
                 // custom tags from being sent.
                 if (DataCommand.TypeCheck == 0) { CheckType = 1; }//продажа.
                 else if (DataCommand.TypeCheck == 1) { CheckType = 2; }//возврат продажи.
-                else if (DataCommand.TypeCheck == 2) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; return; } CheckType = 7; IsBeznal = true; }//коррекция
-                else if (DataCommand.TypeCheck == 3) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; return; } CheckType = 8; IsBeznal = true; }//возврат коррекции
+                else if (DataCommand.TypeCheck == 2) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; if (OpenPort) { PortClose(); }; return; } CheckType = 7; IsBeznal = true; }//коррекция
+                else if (DataCommand.TypeCheck == 3) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; if (OpenPort) { PortClose(); }; return; } CheckType = 8; IsBeznal = true; }//возврат коррекции
                 else if (DataCommand.TypeCheck == 10) { CheckType = 4; }//аннулирование продажи.	
                 else if (DataCommand.TypeCheck == 11) { CheckType = 5; }//аннулирование возврата.
                 //BEGIN АГЕНТСКАЯ СХЕМА
-                else if (DataCommand.TypeCheck == 12) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; return; } CheckType = 9; IsBeznal = true; } // Продажа коррекции
-                else if (DataCommand.TypeCheck == 13) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; return; } CheckType = 10; IsBeznal = true; } // Возврат продажи коррекции
+                else if (DataCommand.TypeCheck == 12) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; if (OpenPort) { PortClose(); }; return; } CheckType = 9; IsBeznal = true; } // Продажа коррекции
+                else if (DataCommand.TypeCheck == 13) { if (!NewModel) { Error = "Команда не поддерживается оборудованием"; if (OpenPort) { PortClose(); }; return; } CheckType = 10; IsBeznal = true; } // Возврат продажи коррекции
                 //END АГЕНТСКАЯ СХЕМА
                 else { Error = "Команда не поддерживается оборудованием"; if (OpenPort) { PortClose(); }; return; }
                 writerstream.Write(CheckType);
@@ -405,9 +405,9 @@ namespace NordeTo
                         if (IsCommandBad(RezultCommand, result, OpenPort, true, "Не удалось зарегистрировать фискальную скидку")) { return; }
                     }
                 }
-                // A failed barcode print returns without closing the port or setting a result
-                // status.
-                if (!DataCommand.NotPrint) { if (UnitDC != null) { if (UnitDC.BarCode != null) { if (UnitDC.BarCode.BarcodeType != "" && !PrintBarCode(UnitDC.BarCode)) { return; } } } }
+                // A failed barcode print cancels the receipt and closes the port this call opened;
+                // the error in Error fails the result.
+                if (!DataCommand.NotPrint) { if (UnitDC != null) { if (UnitDC.BarCode != null) { if (UnitDC.BarCode.BarcodeType != "" && !PrintBarCode(UnitDC.BarCode)) { if (Error == "") { Error = "Не удалось напечатать штрих-код"; } IsCommandBad(null, null, OpenPort); return; } } } }
             }
             //Пользовательские поля в подвале
             if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (!Teg.PrintInHeader) { WriteProp((bool)(Teg.Print && !DataCommand.NotPrint), (int)Teg.Teg, (dynamic)Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
