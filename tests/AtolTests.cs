@@ -55,11 +55,14 @@ namespace UnitServer.Tests
             Assert.Equal(2, (int)Rez["Info"]["FfdVersion"]);
             Assert.Equal(AtolDevice.Width, (int)Rez["LineLength"]);
             Assert.Equal("7777", (string)Rez["Info"]["PortServerOfd"]);
+            Assert.Equal("", (string)Rez["Info"]["OFD_Error"]);
 
-            lock (Device) { Device.ShiftOpen = true; Device.ShiftStart = DateTime.Now; Device.Cash = 123456; }
+            // a receipt not yet sent: the register's network error code comes with its text
+            lock (Device) { Device.ShiftOpen = true; Device.ShiftStart = DateTime.Now; Device.Cash = 123456; Device.Docs[2] = new AtolDevice.Doc { Time = DateTime.Now }; }
             Rez = CoreTests.Post(Url, "{\"Command\":\"GetDataKKT\",\"NumDevice\":0}");
             Assert.Equal(2, (int)Rez["Info"]["SessionState"]);
             Assert.Equal(1234.56m, (decimal)Rez["Info"]["BalanceCash"]);
+            Assert.StartsWith("1 net: Отсутствует физический канал связи", (string)Rez["Info"]["OFD_Error"]);
             Device.Stop();
         }
 
@@ -136,6 +139,27 @@ namespace UnitServer.Tests
             Assert.Equal(0, (int)Rez["Status"]);
             Assert.Contains("НЕТ ЛИЦЕНЗИИ", Tape(Device));
             Assert.DoesNotContain("Хлеб", Tape(Device));
+            Device.Stop();
+        }
+
+        [Fact]
+        public void StatusReadClosesThePortItOpenedWhenItStopsEarly()
+        {
+            AtolDevice Device = new AtolDevice(CoreTests.FreePort());
+            Device.Start();
+            Atol_COM Kkm = new Atol_COM(new Global.DeviceSettings { Paramets = { { "IP", "127.0.0.1" }, { "Port", Device.Port.ToString() } } }, 0) { NewModel = true };
+            Kkm.LoadParamets();
+
+            // the register refuses the programming mode (another operator's password)
+            Kkm.OperatorPasswor = "31";
+            Kkm.ReadStatusOFD(true);
+            Assert.False(Kkm.SetPort.PortOpen);
+
+            // the fiscal storage does not answer its status
+            Kkm.OperatorPasswor = "30";
+            Device.FnFault = 2;
+            Kkm.ReadStatusOFD(true);
+            Assert.False(Kkm.SetPort.PortOpen);
             Device.Stop();
         }
 
@@ -246,6 +270,62 @@ namespace UnitServer.Tests
             Assert.Equal(new byte[] { 0x55, 0, 3, 3 }, Kkm.v2GetFrame(2000));
             Answer.Wait();
             Device.Close();
+            Listener.Stop();
+        }
+
+        [Fact]
+        public void V2StuffsThePasswordAndReadsAResentFrameAlone()
+        {
+            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            Atol_COM Kkm = Connected(Listener, out TcpClient Device);
+            Stream S = Device.GetStream();
+            Kkm.AccessPassword = "10";
+            Task<byte[]> Sent = Task.Run(() =>
+            {
+                ReadBytes(S, 1); S.WriteByte(6);
+                byte[] Frame = ReadBytes(S, 7); S.WriteByte(6);
+                ReadBytes(S, 1);
+                return Frame;
+            });
+            Assert.True(Kkm.v2SendFrame(0x45, new MemoryStream()));
+            Assert.Equal(new byte[] { 2, 0, 0x10, 0x10, 0x45, 3, 0x46 }, Sent.Result);
+
+            // a frame with a bad sum is answered NAK; the resent one is read on its own
+            Task<byte[]> Replies = Task.Run(() =>
+            {
+                S.WriteByte(5); byte Ack = ReadBytes(S, 1)[0];
+                S.Write(new byte[] { 2, 0x55, 0, 3, 0 }, 0, 5); byte Nak = ReadBytes(S, 1)[0];
+                S.Write(new byte[] { 2, 0x55, 0, 3, 0x56 }, 0, 5); byte Ack2 = ReadBytes(S, 1)[0];
+                S.WriteByte(4);
+                return new[] { Ack, Nak, Ack2 };
+            });
+            Assert.Equal(new byte[] { 0x55, 0, 3 }, Kkm.v2GetFrame(2000));
+            Assert.Equal("", Kkm.Error);
+            Assert.Equal(new byte[] { 6, 21, 6 }, Replies.Result);
+            Device.Close();
+            Listener.Stop();
+        }
+
+        [Fact]
+        public void EnterModeReportsAnUnansweredEntry()
+        {
+            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            Atol_COM Kkm = Connected(Listener, out TcpClient Device);
+            Stream S = Device.GetStream();
+            Task Peer = Task.Run(() =>
+            {
+                // the mode (0x45): mode 0
+                ReadBytes(S, 1); S.WriteByte(6); ReadBytes(S, 6); S.WriteByte(6); ReadBytes(S, 1);
+                S.WriteByte(5); ReadBytes(S, 1); S.Write(new byte[] { 2, 0x55, 0, 0, 3, 0x56 }, 0, 6); ReadBytes(S, 1); S.WriteByte(4);
+                // the mode entry (0x56) is taken, then the register falls silent
+                ReadBytes(S, 1); S.WriteByte(6); ReadBytes(S, 11); S.WriteByte(6); ReadBytes(S, 1);
+                Device.Close();
+            });
+            Assert.False(Kkm.EnterMode(1));
+            Assert.StartsWith("Не выполнен вход в режим 1", Kkm.Error);
+            Peer.Wait();
             Listener.Stop();
         }
 

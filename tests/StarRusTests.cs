@@ -114,6 +114,24 @@ namespace UnitServer.Tests
         }
 
         [Fact]
+        public void ItemWithAnUnknownTaxRateIsNotSent()
+        {
+            int Port = CoreTests.FreePort();
+            StarRusDevice Device = new StarRusDevice(Port);
+            string Url = Start(Device, Port);
+            try
+            {
+                JObject Rez = CoreTests.Post(Url, Sale.Replace("\"Tax\":10", "\"Tax\":7"));
+                Assert.Equal(2, (int)Rez["Status"]);
+                Assert.Contains("Ставка налога \"7\"", (string)Rez["Error"]);
+                Assert.Equal(1, Sent(Device).Count(C => C == 0x80));
+                Assert.Contains(0x88, Sent(Device));
+                Assert.Equal(-1, Device.DocKind);
+            }
+            finally { Device.Stop(); }
+        }
+
+        [Fact]
         public void StoppedDeviceGivesAnErrorEvenAfterAReceipt()
         {
             int Port = CoreTests.FreePort();

@@ -29,6 +29,7 @@ namespace AtolStandIn
         public DateTime ShiftStart;
         public long Cash;                   // kopecks in the drawer
         public TimeSpan ClockOffset;        // device clock less host clock
+        public byte FnFault;                // a fault of the fiscal storage: its commands answer this error (0 - none)
         public uint LastFd = 1;             // document 1 is the registration report
         public readonly List<string> Tape = new List<string>();
         public readonly Dictionary<uint, Doc> Docs = new Dictionary<uint, Doc>();
@@ -408,6 +409,7 @@ namespace AtolStandIn
         byte[] Fn(byte[] D)
         {
             Doc Reg = Docs[1];
+            if (FnFault != 0) return Err(FnFault);
             switch (D[0])
             {
                 case 0x30: return Ok(new byte[] { 3, 0, 0, (byte)(ShiftOpen ? 1 : 0), 0 }, Date5(Now), Encoding.ASCII.GetBytes(FnNumber), Le(LastFd, 4));
