@@ -40,7 +40,7 @@ namespace NordeTo
                 if (DataCommand.TaxVariant == "" || DataCommand.TaxVariant == null)
                 {
                     string[] ts = Kkm.TaxVariant.Split(',');
-                    if (!EnterMode(4)) { if (OpenPort) { PortClose(); } throw new Exception(Error); }
+                    if (!EnterMode(4)) { if (OpenPort) { PortClose(); } new Exception(Error); }
                     Byte Res = GetValueInTable(2, 1, 110, typeof(byte));
                     if (IsCommandBad(RezultCommand, null, OpenPort, false, "Ошибка установки СНО по умолчанию: ")) { return; }
                     EnterMode(0);

@@ -126,8 +126,8 @@ namespace NordeTo
                 bool IsCorrection = false;
 
                 // Opening is tried up to 20 times, with a 200 ms pause after each try. The loop
-                // stops early once the reply code is not 0x50, which is treated as the retryable
-                // answer. Correction types only set IsCorrection and never send 0x8D, so for them
+                // stops early once no reply came or its code is not 0x50, which is treated as the
+                // retryable answer. Correction types only set IsCorrection and never send 0x8D, so for them
                 // the loop just sleeps 20 times, about 4 s in total.
                 if (DataCommand.IsFiscalCheck)
                 {
@@ -169,7 +169,7 @@ namespace NordeTo
                         {
                             BufByte = RunCommand(0x8D, AccessPassword, DataStream, 40000, 10);
 
-                            if (BufByte[1] != 0x50)
+                            if (BufByte.Length < 2 || BufByte[1] != 0x50)
                                 break;
                         }
 
