@@ -127,8 +127,8 @@ namespace NordeTo
 
                 // Opening is tried up to 20 times, with a 200 ms pause after each try. The loop
                 // stops early once no reply came or its code is not 0x50, which is treated as the
-                // retryable answer. Correction types only set IsCorrection and never send 0x8D, so for them
-                // the loop just sleeps 20 times, about 4 s in total.
+                // retryable answer. Correction types only set IsCorrection and never send 0x8D, so
+                // for them the loop just sleeps 20 times, about 4 s in total.
                 if (DataCommand.IsFiscalCheck)
                 {
                     for (int i = 0; i < 20; i++)
