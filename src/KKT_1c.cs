@@ -109,14 +109,14 @@ namespace NordeTo
             if (!DataCommand.IsFiscalCheck)
             {
                 tDocument TableDocument = new tDocument();
-                // First pass only sizes the array: one slot per text line and one per barcode.
-                // Null check strings take no slot.
+                // First pass only sizes the array: one slot per printed text line and one per
+                // barcode. Null check strings take no slot.
                 CountString = 0;
                 foreach (DataCommand.CheckString CS in DataCommand.CheckStrings)
                 {
                     if (CS != null)
                     {
-                        if (CS.PrintText != null) CountString++;
+                        if (CS.PrintText != null && !DataCommand.NotPrint) CountString++;
                         if (CS.BarCode != null) CountString++;
                     }
                 }
@@ -302,7 +302,7 @@ namespace NordeTo
                     if (CS != null)
                     {
                         if (CS.Register != null) CountString++;
-                        if (CS.PrintText != null) CountString++;
+                        if (CS.PrintText != null && !DataCommand.NotPrint) CountString++;
                         if (CS.BarCode != null) CountString++;
                     }
                 }
