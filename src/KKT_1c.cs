@@ -749,6 +749,7 @@ namespace NordeTo
             Parameters.CalcOnlineSign = DataCommand.RegKkmOfd.InternetMode;
             Parameters.AutomaticMode = DataCommand.RegKkmOfd.AutomaticMode;
             Parameters.AutomaticNumber = "";//Временно не используется
+            Parameters.ReasonCode = 0;
 
             switch (DataCommand.RegKkmOfd.Command)
             {
@@ -788,7 +789,6 @@ namespace NordeTo
                     Parameters.ReasonCode = 0;
                     break;
             }
-            Parameters.ReasonCode = 0;
 
             Parameters.OFDOrganizationName = DataCommand.RegKkmOfd.NameOFD;
             Parameters.OFDVATIN = DataCommand.RegKkmOfd.InnOfd;
