@@ -82,7 +82,7 @@ namespace NordeTo
             else if (oValue == typeof(byte) || oValue == typeof(ushort) || oValue == typeof(uint))
             {
                 t = 3;
-                Marshal.WriteInt32(k, Value);
+                Marshal.WriteInt32(k, (int)Value);
             }
             else if (oValue == typeof(float) || oValue == typeof(double))
             {

@@ -146,6 +146,18 @@ namespace UnitServer.Tests
         }
 
         [Fact]
+        public void UnsignedValuesGoToTheDriverAsIntegers()
+        {
+            IntPtr Block = new DllManger().tVariantSetValue((uint)7, new List<IntPtr>());
+            try
+            {
+                Assert.Equal(7, Marshal.ReadInt32(Block));
+                Assert.Equal(3, Marshal.ReadInt16(Block, 44));
+            }
+            finally { Marshal.FreeHGlobal(Block); }
+        }
+
+        [Fact]
         public void KktXmlRoundTripsThroughTheDriverForm()
         {
             Kkt_1c Kkt = new Kkt_1c(Device(1, TypeDevice.enUnitDevice.Kkt_1c), 1);
