@@ -63,8 +63,9 @@ namespace NordeTo
             if (DllIsLosd == true)
             {
                 FreeLibrary(Dllptr);
-                // Reset to zero so the freed handle is not passed on.
+                // Reset to zero and marked unloaded so the freed handle is not passed on.
                 Dllptr = new IntPtr();
+                DllIsLosd = false;
             }
         }
     }
