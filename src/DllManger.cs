@@ -246,7 +246,7 @@ namespace NordeTo
 					throw (new ArgumentException(string.Format("Ошибка вызова функции '{0}' в dll '{1}, Error # {2}.", "FreeAssembly", NameDll, ex.Message)));
 				}
 				Dll.IsLosd = false;
-				ListDll.Remove(Dll.Numer);
+				lock (ListDll) ListDll.Remove(Dll.Numer);
 			}
 			return true;
 		}
@@ -263,7 +263,7 @@ namespace NordeTo
 				Result = new DllClass();
 				Result.Dll = Dll;
 				// ClassId grows across all drivers and is never reused within a manager instance.
-				Result.ClassId = ++CurrentClassId;
+				Result.ClassId = Interlocked.Increment(ref CurrentClassId);
 				Dll.ListDllClass.Add(Result.ClassId, Result);
 				Result.I1cCom = new i1cC.I1cCom();
 				Result.I1cCom.DllClass = Result;
