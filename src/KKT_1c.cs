@@ -109,14 +109,14 @@ namespace NordeTo
             if (!DataCommand.IsFiscalCheck)
             {
                 tDocument TableDocument = new tDocument();
-                // First pass only sizes the array: one slot per text line and one per barcode.
-                // Null check strings take no slot.
+                // First pass only sizes the array: one slot per printed text line and one per
+                // barcode. Null check strings take no slot.
                 CountString = 0;
                 foreach (DataCommand.CheckString CS in DataCommand.CheckStrings)
                 {
                     if (CS != null)
                     {
-                        if (CS.PrintText != null) CountString++;
+                        if (CS.PrintText != null && !DataCommand.NotPrint) CountString++;
                         if (CS.BarCode != null) CountString++;
                     }
                 }
@@ -302,7 +302,7 @@ namespace NordeTo
                     if (CS != null)
                     {
                         if (CS.Register != null) CountString++;
-                        if (CS.PrintText != null) CountString++;
+                        if (CS.PrintText != null && !DataCommand.NotPrint) CountString++;
                         if (CS.BarCode != null) CountString++;
                     }
                 }
@@ -749,6 +749,7 @@ namespace NordeTo
             Parameters.CalcOnlineSign = DataCommand.RegKkmOfd.InternetMode;
             Parameters.AutomaticMode = DataCommand.RegKkmOfd.AutomaticMode;
             Parameters.AutomaticNumber = "";//Временно не используется
+            Parameters.ReasonCode = 0;
 
             switch (DataCommand.RegKkmOfd.Command)
             {
@@ -788,7 +789,6 @@ namespace NordeTo
                     Parameters.ReasonCode = 0;
                     break;
             }
-            Parameters.ReasonCode = 0;
 
             Parameters.OFDOrganizationName = DataCommand.RegKkmOfd.NameOFD;
             Parameters.OFDVATIN = DataCommand.RegKkmOfd.InnOfd;
