@@ -218,9 +218,9 @@ namespace NordeTo
             RezultCommand.Slip = "";
             RezultCommand.Status = ExecuteStatus.Ok;
             RezultCommand.Error = "";
-            // The amount returned is the whole-rouble part of the requested amount, not the kopeck
-            // value sent to the library. For example, 123.45 is returned as 123.
-            RezultCommand.Amount = (int)DataCommand.Amount;
+            // The amount returned is the requested amount with its kopecks, the sum sent to the
+            // library. For example, 123.45 is returned as 123.45.
+            RezultCommand.Amount = DataCommand.Amount;
             // If the operation itself succeeded but reading the slip fails, the result is reported
             // as an error. A maintainer should be aware that the payment may still have gone
             // through on the terminal.
@@ -278,7 +278,7 @@ namespace NordeTo
             RezultCommand.Slip = "";
             RezultCommand.Status = ExecuteStatus.Ok;
             RezultCommand.Error = "";
-            RezultCommand.Amount = (int)DataCommand.Amount;
+            RezultCommand.Amount = DataCommand.Amount;
 
         }
 
