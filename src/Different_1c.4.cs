@@ -20,14 +20,12 @@ namespace NordeTo
             // including Close.
             this.DeviceID = comPort[0];
             var parameters = new Dictionary<string, object>{
-                { "DeviceID", DeviceID},
-                { "TareWeight", (double)DataCommand.TareWeight}
+                { "DeviceID", DeviceID}
             };
-            ret = Global.DllManger.ExecuteMethod(DllClass, "Calibrate", parameters);
-            // When calibration fails the method returns without calling Close, so the device stays
-            // open.
-            if (CheckError(ret, RezultCommand, "Ошибка калибровки весов")) return;
-            // The Close result is not checked; status becomes Ok once Calibrate has succeeded.
+            ret = Global.DllManger.ExecuteMethod(DllClass, "ClearGoods", parameters);
+            // When clearing fails, CheckError closes the device and the method returns.
+            if (CheckError(ret, RezultCommand, "Ошибка очистки товаров")) return;
+            // The Close result is not checked; status becomes Ok once ClearGoods has succeeded.
             Global.DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
             RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
