@@ -13,6 +13,10 @@ namespace NordeTo
     {
         public Different_1c(Global.DeviceSettings SettDr, int NumUnit) : base(SettDr, NumUnit)  { }
 
+        // Устройство, открытое чтением штрихкода: его закрывает отложенное закрытие, даже когда
+        // другие команды между тем сменили DeviceID
+        string BarcodeDeviceID = "";
+
         /// <summary>
         /// CheckError с результатом команды первым аргументом, как его зовут команды этого драйвера.
         /// Сюда же приходит вызов в порядке Unit1c (ответ, результат команды), когда ответ драйвера null
@@ -45,7 +49,7 @@ namespace NordeTo
 					var Params = new object[] { "" };
 					var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Params);
 					if (CheckError(RezultCommand, ret, "Ошибка открытия устройства")) { return; }
-					DeviceID = (string)Params[0];
+					BarcodeDeviceID = (string)Params[0];
 				}
 				UnitOpen++;
 			}
@@ -105,7 +109,7 @@ namespace NordeTo
 					UnitOpen--;
 					if (UnitOpen == 0)
 					{
-						Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
+						Global.DllManger.ExecuteMethod(DllClass, "Close", BarcodeDeviceID);
 					}
 				}
 			});
