@@ -79,7 +79,7 @@ namespace NordeTo
                                     <Item Value='36'>36 ($)</Item>
                                     <Item Value='37'>37 (%)</Item>
                                     <Item Value='38'>38 (&#x26;)</Item>
-                                    <Item Value='39'>39 (')</Item>
+                                    <Item Value='39'>39 (&apos;)</Item>
                                     <Item Value='40'>40 (()</Item>
                                     <Item Value='41'>41 ())</Item>
                                     <Item Value='42'>42 (*)</Item>
@@ -150,7 +150,7 @@ namespace NordeTo
                                     <Item Value='36'>36 ($)</Item>
                                     <Item Value='37'>37 (%)</Item>
                                     <Item Value='38'>38 (&#x26;)</Item>
-                                    <Item Value='39'>39 (')</Item>
+                                    <Item Value='39'>39 (&apos;)</Item>
                                     <Item Value='40'>40 (()</Item>
                                     <Item Value='41'>41 ())</Item>
                                     <Item Value='42'>42 (*)</Item>
@@ -196,7 +196,7 @@ namespace NordeTo
             NameDevice = "";
             // The single quotes are turned into double quotes before parsing. Because of this, no
             // attribute or item text may carry a literal single quote, since it would also be
-            // converted. Item 39 shows a quote only as text, and it becomes a double quote too.
+            // converted. Item 39 therefore writes its quote as &apos;.
             XMLPar = XMLPar.Replace("'", "\"");
             LoadParametsFromXML(XMLPar);
 
@@ -280,11 +280,12 @@ namespace NordeTo
 
             // UnitOpen is only decremented five seconds after the call returns, on a separate
             // task, so the counter stays raised briefly after each read. That decrement runs
-            // outside the lock used for the increment above.
+            // under the same lock as the increment above.
             Task T = new Task(() =>
             {
                 System.Threading.Thread.Sleep(5000);
-                UnitOpen--;
+                lock (this)
+                    UnitOpen--;
                 return;
             });
             T.Start();
