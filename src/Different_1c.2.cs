@@ -8,7 +8,7 @@ namespace NordeTo
         #region Перева
         /// <summary>
         /// Opens the device, passes the tare weight to the driver's Calibrate, then closes it. If
-        /// open or calibrate fails, the method returns early and the device is not closed.
+        /// open or calibrate fails, the method returns early after CheckError has called Close.
         /// </summary>
         public override void Calibrate(Unit.DataCommand DataCommand, Unit.RezultCommandLibra RezultCommand)
         {
@@ -34,7 +34,7 @@ namespace NordeTo
             };
             //в словаре после выполнения будут новые или изменённые значения - дополнительная информация
             rezult = Global.DllManger.ExecuteMethod(DllClass, "Calibrate", parametrsDict);
-            // The device stays open on this early return; only the success path reaches Close.
+            // On this early return CheckError has already closed the device.
             if (CheckError(rezult, RezultCommand, "Ошибка калибровки весов"))
                 return;
             //закрываем устройство

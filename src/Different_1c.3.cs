@@ -93,8 +93,8 @@ namespace NordeTo
                 result = Global.DllManger.ExecuteMethod(DllClass, "UploadGoods", writingDictionary);
                 if (!CheckError(result, RezultCommand, "Ошибка выгрузки данных в терминал"))
                 {
-                    // Close is reached only when both Open and the upload succeed; after a failed
-                    // upload the device is left open.
+                    // After a failed upload CheckError has closed the device; after a successful
+                    // one it is closed here.
                     Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
                     RezultCommand.Status = ExecuteStatus.Ok;
                 }

@@ -78,7 +78,7 @@ namespace NordeTo
 
             }
 
-            // On error the method returns before Close, so the device is left open on this path.
+            // On error CheckError closes the device before the method returns.
             if (CheckError(RezultCommand, Result, "Ошибка выполнения команды эквайрингового терминала"))
                 return;
 

@@ -79,8 +79,8 @@ namespace NordeTo
             };
 
             res = Global.DllManger.ExecuteMethod(DllClass, "UploadTable", Param);
-            // When the driver reports an error, the method returns here and Close is never called
-            // for this DeviceID.
+            // When the driver reports an error, CheckError closes this DeviceID and the method
+            // returns here.
             if (CheckError(RezultCommand, res, "Ошибка выгрузки данных в терминал")) { return; }
 
             Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
@@ -175,8 +175,8 @@ namespace NordeTo
 
 
         /// <summary>
-        /// Clears the terminal's memory. It follows the same Open, operation, Close pattern, and an
-        /// error skips Close here too.
+        /// Clears the terminal's memory. It follows the same Open, operation, Close pattern, and on
+        /// an error CheckError closes the device here too.
         /// </summary>
         public override void ClearTable(Unit.DataCommand DataCommand, Unit.RezultCommandTSD RezultCommand)
         {

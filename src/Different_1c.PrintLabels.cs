@@ -9,8 +9,8 @@ namespace NordeTo
     {
         /// <summary>
         /// Opens the device, uploads one label package and closes the device. A failed Open or a
-        /// failed upload returns early with the error set on RezultCommand, and in both cases Close
-        /// is never called.
+        /// failed upload returns early with the error set on RezultCommand, and in both cases
+        /// CheckError calls Close.
         /// </summary>
         public override void PrintLabels(Unit.DataCommand DataCommand, Unit.RezultCommand RezultCommand)
         {

@@ -142,7 +142,7 @@ namespace NordeTo
 
 			Dictionary<string, object> Params = new() { { "DeviceID", DeviceID } };
 			var ret = Global.DllManger.ExecuteMethod(DllClass, "InitializePrinter", Params);
-			// On error the method returns before Close, leaving the device open.
+			// On error CheckError closes the device before the method returns.
 			if (CheckError(RezultCommand, ret, "Ошибка инициализации принтера")) { return; }
 
 			Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
