@@ -195,7 +195,7 @@ namespace NordeTo
                     Console.WriteLine(Global.GetInnerErrorMessagee(e));
                 }
             }
-            return Name + ", kkmserver";
+            return Name + ", UnitServer";
         }
 
         public static StoreLocation StoreLocation()
@@ -229,17 +229,19 @@ namespace NordeTo
 
             if (NameCert != "")
             {
-                // NameCert must contain a comma in the "subject, issuer" form; without one,
-                // Substring gets -1 and throws.
-                certificates = certificates.Find(X509FindType.FindBySubjectName, NameCert.Substring(0, NameCert.IndexOf(",")).Trim(), false);
-                certificates = certificates.Find(X509FindType.FindByIssuerName, NameCert.Substring(NameCert.IndexOf(",") + 1).Trim(), false);
+                // NameCert is "subject, issuer"; without a comma the whole value is the subject and
+                // any issuer is taken, as GetCertAndKey reads the setting.
+                int Comma = NameCert.IndexOf(",");
+                certificates = certificates.Find(X509FindType.FindBySubjectName, (Comma == -1 ? NameCert : NameCert.Substring(0, Comma)).Trim(), false);
+                if (Comma != -1) { certificates = certificates.Find(X509FindType.FindByIssuerName, NameCert.Substring(Comma + 1).Trim(), false); }
             }
             if (DistinguishedName != "")
             {
                 certificates = certificates.Find(X509FindType.FindBySubjectDistinguishedName, DistinguishedName, false);
             }
 
-            if (certificates.Count > 0) { return certificates[0]; }
+            // Without a name or distinguished name no certificate is picked.
+            if (certificates.Count > 0 && (NameCert != "" || DistinguishedName != "")) { return certificates[0]; }
             return null;
         }
 

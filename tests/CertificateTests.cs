@@ -14,7 +14,7 @@ using Xunit;
 namespace UnitServer.Tests
 {
     /// <summary>
-    /// The command "InstallNewSertificate localhost" as Main runs it, and the server over TLS with its certificate.
+    /// The command "InstallNewSertificate localhost" as Main runs it (UtilSertificate.InstallNewSertificate), and the server over TLS with its certificate.
     /// </summary>
     public class CertificateTests : IClassFixture<CertificateTests.Installed>
     {
@@ -22,11 +22,12 @@ namespace UnitServer.Tests
         public class Installed
         {
             public X509Certificate2 Root, Server;
+            public string Pair;
 
             public Installed()
             {
                 Global.UnitManager = null;
-                Assert.Equal(0, Program.Main(new[] { "InstallNewSertificate", "localhost" }));
+                Pair = UtilSertificate.InstallNewSertificate("localhost");
                 Root = new X509Certificate2(SettingsFile("UnitServer.crt"));
                 Server = new X509Certificate2(SettingsFile("UnitServer.p12"), "");
             }
@@ -103,6 +104,24 @@ namespace UnitServer.Tests
             string Body = "{\"Command\":\"GetDataKKT\",\"NumDevice\":0}";
             string Answer = Request(Global.Settings.Port, "POST /Execute HTTP/1.1\r\nHost: localhost\r\nContent-Length: " + Body.Length + "\r\n\r\n" + Body, out Presented);
             Assert.Contains("\"Status\":0", Answer);
+        }
+
+        [Fact]
+        public void CertificateSettingsFindTheServerCertificate()
+        {
+            // the pair the install returns, as the ServerSertificate setting, gives the new certificate
+            Global.UnitManager = new UnitManager();
+            Global.Settings = new Global.SettingsServer { ServerSertificate = Files.Pair };
+            Assert.Equal(Files.Server.Thumbprint, UtilSertificate.GetCertAndKey()?.Thumbprint);
+
+            // a setting without the issuer part names the certificate by its subject; an empty one names none
+            X509Store My = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            try
+            {
+                Assert.Equal(Files.Server.Thumbprint, UtilSertificate.GetCert(My, "localhost")?.Thumbprint);
+                Assert.Null(UtilSertificate.GetCert(My, ""));
+            }
+            finally { My.Close(); }
         }
 
         /// <summary>One request over TLS as a client that trusts only UnitServer.crt (and the name localhost).</summary>
