@@ -229,11 +229,20 @@ namespace NordeTo
             typeRegKkmOfd.InnOfd = r.Info.InnOfd;
             dataPost.RegKkmOfd = typeRegKkmOfd;
             // The log text is the raw client body, then the separator, then the change command
-            // JSON. This response returns ok=true without checking the device result.
+            // JSON. A device error comes back as ok=false with code 9, as on registration.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
-            rez.ok = true;
+            if (r.Status == Unit.ExecuteStatus.Ok)
+            {
+                rez.ok = true;
+            }
+            else
+            {
+                rez.ok = false;
+                rez.code = 9;
+                rez.message = r.Error;
+            }
             // Обновим запись
             lock (Global.Logers.Log)
                 foreach (Logers.Logs.ItemLog L in Global.Logers.Log.CommandLogs)

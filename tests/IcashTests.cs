@@ -123,6 +123,12 @@ namespace UnitServer.Tests
                 JObject Finalize = JObject.Parse(Send(HttpMethod.Post, Url + "finalize", "{\"T1021\":\"Иванов\"}").Body);
                 Assert.True((bool)Finalize["ok"], (string)Finalize["message"]);
                 Assert.True(Device.ArchiveClosed);
+
+                // the register refuses the OFD change once it is no longer registered
+                JObject Refused = JObject.Parse(Send(HttpMethod.Post, Url + "settings", "{\"ofdHost\":\"127.0.0.2\",\"ofdPort\":7399}").Body);
+                Assert.False((bool)Refused["ok"]);
+                Assert.Equal(9, (int)Refused["code"]);
+                Assert.Contains("не зарегистрирована", (string)Refused["message"]);
             }
             finally { Device.Stop(); }
         }
