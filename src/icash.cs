@@ -87,10 +87,10 @@ namespace NordeTo
                 // reports 0.
                 rez.shift_status = r.Info.SessionState == 2 ? 1 : 0;
                 // Alert bits are added together: 0x2 when the fiscal drive memory is full, and 0x1
-                // when FN_DateEnd is more than three days in the past. Example: today is the 10th
-                // and FN_DateEnd is the 6th, so the date bit is set. With memory also full the
-                // result is 3.
-                rez.alert_flags = (r.Info.FN_MemOverflowl ? 0x2 : 0) + (r.Info.FN_DateEnd < DateTime.Today.AddDays(-3) ? 0x1 : 0);
+                // (urgent replacement) when FN_DateEnd is less than three days ahead. Example: today
+                // is the 10th and FN_DateEnd is the 12th, so the date bit is set. With memory also
+                // full the result is 3.
+                rez.alert_flags = (r.Info.FN_MemOverflowl ? 0x2 : 0) + (r.Info.FN_DateEnd < DateTime.Today.AddDays(3) ? 0x1 : 0);
             }
             else
             {
