@@ -185,7 +185,7 @@ namespace NordeTo
             {
                 // JsGs keeps the untrimmed body, and that is what goes into the error log and
                 // command log.
-                agr = JsonConvert.DeserializeObject<RezGetSettings>(s);
+                agr = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -273,7 +273,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s);
+                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -405,7 +405,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s);
+                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -476,7 +476,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s);
+                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -565,7 +565,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s);
+                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
