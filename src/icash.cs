@@ -87,10 +87,10 @@ namespace NordeTo
                 // reports 0.
                 rez.shift_status = r.Info.SessionState == 2 ? 1 : 0;
                 // Alert bits are added together: 0x2 when the fiscal drive memory is full, and 0x1
-                // when FN_DateEnd is more than three days in the past. Example: today is the 10th
-                // and FN_DateEnd is the 6th, so the date bit is set. With memory also full the
-                // result is 3.
-                rez.alert_flags = (r.Info.FN_MemOverflowl ? 0x2 : 0) + (r.Info.FN_DateEnd < DateTime.Today.AddDays(-3) ? 0x1 : 0);
+                // (urgent replacement) when FN_DateEnd is less than three days ahead. Example: today
+                // is the 10th and FN_DateEnd is the 12th, so the date bit is set. With memory also
+                // full the result is 3.
+                rez.alert_flags = (r.Info.FN_MemOverflowl ? 0x2 : 0) + (r.Info.FN_DateEnd < DateTime.Today.AddDays(3) ? 0x1 : 0);
             }
             else
             {
@@ -185,7 +185,7 @@ namespace NordeTo
             {
                 // JsGs keeps the untrimmed body, and that is what goes into the error log and
                 // command log.
-                agr = JsonConvert.DeserializeObject<RezGetSettings>(s);
+                agr = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -229,11 +229,20 @@ namespace NordeTo
             typeRegKkmOfd.InnOfd = r.Info.InnOfd;
             dataPost.RegKkmOfd = typeRegKkmOfd;
             // The log text is the raw client body, then the separator, then the change command
-            // JSON. This response returns ok=true without checking the device result.
+            // JSON. A device error comes back as ok=false with code 9, as on registration.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
-            rez.ok = true;
+            if (r.Status == Unit.ExecuteStatus.Ok)
+            {
+                rez.ok = true;
+            }
+            else
+            {
+                rez.ok = false;
+                rez.code = 9;
+                rez.message = r.Error;
+            }
             // Обновим запись
             lock (Global.Logers.Log)
                 foreach (Logers.Logs.ItemLog L in Global.Logers.Log.CommandLogs)
@@ -264,7 +273,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s);
+                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -396,7 +405,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s);
+                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -467,7 +476,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s);
+                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -556,7 +565,7 @@ namespace NordeTo
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s);
+                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
