@@ -269,19 +269,10 @@ namespace UnitServer.Tests
             });
             Assert.Equal(new byte[] { 0x55, 0, 3, 3 }, Kkm.v2GetFrame(2000));
             Answer.Wait();
-            Device.Close();
-            Listener.Stop();
-        }
 
-        [Fact]
-        public void V2StuffsThePasswordAndReadsAResentFrameAlone()
-        {
-            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
-            Listener.Start();
-            Atol_COM Kkm = Connected(Listener, out TcpClient Device);
-            Stream S = Device.GetStream();
+            // the password is stuffed like the data
             Kkm.AccessPassword = "10";
-            Task<byte[]> Sent = Task.Run(() =>
+            Sent = Task.Run(() =>
             {
                 ReadBytes(S, 1); S.WriteByte(6);
                 byte[] Frame = ReadBytes(S, 7); S.WriteByte(6);
