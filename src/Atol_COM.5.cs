@@ -482,7 +482,7 @@ namespace NordeTo
             catch (Exception e)
             {
                 // Ошибка передачи данных
-                Error = "Ошибка передачи данных: " + Global.GetErrorMessagee(e);
+                Error = "Ошибка передачи данных: " + Global.GetErrorMessage(e);
                 PortLogs.Append(Error, ">");
                 if (Global.Settings.SetNotActiveOnError)
                 {

@@ -1053,7 +1053,7 @@ namespace NordeTo
             }
 
             HttpService.GetText(Resp, "Developer:", "belmevel.example, Иванов Иван Иванович");
-            HttpService.GetText(Resp, "Version:", Global.Verson);
+            HttpService.GetText(Resp, "Version:", Global.Version);
             HttpService.GetText(Resp, "Copyright:", Global.Copyright + " belmevel.example");
             HttpService.GetText(Resp, "Web-site:", "https://belmevel.example");
             HttpService.GetText(Resp, "Address:", "Город, ул. Примерная 1 оф. 1");

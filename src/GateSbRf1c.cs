@@ -46,7 +46,7 @@ namespace NordeTo
             UnitName = SettDr.TypeDevice.Protocol;
             UnitDescription = "СБРФ:Эквайринговые терминалы";
             UnitEquipmentType = "ЭквайринговыйТерминал";
-            UnitVersion = Global.Verson;
+            UnitVersion = Global.Version;
             UnitInterfaceRevision = 1006;
             UnitIntegrationLibrary = false;
             UnitMainDriverInstalled = true;
@@ -172,7 +172,7 @@ namespace NordeTo
                 // The library's error text is matched on the word "параметров" to spot a call with
                 // the wrong number of arguments. The user is then told to switch the
                 // "ВерсияБиблиотеки" setting instead of being shown the raw library error.
-                if (Global.GetErrorMessagee(ex).IndexOf("параметров") != -1)
+                if (Global.GetErrorMessage(ex).IndexOf("параметров") != -1)
                 {
                     RezultCommand.Status = ExecuteStatus.Error;
                     RezultCommand.Error = "Ошибка вызова метода библиотеки 'SBRFCOM'. Неверное количество параметров метода 'ОплатитьПлатежнойКартой'. "
@@ -231,7 +231,7 @@ namespace NordeTo
             catch (Exception ex)
             {
                 RezultCommand.Status = ExecuteStatus.Error;
-                RezultCommand.Error = Global.GetErrorMessagee(ex);
+                RezultCommand.Error = Global.GetErrorMessage(ex);
             }
         }
 
@@ -327,7 +327,7 @@ namespace NordeTo
             catch (Exception ex)
             {
                 RezultCommand.Status = ExecuteStatus.Error;
-                RezultCommand.Error = Global.GetErrorMessagee(ex);
+                RezultCommand.Error = Global.GetErrorMessage(ex);
             }
         }
       /// <summary>

@@ -16,7 +16,7 @@ namespace NordeTo
         public const string Product = "UnitServer";
         public const string Description = "Web-сервер: управление торговым оборудованием";
         public const string Copyright = "Copyright ©";
-        public static string Verson = typeof(Global).Assembly.GetName().Version.ToString();
+        public static string Version = typeof(Global).Assembly.GetName().Version.ToString();
 
         public static string ErrorLicense = "";
         public static SettingsServer Settings = new SettingsServer();
@@ -83,12 +83,12 @@ namespace NordeTo
             }
         }
 
-        public static string GetErrorMessagee(Exception ex)
+        public static string GetErrorMessage(Exception ex)
         {
             return ex.Message;
         }
 
-        public static string GetInnerErrorMessagee(Exception ex)
+        public static string GetInnerErrorMessage(Exception ex)
         {
             string Text = ex.Message;
             for (Exception Inner = ex.InnerException; Inner != null; Inner = Inner.InnerException)
@@ -133,7 +133,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                WriteLine(GetErrorMessagee(ex));
+                WriteLine(GetErrorMessage(ex));
             }
         }
 

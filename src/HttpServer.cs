@@ -187,7 +187,7 @@ namespace NordeTo
                 }
                 catch (Exception ex)
                 {
-                    Global.Logers.AddError("HttpServer", Global.GetErrorMessagee(ex), "", "");
+                    Global.Logers.AddError("HttpServer", Global.GetErrorMessage(ex), "", "");
                 }
             }
         }
@@ -215,7 +215,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                string Error = Global.GetInnerErrorMessagee(ex);
+                string Error = Global.GetInnerErrorMessage(ex);
                 Global.Logers.AddError(Request.Url, Error, Request.GetBodyAsString(), "");
                 return new HttpResponse(Request, HttpStatusCode.InternalServerError, Error, "text/plain");
             }
@@ -258,7 +258,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                Unit.RezultCommand Error = new Unit.RezultCommand { Command = DataCommand.Command, IdCommand = DataCommand.IdCommand, NumDevice = DataCommand.NumDevice, Status = Unit.ExecuteStatus.Error, Error = Global.GetInnerErrorMessagee(ex) };
+                Unit.RezultCommand Error = new Unit.RezultCommand { Command = DataCommand.Command, IdCommand = DataCommand.IdCommand, NumDevice = DataCommand.NumDevice, Status = Unit.ExecuteStatus.Error, Error = Global.GetInnerErrorMessage(ex) };
                 Global.Logers.AddError(DataCommand.Command, Error.Error, Text, "");
                 return new HttpResponse(Request, HttpStatusCode.InternalServerError, Error);
             }

@@ -44,7 +44,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                Error = Global.GetInnerErrorMessagee(ex);
+                Error = Global.GetInnerErrorMessage(ex);
                 PortClose();
                 return null;
             }

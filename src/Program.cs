@@ -25,7 +25,7 @@ namespace NordeTo
             Global.LoadSettings();
             HttpServer Server = new HttpServer();
             Server.Start(Global.Settings.IP, Global.Settings.Port);
-            Global.WriteLine(Global.NameProduct + " " + Global.Verson + ": " + (Global.Settings.Https ? "https" : "http") + "://" + Global.Settings.IP + ":" + Global.Settings.Port + "/");
+            Global.WriteLine(Global.NameProduct + " " + Global.Version + ": " + (Global.Settings.Https ? "https" : "http") + "://" + Global.Settings.IP + ":" + Global.Settings.Port + "/");
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }

@@ -188,7 +188,7 @@ namespace NordeTo
             UnitName = SettDr.TypeDevice.Protocol;
             UnitDescription = "Драйвер сканер штрихкодов работающих через клавиатуру";
             UnitEquipmentType = "СканерШтрихкода";
-            UnitVersion = Global.Verson;
+            UnitVersion = Global.Version;
             UnitInterfaceRevision = 1006;
             UnitIntegrationLibrary = false;
             UnitMainDriverInstalled = true;

@@ -121,7 +121,7 @@ namespace NordeTo
                 }
                 catch (Exception ex)
                 {
-                    Fail = Global.GetErrorMessagee(ex);
+                    Fail = Global.GetErrorMessage(ex);
                     PortLogs.Append(Fail, "<");
                     PortClose();
                 }

@@ -32,7 +32,7 @@ namespace NordeTo
                     }
                     catch (Exception ex)
                     {
-                        Unit.Error = Global.GetInnerErrorMessagee(ex);
+                        Unit.Error = Global.GetInnerErrorMessage(ex);
                         Global.Logers.AddError("InitUnit", Unit.Error, SettDr.NumDevice.ToString(), "");
                     }
                     Units[SettDr.NumDevice] = Unit;
@@ -118,7 +118,7 @@ namespace NordeTo
                 catch (AggregateException ex)
                 {
                     Rezult.Status = Unit.ExecuteStatus.Error;
-                    Rezult.Error = Global.GetInnerErrorMessagee(ex.InnerException);
+                    Rezult.Error = Global.GetInnerErrorMessage(ex.InnerException);
                 }
             }
 

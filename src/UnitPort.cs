@@ -123,7 +123,7 @@ namespace NordeTo
             }
             catch (Exception ex)
             {
-                Error = "Не удалось открыть порт: " + Global.GetInnerErrorMessagee(ex);
+                Error = "Не удалось открыть порт: " + Global.GetInnerErrorMessage(ex);
                 PortLogs.Append(Error, ">");
                 PortClose();
                 return false;

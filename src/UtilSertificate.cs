@@ -192,7 +192,7 @@ namespace NordeTo
                 }
             catch (System.Exception e)
             {
-                    Console.WriteLine(Global.GetInnerErrorMessagee(e));
+                    Console.WriteLine(Global.GetInnerErrorMessage(e));
                 }
             }
             return Name + ", UnitServer";

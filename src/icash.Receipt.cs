@@ -28,7 +28,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rez = new Unit.RezultCommand();
-                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rez.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");

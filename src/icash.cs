@@ -190,7 +190,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
-                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
@@ -278,7 +278,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
-                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
@@ -410,7 +410,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
-                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
@@ -481,7 +481,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
-                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
@@ -570,7 +570,7 @@ namespace NordeTo
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
-                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
+                rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");

@@ -59,7 +59,7 @@ namespace UnitServer.Tests
             string Url = StartServer(new Global.DeviceSettings { NumDevice = 0 });
             string Page = new HttpClient().GetStringAsync(Url).Result;
             Assert.Contains("Version:", Page);
-            Assert.Contains(Global.Verson, Page);
+            Assert.Contains(Global.Version, Page);
             Assert.DoesNotContain("&ТелоСтраницы", Page);
 
             JObject Rez = Post(Url, "{\"Command\":\"GetDataKKT\",\"NumDevice\":0}");
