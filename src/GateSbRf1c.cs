@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using static NordeTo.Global;
-using static NordeTo.ToFatalEx;
 using static NordeTo.Unit;
 using static NordeTo.DllManger;
-using static NordeTo.ToLog;
  
 namespace NordeTo
 {
