@@ -1,5 +1,5 @@
 // Stand-in for an ATOL fiscal register (a 54-FZ model with a fiscal storage, FFD 1.05) reached over TCP,
-// as UnitServer's Atol_COM drives it. It listens on 127.0.0.1, speaks the transport that Atol_COM.5.cs
+// as UnitServer's Atol_COM drives it. It listens on 127.0.0.1, speaks the transport that Atol_COM.Protocol.cs
 // frames (v3: 0xFE, 7-bit length, frame number, byte stuffing 0xFD 0xEE/0xED, CRC-8 0x31 from 0xFF;
 // v2: ENQ/ACK, STX ... ETX with DLE stuffing and an XOR sum) and answers the commands the driver sends.
 // It keeps the register's state: mode and submode, shift (open, number, start), receipt counters,
