@@ -110,11 +110,11 @@ namespace NordeTo
         /// Connects with a throwaway instance. If the default protocol gets no valid reply to 0xc4,
         /// it retries once with protocol v20 and command 0xa5, each with a 300 ms timeout.
         /// </summary>
-        public static bool TestСommunication(string IP, string Port, string Com)
+        public static bool TestCommunication(string IP, string Port, string Com)
         {
             Atol_COM Kkm = new Atol_COM(null, 0);
             Kkm.AccessPassword = "";
-            Kkm.OperatorPasswor = "30";
+            Kkm.OperatorPassword = "30";
             if (IP != "")
             {
                 Kkm.SetPort.TypeConnect = SetPorts.enTypeConnect.IP;
@@ -462,7 +462,7 @@ namespace NordeTo
                     BinaryWriter bw = new BinaryWriter(MemStream);
                     IntToStream(bw, pMode, 1);
                     // The mode number is followed by the operator password as a four-byte value.
-                    IntToStream(bw, Global.IntParse(OperatorPasswor), 4);
+                    IntToStream(bw, Global.IntParse(OperatorPassword), 4);
                     Error = "";
                     byte[] Answer = RunCommand(0x56, MemStream);
                     // A refused entry is retried through the outer loop while retries remain, and

@@ -910,9 +910,9 @@ namespace NordeTo
         /// Buffers shorter than 2 bytes count as failure. With IsNotErrorStatus, the error text is
         /// moved into Warning and Error is cleared.
         /// </summary>
-        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", Boolean ErrorInFistByte = false)
+        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", Boolean ErrorInFirstByte = false)
         {
-            // ErrorInFistByte - код ошибки в первом байте ответа, иначе во втором
+            // ErrorInFirstByte - код ошибки в первом байте ответа, иначе во втором
             // Проверка сообщения на ошибку
             if (Error != "")
             {
@@ -959,11 +959,11 @@ namespace NordeTo
             }
             else
             {
-                // The device error code is at index 1, or at index 0 with ErrorInFistByte. In that
+                // The device error code is at index 1, or at index 0 with ErrorInFirstByte. In that
                 // mode a leading 85 shifts it to index 1.
                 int c = 1;
-                if (ErrorInFistByte) c = 0;
-                if (ErrorInFistByte && Buffer != null && Buffer[c] == 85) c++;  // Внешнее требование
+                if (ErrorInFirstByte) c = 0;
+                if (ErrorInFirstByte && Buffer != null && Buffer[c] == 85) c++;  // Внешнее требование
 
                 if (Buffer != null && Buffer[c] != 0)
                 {
@@ -1058,11 +1058,11 @@ namespace NordeTo
                 Value = Value.Substring(0, PrintingWidth);
             }
 
-            byte[] buf = e886.GetBytes(Value);
+            byte[] buf = e866.GetBytes(Value);
             bw.Write(buf);
 
             // Padding is counted in characters of Value, which matches the byte count only while
-            // e886 maps one character to one byte.
+            // e866 maps one character to one byte.
             if (PrintingWidth != -1 && Fill != -1)
             {
                 for (int i = Value.Length; i < PrintingWidth; i++)
@@ -1097,7 +1097,7 @@ namespace NordeTo
         // *********************************************
         public string StringFromStream(byte[] Data, int index, int count, bool NulTerminate = false)
         {
-            String s = e886.GetString(Data, index, count);
+            String s = e866.GetString(Data, index, count);
             if (NulTerminate && s.IndexOf('\0') != -1)
             {
                 s = s.Substring(0, s.IndexOf('\0'));
@@ -1119,58 +1119,58 @@ namespace NordeTo
             {
                 buf1[0] = Data[i];
                 if (buf1[0] == 0 & NulTerminate) break;
-                // Device byte ranges are shifted into e886 positions before decoding. For example,
+                // Device byte ranges are shifted into e866 positions before decoding. For example,
                 // 0x85 becomes 0xA5 and 0x95 becomes 0xE5. Bytes 0xA3 through 0xEF, and 0xF2 and
                 // above, are dropped.
                 if (buf1[0] >= 0x00 && buf1[0] <= 0x1F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x80);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0x24)
                 {
                     buf1[0] = (byte)252;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA0)
                 {
                     buf1[0] = (byte)36;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA1)
                 {
                     buf1[0] = (byte)242;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA2)
                 {
                     buf1[0] = (byte)196;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xf0)
                 {
                     buf1[0] = (byte)0xf0;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xf1)
                 {
                     buf1[0] = (byte)0xf1;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x20 && buf1[0] <= 0x7F) // Почти как в UTF8
                 {
                     buf1[0] = ((byte)buf1[0]);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x80 && buf1[0] <= 0x8F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x20);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x90 && buf1[0] <= 0x9F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x50);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
             }
             return s.ToString();

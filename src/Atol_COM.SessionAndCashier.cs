@@ -52,7 +52,7 @@ namespace NordeTo
             // too.
             if (IsCheckNumber) RezultCommand.CheckNumber = CheckNumber;
         }
-        public void SerCashier(DataCommand DataCommand)
+        public void SetCashier(DataCommand DataCommand)
         {
             if (NewModel && DataCommand.CashierName != null && DataCommand.CashierName != "")
             {

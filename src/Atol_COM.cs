@@ -33,7 +33,7 @@ namespace NordeTo
             if (DataCommand.TypeCheck == 8 || DataCommand.TypeCheck == 9) 
             { RezultCommand.Error = ""; RezultCommand.Status = Unit.ExecuteStatus.Ok; }
             //Так как в WorkEGAIS может произойти сброс кассира
-            if (DataCommand.IsFiscalCheck) { SerCashier(DataCommand); }
+            if (DataCommand.IsFiscalCheck) { SetCashier(DataCommand); }
             // Принудительно устанавливаем СНО, если не установлено
             if (NewModel && DataCommand.IsFiscalCheck)
             {
@@ -114,7 +114,7 @@ namespace NordeTo
                 if (IsCommandBad(RezultCommand, null)) { Warning += "Не поддерживается передача поля ClientINN; " + Error; Error = ""; }
             }
             // The cashier is set again here because writing buyer tags can reset it.
-            if (DataCommand.IsFiscalCheck) { SerCashier(DataCommand); } //Так как может произойти сброс кассира
+            if (DataCommand.IsFiscalCheck) { SetCashier(DataCommand); } //Так как может произойти сброс кассира
             //Начало документа
             if (DataCommand.IsFiscalCheck && !IsBeznal)
             {
@@ -212,7 +212,7 @@ namespace NordeTo
                 if (IsCommandBad(RezultCommand, null, OpenPort, true, "Не удалось записать дополнительный реквизит пользователя")) { return; }
             }
             //Доп свойства реквизита
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (Teg.PrintInHeader) { WriteAdditionaProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (Teg.PrintInHeader) { WriteAdditionalProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
             // This runs after all header tags and before the item loop.
             ComDevice.PostCheck(DataCommand, this, false, false, false);
             //Тело чека
@@ -412,7 +412,7 @@ namespace NordeTo
             //Пользовательские поля в подвале
             if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (!Teg.PrintInHeader) { WriteProp((bool)(Teg.Print && !DataCommand.NotPrint), (int)Teg.Teg, (dynamic)Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
             //Доп свойства реквизита
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (!Teg.PrintInHeader) { WriteAdditionaProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (!Teg.PrintInHeader) { WriteAdditionalProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
             //Перезаписываем СНО
             if (NewModel && DataCommand.TaxVariant != "" && DataCommand.TaxVariant != null)
             {

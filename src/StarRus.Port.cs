@@ -252,7 +252,7 @@ namespace NordeTo
         /// <summary>
         /// Кассир документа: имя и ИНН в строку оператора таблицы 2; false - с ошибкой в Error
         /// </summary>
-        public bool SerCashier(DataCommand DataCommand)
+        public bool SetCashier(DataCommand DataCommand)
         {
             if (!String.IsNullOrEmpty(DataCommand.CashierName))
                 SetValueInTable(2, NumLineCashier, 2, DataCommand.CashierName, 0);

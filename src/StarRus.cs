@@ -103,7 +103,7 @@ namespace NordeTo
                     ProcessInitDevice(false, false);
                 }
 
-                if (!SerCashier(DataCommand))
+                if (!SetCashier(DataCommand))
                     return;
 
                 if (!String.IsNullOrEmpty(DataCommand.CashierName))
@@ -757,7 +757,7 @@ namespace NordeTo
                     continue;
                 }
 
-                if (!SerCashier(DataCommand))
+                if (!SetCashier(DataCommand))
                     return;
 
                 // Unlike the shift open in RegisterCheck, this one does not check the current mode

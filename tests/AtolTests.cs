@@ -151,12 +151,12 @@ namespace UnitServer.Tests
             Kkm.LoadParamets();
 
             // the register refuses the programming mode (another operator's password)
-            Kkm.OperatorPasswor = "31";
+            Kkm.OperatorPassword = "31";
             Kkm.ReadStatusOFD(true);
             Assert.False(Kkm.SetPort.PortOpen);
 
             // the fiscal storage does not answer its status
-            Kkm.OperatorPasswor = "30";
+            Kkm.OperatorPassword = "30";
             Device.FnFault = 2;
             Kkm.ReadStatusOFD(true);
             Assert.False(Kkm.SetPort.PortOpen);
