@@ -209,7 +209,7 @@ namespace NordeTo
                 while (true)
                 {
                     bool NeedVyplata = false;    //Надо делать выплату
-                    bool NeedWaot = false;       //Надо переждать и сделать обмен с ККТ
+                    bool NeedWait = false;       //Надо переждать и сделать обмен с ККТ
                     string Error = "";           //Хотя бы одна ошибка произошла
                     bool NeedTime = false;       //Надо установить дату
                     bool Error4 = false;         //Выйти из режима скорей всего не получится
@@ -252,21 +252,21 @@ namespace NordeTo
                             NeedVyplata = true;
                             break;
                         case "1.5":
-                            NeedWaot = true;
+                            NeedWait = true;
                             NeedVyplata = true;
                             break;
                         case "1.6":
-                            NeedWaot = true;
+                            NeedWait = true;
                             NeedVyplata = true;
                             break;
                         case "2.2":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "3.2":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "3.6":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "5.1":
                             Error = "ККТ в режиме ввода пароля. Выполнения команд не возможно";
@@ -313,10 +313,10 @@ namespace NordeTo
 
                     // Once the 15 waits are used up, the code goes on to force an exit even though
                     // the register may still be busy.
-                    if (NeedWaot && (CntPaperOver == 0))
+                    if (NeedWait && (CntPaperOver == 0))
                         break;
 
-                    if (NeedWaot && (CntPaperOver > 0))          //Больше всего ждем глюк с недопечатанной бумагой, т.к. она так медленно печатается
+                    if (NeedWait && (CntPaperOver > 0))          //Больше всего ждем глюк с недопечатанной бумагой, т.к. она так медленно печатается
                     {
                         System.Threading.Thread.Sleep(1000);
                         CntPaperOver--;

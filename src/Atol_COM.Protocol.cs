@@ -709,16 +709,16 @@ namespace NordeTo
                     b1 = PortReadByte();
                     // The two length bytes are 7-bit groups, low first, matching the packing used
                     // when sending.
-                    int network = b + (b1 << 7);
+                    int BytesLeft = b + (b1 << 7);
 
                     // Прием логического номера кадра
                     NumFrame = PortReadByte();
                     n = AtolCalcCRC(n, NumFrame);
 
                     bool Ex = false;
-                    bool xx = false;
+                    bool MtRead = false;
                     // Прием данных и проверка ответа
-                    while (network > -1)
+                    while (BytesLeft > -1)
                     {
                         Ex = false;
 
@@ -753,32 +753,32 @@ namespace NordeTo
 
                         }
 
-                        if (network > 0) n = AtolCalcCRC(n, b);
+                        if (BytesLeft > 0) n = AtolCalcCRC(n, b);
                         // Status of 0 means none has been read yet, so the first payload byte
                         // becomes the frame status. A status byte of 0 would be read again as
                         // status.
                         if (Status == 0)
                         {
                             Status = b; // Первый байт - статус кадра
-                            network--;
+                            BytesLeft--;
                         }
                         else
                         {
                             // These statuses carry one extra byte, MT, taken once before the data
                             // bytes.
-                            if (!xx && (Status == 165 || Status == 180 || Status == 177 || Status == 166 || Status == 167))
+                            if (!MtRead && (Status == 165 || Status == 180 || Status == 177 || Status == 166 || Status == 167))
                             {
                                 // МТ
                                 MT = b;
-                                xx = true;
-                                network--;
+                                MtRead = true;
+                                BytesLeft--;
                                 continue;
                             }
 
-                            if (network > 0)
+                            if (BytesLeft > 0)
                             {
                                 bw.Write(b);
-                                network--;
+                                BytesLeft--;
                             }
                             else
                             { // А это контрольная сумма кадра
@@ -1012,8 +1012,8 @@ namespace NordeTo
             string Valuestr = Value.ToString();
             for (int i = 0; i < Valuestr.Length; i++)
             {
-                char ssss = Valuestr[i];
-                if (ssss == '0' || ssss == '1' || ssss == '2' || ssss == '3' || ssss == '4' || ssss == '5' || ssss == '6' || ssss == '7' || ssss == '8' || ssss == '9') s.Append(ssss);
+                char Ch = Valuestr[i];
+                if (Ch == '0' || Ch == '1' || Ch == '2' || Ch == '3' || Ch == '4' || Ch == '5' || Ch == '6' || Ch == '7' || Ch == '8' || Ch == '9') s.Append(Ch);
             }
             // В строке только числа
             for (; s.Length / 2 < CountByte;)

@@ -215,41 +215,41 @@ namespace NordeTo
                             // 255 means the tag has no device attribute id. Tags missing from the
                             // switch are skipped without any warning. Tags 1044 and 1045 both map
                             // to id 1, so when both are present the later one is sent second.
-                            byte byte_1098 = 255;
+                            byte AttributeId = 255;
                             string prop = CurProps.Prop;
                             switch (CurProps.Teg)
                             {
                                 case 1026:
-                                    byte_1098 = 5;
+                                    AttributeId = 5;
                                     break;
                                 case 1074:
-                                    byte_1098 = 3;
+                                    AttributeId = 3;
                                     break;
                                 case 1075:
-                                    byte_1098 = 0;
+                                    AttributeId = 0;
                                     break;
                                 case 1005:
-                                    byte_1098 = 6;
+                                    AttributeId = 6;
                                     break;
                                 case 1016:
-                                    byte_1098 = 7;
+                                    AttributeId = 7;
                                     break;
                                 case 1119:
-                                    byte_1098 = 4;
+                                    AttributeId = 4;
                                     break;
                                 case 1044:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
                                 case 1045:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
 
                             }
-                            if (byte_1098 != 255)
+                            if (AttributeId != 255)
                             {
                                 DataStream = new System.IO.MemoryStream();
                                 BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                                NumberToStream(BinaryWriter, byte_1098, 1);
+                                NumberToStream(BinaryWriter, AttributeId, 1);
                                 StringToStream(BinaryWriter, prop, prop.Length, 32);
                                 BufByte = RunCommand(0x90, AccessPassword, DataStream, 40000, 10);
                                 if (IsCommandBad(RezultCommand, BufByte, IsNotRestartDevice, true, "Не удалось установить дополнительный параметр чека"))
@@ -461,41 +461,41 @@ namespace NordeTo
                     foreach (var CurProps in DataCommand.CheckProps)
                         if (!CurProps.PrintInHeader)
                         {
-                            byte byte_1098 = 255;
+                            byte AttributeId = 255;
                             string prop = CurProps.Prop;
                             switch (CurProps.Teg)
                             {
                                 case 1026:
-                                    byte_1098 = 5;
+                                    AttributeId = 5;
                                     break;
                                 case 1074:
-                                    byte_1098 = 3;
+                                    AttributeId = 3;
                                     break;
                                 case 1075:
-                                    byte_1098 = 0;
+                                    AttributeId = 0;
                                     break;
                                 case 1005:
-                                    byte_1098 = 6;
+                                    AttributeId = 6;
                                     break;
                                 case 1016:
-                                    byte_1098 = 7;
+                                    AttributeId = 7;
                                     break;
                                 case 1119:
-                                    byte_1098 = 4;
+                                    AttributeId = 4;
                                     break;
                                 case 1044:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
                                 case 1045:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
 
                             }
-                            if (byte_1098 != 255)
+                            if (AttributeId != 255)
                             {
                                 DataStream = new System.IO.MemoryStream();
                                 BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                                NumberToStream(BinaryWriter, byte_1098, 1);
+                                NumberToStream(BinaryWriter, AttributeId, 1);
                                 StringToStream(BinaryWriter, prop, prop.Length, 32);
                                 BufByte = RunCommand(0x90, AccessPassword, DataStream, 40000, 10);
                                 if (IsCommandBad(RezultCommand, BufByte, IsNotRestartDevice, true, "Не удалось установить дополнительный параметр чека"))
