@@ -32,12 +32,12 @@ namespace NordeTo
                 bw.Write(Command);
                 foreach (byte bt in Msg.ToArray())
                 {
-                    b = (byte)bt;
+                    b = bt;
                     if (b == 16 || b == 3)
                     {
                         bw.Write((byte)16);
                     }
-                    bw.Write((byte)b);
+                    bw.Write(b);
                 }
                 bw.Write((byte)3);
 
@@ -48,7 +48,7 @@ namespace NordeTo
                 // bytes 2,0,0,5,3 give 0^0^5^3 = 6.
                 for (int i = 1; i < buf.Length; i++)
                 {
-                    b = (byte)buf[i];
+                    b = buf[i];
                     CRC = CRC ^ b;
                 }
 
@@ -327,7 +327,7 @@ namespace NordeTo
             // returned data still ends with ETX.
             for (int i = 0; i < ms1.Length; i++)
             {
-                byte b = (byte)btarr[i];
+                byte b = btarr[i];
                 if (b != 16 || (b1 == true))
                 {
                     bw2.Write(b);
@@ -393,14 +393,14 @@ namespace NordeTo
                 bw.Write((byte)(X >> 8));
 
                 // Логический номер кадра
-                bw.Write((byte)IdFrame);
+                bw.Write(IdFrame);
                 // CRC starts at 0xff and covers the frame number onward, never the 0xfe preamble
                 // or the length bytes.
-                CRC = (int)AtolCalcCRC(CRC, (byte)IdFrame);
+                CRC = AtolCalcCRC(CRC, IdFrame);
 
                 // Код транспортного протокола
                 bw.Write(TrCommand);
-                CRC = (int)AtolCalcCRC(CRC, TrCommand);
+                CRC = AtolCalcCRC(CRC, TrCommand);
 
                 if (TrCommand == 193) // Data Frame
                 {
@@ -408,26 +408,26 @@ namespace NordeTo
 
                     // Флаг транспортного протокола
                     bw.Write(TrFlag);
-                    CRC = (int)AtolCalcCRC(CRC, TrFlag);
+                    CRC = AtolCalcCRC(CRC, TrFlag);
 
                     // Логический номер кадра менеджера ККМ
-                    bw.Write((byte)TIdFrame);
-                    CRC = (int)AtolCalcCRC(CRC, TIdFrame);
+                    bw.Write(TIdFrame);
+                    CRC = AtolCalcCRC(CRC, TIdFrame);
 
                     // Внутренний пароль ККМ
                     byte[] Buf = IntToStream(bw, Global.IntParse(AccessPassword), 2, true);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Buf[0]);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Buf[1]);
+                    CRC = AtolCalcCRC(CRC, Buf[0]);
+                    CRC = AtolCalcCRC(CRC, Buf[1]);
 
                     // Код команды
                     bw.Write(Command);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Command);
+                    CRC = AtolCalcCRC(CRC, Command);
 
                     while (true)
                     {
                         byte[] buf = br.ReadBytes(1);
                         if (buf.Length == 0) break;
-                        byte b = (byte)buf[0];
+                        byte b = buf[0];
 
                         // 0xfe marks a frame start, so inside the body it is sent as 0xfd 0xee,
                         // and 0xfd itself as 0xfd 0xed. The CRC is always taken over the unescaped
@@ -436,18 +436,18 @@ namespace NordeTo
                         {
                             bw.Write((byte)0xfd);
                             bw.Write((byte)0xee);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
                         else if (b == 0xfd)
                         {
                             bw.Write((byte)0xfd);
                             bw.Write((byte)0xed);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
                         else
                         {
                             bw.Write(b);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
 
                     }
@@ -456,16 +456,16 @@ namespace NordeTo
                 {
                     // Логический номер кадра менеджера ККМ
                     bw.Write(TrFlag);
-                    CRC = (int)AtolCalcCRC(CRC, TrFlag);
+                    CRC = AtolCalcCRC(CRC, TrFlag);
                 }
                 // Контрольная сумма
 
-                if ((byte)CRC == (byte)0xfe)
+                if ((byte)CRC == 0xfe)
                 {
                     bw.Write((byte)0xfd);
                     bw.Write((byte)0xee);
                 }
-                else if ((byte)CRC == (byte)0xfd)
+                else if ((byte)CRC == 0xfd)
                 {
                     bw.Write((byte)0xfd);
                     bw.Write((byte)0xed);
@@ -1082,7 +1082,7 @@ namespace NordeTo
             Int64 x = 0;
             for (int i = 0; i < Length; i++)
             {
-                byte L = (byte)Data[i + Pos];
+                byte L = Data[i + Pos];
                 byte L1 = (byte)(L >> 4);
                 byte L0 = (byte)(L - (L1 * 16));
 
@@ -1159,7 +1159,6 @@ namespace NordeTo
                 }
                 else if (buf1[0] >= 0x20 && buf1[0] <= 0x7F) // Почти как в UTF8
                 {
-                    buf1[0] = ((byte)buf1[0]);
                     s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x80 && buf1[0] <= 0x8F)

@@ -129,7 +129,7 @@ namespace NordeTo
                 if (FFD10)
                 {
                     Kkm.FfdVersion = 2;
-                    byte[] dtStat = (byte[])GetValueInTable(2, 1, 0x7B, typeof(byte[]), 0, true, true);
+                    byte[] dtStat = GetValueInTable(2, 1, 0x7B, typeof(byte[]), 0, true, true);
                     byte ffd_otd10 = 0x1;
                     if (dtStat != null)
                     {

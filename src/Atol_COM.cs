@@ -194,7 +194,7 @@ namespace NordeTo
             int FfdVersion = Kkm.FfdVersion;
             // CheckProps and AdditionalProps are split by PrintInHeader. Header entries are sent
             // before the items, and the rest go to the footer after the items.
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (Teg.PrintInHeader) { WriteProp((bool)(Teg.Print && !DataCommand.NotPrint), (int)Teg.Teg, (dynamic)Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (Teg.PrintInHeader) { WriteProp(Teg.Print && !DataCommand.NotPrint, Teg.Teg, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
             if (NewModel && DataCommand.IsFiscalCheck && DataCommand.AdditionalAttribute != null && DataCommand.AdditionalAttribute != "")
             {
                 WriteProp(!DataCommand.NotPrint, 1192, DataCommand.AdditionalAttribute);
@@ -212,7 +212,7 @@ namespace NordeTo
                 if (IsCommandBad(RezultCommand, null, OpenPort, true, "Не удалось записать дополнительный реквизит пользователя")) { return; }
             }
             //Доп свойства реквизита
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (Teg.PrintInHeader) { WriteAdditionalProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (Teg.PrintInHeader) { WriteAdditionalProp(Teg.Print && !DataCommand.NotPrint, Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
             // This runs after all header tags and before the item loop.
             ComDevice.PostCheck(DataCommand, this, false, false, false);
             //Тело чека
@@ -410,9 +410,9 @@ namespace NordeTo
                 if (!DataCommand.NotPrint) { if (UnitDC != null) { if (UnitDC.BarCode != null) { if (UnitDC.BarCode.BarcodeType != "" && !PrintBarCode(UnitDC.BarCode)) { if (Error == "") { Error = "Не удалось напечатать штрих-код"; } IsCommandBad(null, null, OpenPort); return; } } } }
             }
             //Пользовательские поля в подвале
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (!Teg.PrintInHeader) { WriteProp((bool)(Teg.Print && !DataCommand.NotPrint), (int)Teg.Teg, (dynamic)Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.CheckProps != null) { foreach (DataCommand.CheckProp Teg in DataCommand.CheckProps) { if (!Teg.PrintInHeader) { WriteProp(Teg.Print && !DataCommand.NotPrint, Teg.Teg, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи тега " + Teg.Teg.ToString() + ": ")) { return; } } } }
             //Доп свойства реквизита
-            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (!Teg.PrintInHeader) { WriteAdditionalProp((bool)(Teg.Print && !DataCommand.NotPrint), Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
+            if (NewModel && !IsBeznal && DataCommand.IsFiscalCheck && DataCommand.AdditionalProps != null) { foreach (DataCommand.AdditionalProp Teg in DataCommand.AdditionalProps) { if (!Teg.PrintInHeader) { WriteAdditionalProp(Teg.Print && !DataCommand.NotPrint, Teg.NameProp, Teg.Prop); if (IsCommandBad(RezultCommand, null, OpenPort, true, "Ошибка передачи произвольных полей: ")) { return; } } } }
             //Перезаписываем СНО
             if (NewModel && DataCommand.TaxVariant != "" && DataCommand.TaxVariant != null)
             {

@@ -332,13 +332,13 @@ namespace NordeTo
                             // because correction types continue earlier.
                             byte CommandSale = 0x00;
                             if (DataCommand.TypeCheck == 0)
-                                CommandSale = (byte)(0x80);
+                                CommandSale = 0x80;
                             else if (DataCommand.TypeCheck == 1)
-                                CommandSale = (byte)(0x82);
+                                CommandSale = 0x82;
                             else if (DataCommand.TypeCheck == 10)
-                                CommandSale = (byte)(0x81);
+                                CommandSale = 0x81;
                             else if (DataCommand.TypeCheck == 11)
-                                CommandSale = (byte)(0x83);
+                                CommandSale = 0x83;
 
                             // Quantity is sent in thousandths and price in hundredths, both as
                             // 5-byte numbers, so quantity 1.5 becomes 1500 and price 12.34 becomes
@@ -703,14 +703,14 @@ namespace NordeTo
                         BinaryWriter = new System.IO.BinaryWriter(DataStream);
                         // Tag 1038 (shift number) and tag 1042 (receipt number within the shift)
                         // are read through 0xAA16. Each value is set only when its read succeeds.
-                        NumberToStream(BinaryWriter, (long)(1038), 4);
+                        NumberToStream(BinaryWriter, 1038, 4);
                         BufByte = RunCommand(0xAA16, AccessPassword, DataStream, 40000, 10);
                         if (!IsCommandBad(null, BufByte, false, false))
                             RezultCommand.SessionNumber = (int)NumberFromStream(BufByte, 3, 4);
 
                         DataStream = new System.IO.MemoryStream();
                         BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                        NumberToStream(BinaryWriter, (long)(1042), 4);
+                        NumberToStream(BinaryWriter, 1042, 4);
                         BufByte = RunCommand(0xAA16, AccessPassword, DataStream, 40000, 10);
                         if (!IsCommandBad(null, BufByte, false, false))
                             RezultCommand.SessionCheckNumber = (int)NumberFromStream(BufByte, 3, 4);
