@@ -20,8 +20,7 @@ namespace NordeTo
                     // Error is cleared first so only a failure of this read is seen; on failure it
                     // is cleared again so the fallback starts clean.
                     Error = "";
-                    var rk = GetValueInRegistr(52, 0, 0, typeof(byte[]), 0, 0);
-                    byte[] cc = rk;
+                    byte[] cc = GetValueInRegistr(52, 0, 0, typeof(byte[]), 0, 0);
                     if (Error != "") { Error = ""; }
                     else
                     {

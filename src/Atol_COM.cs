@@ -531,7 +531,7 @@ namespace NordeTo
             for (int i = DataCommand.NumberCopies; i > 0; i--)
             {
                 EnterMode(3);
-                var aW = GetMode(); //КОСТЫЛЬ: Без этой команды первый документ не допечатывается полностью!!!
+                GetMode(); //КОСТЫЛЬ: Без этой команды первый документ не допечатывается полностью!!!
                 byte[] result = RunCommand(0x95, new MemoryStream(), true, 0, 1000);
             }
             if (DataCommand.NumberCopies > 0) { EnterMode(1); Error = ""; }
