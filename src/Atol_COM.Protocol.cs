@@ -766,7 +766,7 @@ namespace NordeTo
                         {
                             // These statuses carry one extra byte, MT, taken once before the data
                             // bytes.
-                            if (!MtRead && (Status == 165 || Status == 180 || Status == 177 || Status == 166 || Status == 167))
+                            if (!MtRead && (Status == St_Stopped || Status == 180 || Status == 177 || Status == 166 || Status == 167))
                             {
                                 // МТ
                                 MT = b;
