@@ -182,8 +182,7 @@ namespace NordeTo
                         return;
                 }
 
-                // IsFiscalCheck is tested twice in this condition. The second test has no effect.
-                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.ClientAddress)) && DataCommand.IsFiscalCheck)
+                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.ClientAddress)))
                 {
                     DataStream = new System.IO.MemoryStream();
                     BinaryWriter = new System.IO.BinaryWriter(DataStream);
@@ -197,7 +196,7 @@ namespace NordeTo
                         return;
                 }
 
-                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.SenderEmail)) && DataCommand.IsFiscalCheck)
+                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.SenderEmail)))
                 {
                     DataStream = new System.IO.MemoryStream();
                     BinaryWriter = new System.IO.BinaryWriter(DataStream);
