@@ -103,7 +103,7 @@ namespace NordeTo
                     ProcessInitDevice(false, false);
                 }
 
-                if (!SerCashier(DataCommand))
+                if (!SetCashier(DataCommand))
                     return;
 
                 if (!String.IsNullOrEmpty(DataCommand.CashierName))
@@ -182,8 +182,7 @@ namespace NordeTo
                         return;
                 }
 
-                // IsFiscalCheck is tested twice in this condition. The second test has no effect.
-                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.ClientAddress)) && DataCommand.IsFiscalCheck)
+                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.ClientAddress)))
                 {
                     DataStream = new System.IO.MemoryStream();
                     BinaryWriter = new System.IO.BinaryWriter(DataStream);
@@ -197,7 +196,7 @@ namespace NordeTo
                         return;
                 }
 
-                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.SenderEmail)) && DataCommand.IsFiscalCheck)
+                if (DataCommand.IsFiscalCheck && (!String.IsNullOrEmpty(DataCommand.SenderEmail)))
                 {
                     DataStream = new System.IO.MemoryStream();
                     BinaryWriter = new System.IO.BinaryWriter(DataStream);
@@ -215,41 +214,41 @@ namespace NordeTo
                             // 255 means the tag has no device attribute id. Tags missing from the
                             // switch are skipped without any warning. Tags 1044 and 1045 both map
                             // to id 1, so when both are present the later one is sent second.
-                            byte byte_1098 = 255;
+                            byte AttributeId = 255;
                             string prop = CurProps.Prop;
                             switch (CurProps.Teg)
                             {
                                 case 1026:
-                                    byte_1098 = 5;
+                                    AttributeId = 5;
                                     break;
                                 case 1074:
-                                    byte_1098 = 3;
+                                    AttributeId = 3;
                                     break;
                                 case 1075:
-                                    byte_1098 = 0;
+                                    AttributeId = 0;
                                     break;
                                 case 1005:
-                                    byte_1098 = 6;
+                                    AttributeId = 6;
                                     break;
                                 case 1016:
-                                    byte_1098 = 7;
+                                    AttributeId = 7;
                                     break;
                                 case 1119:
-                                    byte_1098 = 4;
+                                    AttributeId = 4;
                                     break;
                                 case 1044:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
                                 case 1045:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
 
                             }
-                            if (byte_1098 != 255)
+                            if (AttributeId != 255)
                             {
                                 DataStream = new System.IO.MemoryStream();
                                 BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                                NumberToStream(BinaryWriter, byte_1098, 1);
+                                NumberToStream(BinaryWriter, AttributeId, 1);
                                 StringToStream(BinaryWriter, prop, prop.Length, 32);
                                 BufByte = RunCommand(0x90, AccessPassword, DataStream, 40000, 10);
                                 if (IsCommandBad(RezultCommand, BufByte, IsNotRestartDevice, true, "Не удалось установить дополнительный параметр чека"))
@@ -332,13 +331,13 @@ namespace NordeTo
                             // because correction types continue earlier.
                             byte CommandSale = 0x00;
                             if (DataCommand.TypeCheck == 0)
-                                CommandSale = (byte)(0x80);
+                                CommandSale = 0x80;
                             else if (DataCommand.TypeCheck == 1)
-                                CommandSale = (byte)(0x82);
+                                CommandSale = 0x82;
                             else if (DataCommand.TypeCheck == 10)
-                                CommandSale = (byte)(0x81);
+                                CommandSale = 0x81;
                             else if (DataCommand.TypeCheck == 11)
-                                CommandSale = (byte)(0x83);
+                                CommandSale = 0x83;
 
                             // Quantity is sent in thousandths and price in hundredths, both as
                             // 5-byte numbers, so quantity 1.5 becomes 1500 and price 12.34 becomes
@@ -461,41 +460,41 @@ namespace NordeTo
                     foreach (var CurProps in DataCommand.CheckProps)
                         if (!CurProps.PrintInHeader)
                         {
-                            byte byte_1098 = 255;
+                            byte AttributeId = 255;
                             string prop = CurProps.Prop;
                             switch (CurProps.Teg)
                             {
                                 case 1026:
-                                    byte_1098 = 5;
+                                    AttributeId = 5;
                                     break;
                                 case 1074:
-                                    byte_1098 = 3;
+                                    AttributeId = 3;
                                     break;
                                 case 1075:
-                                    byte_1098 = 0;
+                                    AttributeId = 0;
                                     break;
                                 case 1005:
-                                    byte_1098 = 6;
+                                    AttributeId = 6;
                                     break;
                                 case 1016:
-                                    byte_1098 = 7;
+                                    AttributeId = 7;
                                     break;
                                 case 1119:
-                                    byte_1098 = 4;
+                                    AttributeId = 4;
                                     break;
                                 case 1044:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
                                 case 1045:
-                                    byte_1098 = 1;
+                                    AttributeId = 1;
                                     break;
 
                             }
-                            if (byte_1098 != 255)
+                            if (AttributeId != 255)
                             {
                                 DataStream = new System.IO.MemoryStream();
                                 BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                                NumberToStream(BinaryWriter, byte_1098, 1);
+                                NumberToStream(BinaryWriter, AttributeId, 1);
                                 StringToStream(BinaryWriter, prop, prop.Length, 32);
                                 BufByte = RunCommand(0x90, AccessPassword, DataStream, 40000, 10);
                                 if (IsCommandBad(RezultCommand, BufByte, IsNotRestartDevice, true, "Не удалось установить дополнительный параметр чека"))
@@ -703,14 +702,14 @@ namespace NordeTo
                         BinaryWriter = new System.IO.BinaryWriter(DataStream);
                         // Tag 1038 (shift number) and tag 1042 (receipt number within the shift)
                         // are read through 0xAA16. Each value is set only when its read succeeds.
-                        NumberToStream(BinaryWriter, (long)(1038), 4);
+                        NumberToStream(BinaryWriter, 1038, 4);
                         BufByte = RunCommand(0xAA16, AccessPassword, DataStream, 40000, 10);
                         if (!IsCommandBad(null, BufByte, false, false))
                             RezultCommand.SessionNumber = (int)NumberFromStream(BufByte, 3, 4);
 
                         DataStream = new System.IO.MemoryStream();
                         BinaryWriter = new System.IO.BinaryWriter(DataStream);
-                        NumberToStream(BinaryWriter, (long)(1042), 4);
+                        NumberToStream(BinaryWriter, 1042, 4);
                         BufByte = RunCommand(0xAA16, AccessPassword, DataStream, 40000, 10);
                         if (!IsCommandBad(null, BufByte, false, false))
                             RezultCommand.SessionCheckNumber = (int)NumberFromStream(BufByte, 3, 4);
@@ -757,7 +756,7 @@ namespace NordeTo
                     continue;
                 }
 
-                if (!SerCashier(DataCommand))
+                if (!SetCashier(DataCommand))
                     return;
 
                 // Unlike the shift open in RegisterCheck, this one does not check the current mode

@@ -110,11 +110,11 @@ namespace NordeTo
         /// Connects with a throwaway instance. If the default protocol gets no valid reply to 0xc4,
         /// it retries once with protocol v20 and command 0xa5, each with a 300 ms timeout.
         /// </summary>
-        public static bool TestСommunication(string IP, string Port, string Com)
+        public static bool TestCommunication(string IP, string Port, string Com)
         {
             Atol_COM Kkm = new Atol_COM(null, 0);
             Kkm.AccessPassword = "";
-            Kkm.OperatorPasswor = "30";
+            Kkm.OperatorPassword = "30";
             if (IP != "")
             {
                 Kkm.SetPort.TypeConnect = SetPorts.enTypeConnect.IP;
@@ -209,7 +209,7 @@ namespace NordeTo
                 while (true)
                 {
                     bool NeedVyplata = false;    //Надо делать выплату
-                    bool NeedWaot = false;       //Надо переждать и сделать обмен с ККТ
+                    bool NeedWait = false;       //Надо переждать и сделать обмен с ККТ
                     string Error = "";           //Хотя бы одна ошибка произошла
                     bool NeedTime = false;       //Надо установить дату
                     bool Error4 = false;         //Выйти из режима скорей всего не получится
@@ -252,21 +252,21 @@ namespace NordeTo
                             NeedVyplata = true;
                             break;
                         case "1.5":
-                            NeedWaot = true;
+                            NeedWait = true;
                             NeedVyplata = true;
                             break;
                         case "1.6":
-                            NeedWaot = true;
+                            NeedWait = true;
                             NeedVyplata = true;
                             break;
                         case "2.2":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "3.2":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "3.6":
-                            NeedWaot = true;
+                            NeedWait = true;
                             break;
                         case "5.1":
                             Error = "ККТ в режиме ввода пароля. Выполнения команд не возможно";
@@ -313,10 +313,10 @@ namespace NordeTo
 
                     // Once the 15 waits are used up, the code goes on to force an exit even though
                     // the register may still be busy.
-                    if (NeedWaot && (CntPaperOver == 0))
+                    if (NeedWait && (CntPaperOver == 0))
                         break;
 
-                    if (NeedWaot && (CntPaperOver > 0))          //Больше всего ждем глюк с недопечатанной бумагой, т.к. она так медленно печатается
+                    if (NeedWait && (CntPaperOver > 0))          //Больше всего ждем глюк с недопечатанной бумагой, т.к. она так медленно печатается
                     {
                         System.Threading.Thread.Sleep(1000);
                         CntPaperOver--;
@@ -462,7 +462,7 @@ namespace NordeTo
                     BinaryWriter bw = new BinaryWriter(MemStream);
                     IntToStream(bw, pMode, 1);
                     // The mode number is followed by the operator password as a four-byte value.
-                    IntToStream(bw, Global.IntParse(OperatorPasswor), 4);
+                    IntToStream(bw, Global.IntParse(OperatorPassword), 4);
                     Error = "";
                     byte[] Answer = RunCommand(0x56, MemStream);
                     // A refused entry is retried through the outer loop while retries remain, and

@@ -32,12 +32,12 @@ namespace NordeTo
                 bw.Write(Command);
                 foreach (byte bt in Msg.ToArray())
                 {
-                    b = (byte)bt;
+                    b = bt;
                     if (b == 16 || b == 3)
                     {
                         bw.Write((byte)16);
                     }
-                    bw.Write((byte)b);
+                    bw.Write(b);
                 }
                 bw.Write((byte)3);
 
@@ -48,7 +48,7 @@ namespace NordeTo
                 // bytes 2,0,0,5,3 give 0^0^5^3 = 6.
                 for (int i = 1; i < buf.Length; i++)
                 {
-                    b = (byte)buf[i];
+                    b = buf[i];
                     CRC = CRC ^ b;
                 }
 
@@ -327,7 +327,7 @@ namespace NordeTo
             // returned data still ends with ETX.
             for (int i = 0; i < ms1.Length; i++)
             {
-                byte b = (byte)btarr[i];
+                byte b = btarr[i];
                 if (b != 16 || (b1 == true))
                 {
                     bw2.Write(b);
@@ -393,14 +393,14 @@ namespace NordeTo
                 bw.Write((byte)(X >> 8));
 
                 // Логический номер кадра
-                bw.Write((byte)IdFrame);
+                bw.Write(IdFrame);
                 // CRC starts at 0xff and covers the frame number onward, never the 0xfe preamble
                 // or the length bytes.
-                CRC = (int)AtolCalcCRC(CRC, (byte)IdFrame);
+                CRC = AtolCalcCRC(CRC, IdFrame);
 
                 // Код транспортного протокола
                 bw.Write(TrCommand);
-                CRC = (int)AtolCalcCRC(CRC, TrCommand);
+                CRC = AtolCalcCRC(CRC, TrCommand);
 
                 if (TrCommand == 193) // Data Frame
                 {
@@ -408,26 +408,26 @@ namespace NordeTo
 
                     // Флаг транспортного протокола
                     bw.Write(TrFlag);
-                    CRC = (int)AtolCalcCRC(CRC, TrFlag);
+                    CRC = AtolCalcCRC(CRC, TrFlag);
 
                     // Логический номер кадра менеджера ККМ
-                    bw.Write((byte)TIdFrame);
-                    CRC = (int)AtolCalcCRC(CRC, TIdFrame);
+                    bw.Write(TIdFrame);
+                    CRC = AtolCalcCRC(CRC, TIdFrame);
 
                     // Внутренний пароль ККМ
                     byte[] Buf = IntToStream(bw, Global.IntParse(AccessPassword), 2, true);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Buf[0]);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Buf[1]);
+                    CRC = AtolCalcCRC(CRC, Buf[0]);
+                    CRC = AtolCalcCRC(CRC, Buf[1]);
 
                     // Код команды
                     bw.Write(Command);
-                    CRC = (int)AtolCalcCRC(CRC, (byte)Command);
+                    CRC = AtolCalcCRC(CRC, Command);
 
                     while (true)
                     {
                         byte[] buf = br.ReadBytes(1);
                         if (buf.Length == 0) break;
-                        byte b = (byte)buf[0];
+                        byte b = buf[0];
 
                         // 0xfe marks a frame start, so inside the body it is sent as 0xfd 0xee,
                         // and 0xfd itself as 0xfd 0xed. The CRC is always taken over the unescaped
@@ -436,18 +436,18 @@ namespace NordeTo
                         {
                             bw.Write((byte)0xfd);
                             bw.Write((byte)0xee);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
                         else if (b == 0xfd)
                         {
                             bw.Write((byte)0xfd);
                             bw.Write((byte)0xed);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
                         else
                         {
                             bw.Write(b);
-                            CRC = (int)AtolCalcCRC(CRC, (byte)b);
+                            CRC = AtolCalcCRC(CRC, b);
                         }
 
                     }
@@ -456,16 +456,16 @@ namespace NordeTo
                 {
                     // Логический номер кадра менеджера ККМ
                     bw.Write(TrFlag);
-                    CRC = (int)AtolCalcCRC(CRC, TrFlag);
+                    CRC = AtolCalcCRC(CRC, TrFlag);
                 }
                 // Контрольная сумма
 
-                if ((byte)CRC == (byte)0xfe)
+                if ((byte)CRC == 0xfe)
                 {
                     bw.Write((byte)0xfd);
                     bw.Write((byte)0xee);
                 }
-                else if ((byte)CRC == (byte)0xfd)
+                else if ((byte)CRC == 0xfd)
                 {
                     bw.Write((byte)0xfd);
                     bw.Write((byte)0xed);
@@ -709,16 +709,16 @@ namespace NordeTo
                     b1 = PortReadByte();
                     // The two length bytes are 7-bit groups, low first, matching the packing used
                     // when sending.
-                    int network = b + (b1 << 7);
+                    int BytesLeft = b + (b1 << 7);
 
                     // Прием логического номера кадра
                     NumFrame = PortReadByte();
                     n = AtolCalcCRC(n, NumFrame);
 
                     bool Ex = false;
-                    bool xx = false;
+                    bool MtRead = false;
                     // Прием данных и проверка ответа
-                    while (network > -1)
+                    while (BytesLeft > -1)
                     {
                         Ex = false;
 
@@ -753,32 +753,32 @@ namespace NordeTo
 
                         }
 
-                        if (network > 0) n = AtolCalcCRC(n, b);
+                        if (BytesLeft > 0) n = AtolCalcCRC(n, b);
                         // Status of 0 means none has been read yet, so the first payload byte
                         // becomes the frame status. A status byte of 0 would be read again as
                         // status.
                         if (Status == 0)
                         {
                             Status = b; // Первый байт - статус кадра
-                            network--;
+                            BytesLeft--;
                         }
                         else
                         {
                             // These statuses carry one extra byte, MT, taken once before the data
                             // bytes.
-                            if (!xx && (Status == 165 || Status == 180 || Status == 177 || Status == 166 || Status == 167))
+                            if (!MtRead && (Status == St_Stopped || Status == 180 || Status == 177 || Status == 166 || Status == 167))
                             {
                                 // МТ
                                 MT = b;
-                                xx = true;
-                                network--;
+                                MtRead = true;
+                                BytesLeft--;
                                 continue;
                             }
 
-                            if (network > 0)
+                            if (BytesLeft > 0)
                             {
                                 bw.Write(b);
-                                network--;
+                                BytesLeft--;
                             }
                             else
                             { // А это контрольная сумма кадра
@@ -910,9 +910,9 @@ namespace NordeTo
         /// Buffers shorter than 2 bytes count as failure. With IsNotErrorStatus, the error text is
         /// moved into Warning and Error is cleared.
         /// </summary>
-        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", Boolean ErrorInFistByte = false)
+        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", Boolean ErrorInFirstByte = false)
         {
-            // ErrorInFistByte - код ошибки в первом байте ответа, иначе во втором
+            // ErrorInFirstByte - код ошибки в первом байте ответа, иначе во втором
             // Проверка сообщения на ошибку
             if (Error != "")
             {
@@ -959,11 +959,11 @@ namespace NordeTo
             }
             else
             {
-                // The device error code is at index 1, or at index 0 with ErrorInFistByte. In that
+                // The device error code is at index 1, or at index 0 with ErrorInFirstByte. In that
                 // mode a leading 85 shifts it to index 1.
                 int c = 1;
-                if (ErrorInFistByte) c = 0;
-                if (ErrorInFistByte && Buffer != null && Buffer[c] == 85) c++;  // Внешнее требование
+                if (ErrorInFirstByte) c = 0;
+                if (ErrorInFirstByte && Buffer != null && Buffer[c] == 85) c++;  // Внешнее требование
 
                 if (Buffer != null && Buffer[c] != 0)
                 {
@@ -1012,8 +1012,8 @@ namespace NordeTo
             string Valuestr = Value.ToString();
             for (int i = 0; i < Valuestr.Length; i++)
             {
-                char ssss = Valuestr[i];
-                if (ssss == '0' || ssss == '1' || ssss == '2' || ssss == '3' || ssss == '4' || ssss == '5' || ssss == '6' || ssss == '7' || ssss == '8' || ssss == '9') s.Append(ssss);
+                char Ch = Valuestr[i];
+                if (Ch == '0' || Ch == '1' || Ch == '2' || Ch == '3' || Ch == '4' || Ch == '5' || Ch == '6' || Ch == '7' || Ch == '8' || Ch == '9') s.Append(Ch);
             }
             // В строке только числа
             for (; s.Length / 2 < CountByte;)
@@ -1058,11 +1058,11 @@ namespace NordeTo
                 Value = Value.Substring(0, PrintingWidth);
             }
 
-            byte[] buf = e886.GetBytes(Value);
+            byte[] buf = e866.GetBytes(Value);
             bw.Write(buf);
 
             // Padding is counted in characters of Value, which matches the byte count only while
-            // e886 maps one character to one byte.
+            // e866 maps one character to one byte.
             if (PrintingWidth != -1 && Fill != -1)
             {
                 for (int i = Value.Length; i < PrintingWidth; i++)
@@ -1082,7 +1082,7 @@ namespace NordeTo
             Int64 x = 0;
             for (int i = 0; i < Length; i++)
             {
-                byte L = (byte)Data[i + Pos];
+                byte L = Data[i + Pos];
                 byte L1 = (byte)(L >> 4);
                 byte L0 = (byte)(L - (L1 * 16));
 
@@ -1097,7 +1097,7 @@ namespace NordeTo
         // *********************************************
         public string StringFromStream(byte[] Data, int index, int count, bool NulTerminate = false)
         {
-            String s = e886.GetString(Data, index, count);
+            String s = e866.GetString(Data, index, count);
             if (NulTerminate && s.IndexOf('\0') != -1)
             {
                 s = s.Substring(0, s.IndexOf('\0'));
@@ -1119,58 +1119,57 @@ namespace NordeTo
             {
                 buf1[0] = Data[i];
                 if (buf1[0] == 0 & NulTerminate) break;
-                // Device byte ranges are shifted into e886 positions before decoding. For example,
+                // Device byte ranges are shifted into e866 positions before decoding. For example,
                 // 0x85 becomes 0xA5 and 0x95 becomes 0xE5. Bytes 0xA3 through 0xEF, and 0xF2 and
                 // above, are dropped.
                 if (buf1[0] >= 0x00 && buf1[0] <= 0x1F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x80);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0x24)
                 {
                     buf1[0] = (byte)252;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA0)
                 {
                     buf1[0] = (byte)36;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA1)
                 {
                     buf1[0] = (byte)242;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xA2)
                 {
                     buf1[0] = (byte)196;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xf0)
                 {
                     buf1[0] = (byte)0xf0;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] == 0xf1)
                 {
                     buf1[0] = (byte)0xf1;
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x20 && buf1[0] <= 0x7F) // Почти как в UTF8
                 {
-                    buf1[0] = ((byte)buf1[0]);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x80 && buf1[0] <= 0x8F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x20);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
                 else if (buf1[0] >= 0x90 && buf1[0] <= 0x9F)
                 {
                     buf1[0] = (byte)(buf1[0] + 0x50);
-                    s.Append(e886.GetString(buf1));
+                    s.Append(e866.GetString(buf1));
                 }
             }
             return s.ToString();
