@@ -215,7 +215,7 @@ namespace NordeTo
             // same Russian names that are declared in the XML, so renaming a parameter there means
             // renaming it here as well.
             HookKeyBoard.prefix = (int)UnitParamets["Префикс"];
-            HookKeyBoard.syffix = (int)UnitParamets["Суффикс"];
+            HookKeyBoard.suffix = (int)UnitParamets["Суффикс"];
             HookKeyBoard.Sensitivity = (int)UnitParamets["Чуствительность"];
         }
 

@@ -58,7 +58,7 @@ namespace UnitServer.Tests
             // With a prefix, keys before it are ignored, and neither prefix nor suffix is part of the code.
             Unit.DllClass.Events.Clear();
             Hook.prefix = 2;
-            Hook.syffix = 10;
+            Hook.suffix = 10;
             T = Type(Hook, "x\u0002ABC\n", T.AddSeconds(1));
             T = Type(Hook, "DEF\n", T.AddSeconds(1));
             T = Type(Hook, "\u0002G", T.AddSeconds(1));
@@ -67,7 +67,7 @@ namespace UnitServer.Tests
 
             // Without a suffix the code ends with the pause, seen by the next key or by the hook's timer.
             Hook.prefix = -1;
-            Hook.syffix = -1;
+            Hook.suffix = -1;
             T = Type(Hook, "987", T.AddSeconds(1));
             Hook.CheckPause(T.AddMilliseconds(Hook.Sensitivity - 20));
             Assert.Equal(new[] { "ABC" }, Codes(Unit));
