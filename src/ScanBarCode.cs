@@ -231,12 +231,12 @@ namespace NordeTo
 
 
             //в пост устанавливаем начало таймаута чтения баркода
-            DateTime Now1 = DateTime.Now;
-            Now1 = Now1.AddSeconds(10);
+            DateTime TimeEnd = DateTime.Now;
+            TimeEnd = TimeEnd.AddSeconds(10);
             // Polls until ten seconds have passed or an event has been taken. With the 200 ms
             // sleep, that is about 50 checks of the queue per call. When the time runs out with no
             // scan, RezultCommand.Event stays as it was on entry.
-            while (Now1 > DateTime.Now)
+            while (TimeEnd > DateTime.Now)
             {
 
                 // DllClass.Events is shared, so the count check and the dequeue are done under one
@@ -247,24 +247,24 @@ namespace NordeTo
                     {
                         // Only one event is taken per call, oldest first. Any further scans stay
                         // queued for later calls.
-                        var b = DllClass.Events.Dequeue();
+                        var Event = DllClass.Events.Dequeue();
                         // A fresh event object is created before the command is examined. For a
                         // command other than GetBarcode or GetCodeCard, Source and Message are
                         // left unset but Data is still filled.
                         RezultCommand.Event = new Unit.RezultCommandBarCode.UnitEvent();
                         if (DataCommand.Command == "GetBarcode")
                         {
-                            RezultCommand.Event.Source = b.Source;
+                            RezultCommand.Event.Source = Event.Source;
                             RezultCommand.Event.Message = "Штрихкод";
                         }
                         else if (DataCommand.Command == "GetCodeCard")
                         {
-                            RezultCommand.Event.Source = b.Source;
+                            RezultCommand.Event.Source = Event.Source;
                             RezultCommand.Event.Message = "ДанныеКарты";
                         }
 
 
-                        RezultCommand.Event.Data = b.Data;
+                        RezultCommand.Event.Data = Event.Data;
                         // Line breaks are stripped from the data, so a suffix of 13 or 10 never
                         // reaches the caller. For example, "4601234567890\r\n" becomes
                         // "4601234567890". Other prefix or suffix codes are not removed here.
@@ -286,7 +286,6 @@ namespace NordeTo
                 System.Threading.Thread.Sleep(5000);
                 lock (this)
                     UnitOpen--;
-                return;
             });
             T.Start();
 
