@@ -73,7 +73,6 @@ namespace NordeTo
             // The driver overwrites the preset 0D in the dictionary, and it is read back as
             // decimal. If the key still holds 0D, zero weight is reported.
             RezultCommand.Weight = Convert.ToDecimal(parametrsDict["Weight"]);
-            RezultCommand.Weight = RezultCommand.Weight;
             //закрываем устройство
             Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             //выполняем записть если были какие-то запросы
