@@ -13,12 +13,12 @@ namespace NordeTo
             WriteParametsToUnits();
             // Single-slot array passed by ref: the driver fills slot 0 with the device identifier
             // on a successful Open.
-            dynamic[] comPort = new dynamic[] { "" };
-            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref comPort);
+            dynamic[] ParamsOpen = new dynamic[] { "" };
+            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(ret, RezultCommand, "Ошибка открытия устройства")) return;
             // The identifier from Open is kept on the instance and passed to every later call,
             // including Close.
-            this.DeviceID = comPort[0];
+            this.DeviceID = ParamsOpen[0];
             var parameters = new Dictionary<string, object>{
                 { "DeviceID", DeviceID}
             };
@@ -26,7 +26,7 @@ namespace NordeTo
             // When clearing fails, CheckError closes the device and the method returns.
             if (CheckError(ret, RezultCommand, "Ошибка очистки товаров")) return;
             // The Close result is not checked; status becomes Ok once ClearGoods has succeeded.
-            Global.DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
         //Запрос вывода сообщения на экран покупателя.
@@ -37,43 +37,43 @@ namespace NordeTo
             // fails.
             ComDevice.PostCheck(DataCommand, this, false, false, false);
             WriteParametsToUnits();
-            dynamic[] comPort = new dynamic[] { "" };
-            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref comPort);
+            dynamic[] ParamsOpen = new dynamic[] { "" };
+            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(ret, RezultCommand, "Ошибка открытия устройства")) return;
-            this.DeviceID = comPort[0];
+            this.DeviceID = ParamsOpen[0];
             var parameters = new Dictionary<string, object>{
                 { "DeviceID", DeviceID},
                 { "Strings", DataCommand.Strings}
             };
             ret = Global.DllManger.ExecuteMethod(DllClass, "StringOutputOnCustomerDisplay", parameters);
             if (CheckError(ret, RezultCommand, "Ошибка вывода строк на дисплей")) return;
-            Global.DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
         //Запрос очистки дисплей покупателя
         public override void ClearCustomerDisplay(Unit.DataCommand DataCommand, Unit.RezultCommandDilplay RezultCommand)
         {
             WriteParametsToUnits();
-            dynamic[] comPort = new dynamic[] { "" };
-            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref comPort);
+            dynamic[] ParamsOpen = new dynamic[] { "" };
+            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(ret, RezultCommand, "Ошибка открытия устройства")) return;
-            this.DeviceID = comPort[0];
+            this.DeviceID = ParamsOpen[0];
             var parameters = new Dictionary<string, object>{
                 { "DeviceID", DeviceID}
             };
             ret = Global.DllManger.ExecuteMethod(DllClass, "ClearCustomerDisplay", parameters);
             if (CheckError(ret, RezultCommand, "Ошибка очисти дисплея покупателя")) return;
-            Global.DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
         //Запрос получения выходных параметров дисплея покупателя
         public override void GetOutputOptions(Unit.DataCommand DataCommand, Unit.RezultCommandDilplay RezultCommand)
         {
             WriteParametsToUnits();
-            dynamic[] comPort = new dynamic[] { "" };
-            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref comPort);
+            dynamic[] ParamsOpen = new dynamic[] { "" };
+            var ret = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(ret, RezultCommand, "Ошибка открытия устройства")) return;
-            this.DeviceID = comPort[0];
+            this.DeviceID = ParamsOpen[0];
             // Columns and rows are seeded with 0 so the keys exist for GetOutputOptions to fill
             // in.
             var parameters = new Dictionary<string, dynamic>{
@@ -88,7 +88,7 @@ namespace NordeTo
             RezultCommand.DeviceColumns = parameters["DeviceColumns"];
             RezultCommand.DeviceRows = parameters["DeviceRows"];
             // Close is called only after the display size has been copied into the result.
-            Global.DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+            Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
     }

@@ -17,12 +17,12 @@ namespace NordeTo
             WriteParametsToUnits();
             // Single-slot array passed by ref so Open can write the device identifier back into
             // slot 0.
-            dynamic[] SchemaProcessing = new dynamic[] { "" };
+            dynamic[] ParamsOpen = new dynamic[] { "" };
 
-            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
                 return;
-            DeviceID = SchemaProcessing[0];
+            DeviceID = ParamsOpen[0];
 
             Dictionary<string, dynamic> param;
             // A new payment or pre-authorisation has no prior transaction, so RRN and
@@ -109,12 +109,12 @@ namespace NordeTo
         public override void EmergencyReversal(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
             WriteParametsToUnits();
-            dynamic[] SchemaProcessing = new dynamic[] { "" };
+            dynamic[] ParamsOpen = new dynamic[] { "" };
          
-            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
                 return;
-            DeviceID = SchemaProcessing[0];
+            DeviceID = ParamsOpen[0];
 
             // Emergency reversal needs only the device identifier and returns no slip or codes.
             var param = new Dictionary<string, object>
@@ -133,12 +133,12 @@ namespace NordeTo
         public override void Settlement(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
             WriteParametsToUnits();
-            dynamic[] SchemaProcessing = new dynamic[] { "" };
+            dynamic[] ParamsOpen = new dynamic[] { "" };
 
-            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref SchemaProcessing);
+            var Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref ParamsOpen);
             if (CheckError(RezultCommand, Result, "Ошибка открытия устройства"))
                 return;
-            DeviceID = SchemaProcessing[0];
+            DeviceID = ParamsOpen[0];
 
             var param = new Dictionary<string, dynamic>
                 {
