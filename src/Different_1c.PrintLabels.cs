@@ -26,10 +26,10 @@ namespace NordeTo
             
             DeviceID = (string)ParmMass[0];
             
-            string Qr = "";
+            string LabelsTable = "";
             
             if (DataCommand.IsXML)
-                Qr = DataCommand.XML;
+                LabelsTable = DataCommand.XML;
             else
             {
                 // Starting from a fixed declaration and an empty Data root gives a document whose
@@ -146,13 +146,13 @@ namespace NordeTo
                 // the UTF-8 given in the template.
                 xDoc.Save(sw);
                 
-                Qr = sw.ToString();
+                LabelsTable = sw.ToString();
             }
             
             Dictionary<string, object> param = new Dictionary<string, object>()
             {
                 { "DeviceID", DeviceID },
-                { "LabelsTable", Qr },
+                { "LabelsTable", LabelsTable },
                 { "PackageStatus", DataCommand.PackageStatus}
             };
             

@@ -37,7 +37,7 @@ namespace NordeTo
             else
             {
                 StringReader Stream = new StringReader(@"<?xml version=""1.0"" encoding=""UTF-8""?><Table></Table>");
-                StringWriter texthw = new StringWriter();
+                StringWriter Writer = new StringWriter();
                 var doc = new XmlDocument();
                 doc.Load(Stream);
                 XmlNode xnRoot = doc.DocumentElement;
@@ -62,8 +62,8 @@ namespace NordeTo
                     xnRoot.AppendChild(Node);
                 }
 
-                doc.Save(texthw);
-                str = texthw.ToString();
+                doc.Save(Writer);
+                str = Writer.ToString();
                 // The XML is saved through a StringWriter, which writes an "utf-16" declaration.
                 // This replacement makes the declaration say UTF-8 again, matching the template on
                 // the Load line.
@@ -113,16 +113,16 @@ namespace NordeTo
             res = Global.DllManger.ExecuteMethod(DllClass, "DownloadTable", Param);
             if (CheckError(RezultCommand, res, "Ошибка загрузки данных из терминала")) { return; }
 
-            string SettingsStr = Param["DownloadTable"];
+            string TableXml = Param["DownloadTable"];
             if (DataCommand.IsXML)
             {
                 RezultCommand.IsXML = true;
-                RezultCommand.XML = SettingsStr;
+                RezultCommand.XML = TableXml;
             }
             else
             {
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(SettingsStr);
+                doc.LoadXml(TableXml);
                 XmlElement xnRoot = (XmlElement)doc.DocumentElement;
 
                 // Whitespace and comment nodes are skipped, so only element children are counted.
