@@ -62,8 +62,7 @@ namespace NordeTo
             base.WriteParametsToUnits();
             // The slip width is passed to the library object after the base settings have been
             // applied.
-            dynamic dGwWidthSlip = UnitParamets["ШиринаСлипЧека"];
-            Global.DllManger.SetProperty(DllClass, "ШиринаСлипЧека", dGwWidthSlip);
+            Global.DllManger.SetProperty(DllClass, "ШиринаСлипЧека", UnitParamets["ШиринаСлипЧека"]);
 
         }
         public override void CommandPayTerminal(DataCommand DataCommand, RezultCommandProcessing RezultCommand, int Command)
@@ -78,12 +77,12 @@ namespace NordeTo
             dynamic AuthorizationCode = DataCommand.AuthorizationCode;
             dynamic ReceiptNumber = DataCommand.ReceiptNumber;
             dynamic CardNumber = "****************";
-            string Command1 = "";
+            string MethodName = "";
             // A payment starts with no RRN, authorization code or receipt number. The terminal
             // fills in the first two. The receipt number stays empty for payments and refunds.
             if (Command == ((int)CommandBank.Payment))
             {
-                Command1 = "ОплатитьПлатежнойКартой";
+                MethodName = "ОплатитьПлатежнойКартой";
                 CardNumber = "****************";
                 RRNCode = "";
                 AuthorizationCode = "";
@@ -92,12 +91,12 @@ namespace NordeTo
             }
             else if (Command == ((int)CommandBank.Refund))
             {
-                Command1 = "ВернутьПлатежПоПлатежнойКарте";
+                MethodName = "ВернутьПлатежПоПлатежнойКарте";
                 ReceiptNumber = "";
             }
             else if (Command == ((int)CommandBank.EmergencyReversal))
             {
-                Command1 = "ОтменитьПлатежПоПлатежнойКарте";
+                MethodName = "ОтменитьПлатежПоПлатежнойКарте";
             }
             else
             {
@@ -119,7 +118,7 @@ namespace NordeTo
                         { "Amount", Summa},
                         { "AuthorizationCode", AuthorizationCode}
                     };
-                    err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                    err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                     // The library writes output arguments back into the dictionary, so values must
                     // be read from it after the call.
                     AuthorizationCode = par["AuthorizationCode"];
@@ -143,7 +142,7 @@ namespace NordeTo
                                     { "НазваниеКарты", NameCard},
                                     { "CardNumber", CardNumber}
                               };
-                        err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                        err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
                         CardNumber = par["CardNumber"];
@@ -158,7 +157,7 @@ namespace NordeTo
                                         { "AuthorizationCode", AuthorizationCode}                                    
                                         
                                 };
-                        err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                        err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
 
