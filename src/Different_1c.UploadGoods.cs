@@ -41,37 +41,23 @@ namespace NordeTo
                         foreach (var fieldInfo in allFields)
                         {
                             dynamic value = fieldInfo.GetValue(good);
-                            var hasValue = value != null;
-                            if (hasValue)
+                            // A field is skipped when its text form is "0", "", or "False", so
+                            // zero numbers, empty strings and false flags never become
+                            // attributes; a record with all such fields is written as an empty
+                            // Record element.
+                            if (value != null && value.ToString() != "0" && value.ToString() != "" && value.ToString() != "False")
                             {
-                                // A field is skipped when its text form is "0", "", or "False", so
-                                // zero numbers, empty strings and false flags never become
-                                // attributes; a record with all such fields is written as an empty
-                                // Record element.
-                                var isNotZero = value.ToString() != "0";
-                                if (isNotZero)
+                                if (value.GetType() != typeof(string))
                                 {
-                                    var isNotEmpty = value.ToString() != "";
-                                    if (isNotEmpty)
-                                    {
-                                        var isNotFalse = value.ToString() != "False";
-                                        if (isNotFalse)
-                                        {
-                                            var isNotString = value.GetType() != typeof(string);
-                                            if (isNotString)
-                                            {
-                                                // Non-string values go through XmlConvert so
-                                                // numbers, dates and booleans use invariant XML
-                                                // formatting rather than the current culture, e.g.
-                                                // 12.5 stays "12.5" and not "12,5".
-                                                xmlElement.SetAttribute(fieldInfo.Name, XmlConvert.ToString(value));
-                                            }
-                                            else
-                                            {
-                                                xmlElement.SetAttribute(fieldInfo.Name, value);
-                                            }
-                                        }
-                                    }
+                                    // Non-string values go through XmlConvert so
+                                    // numbers, dates and booleans use invariant XML
+                                    // formatting rather than the current culture, e.g.
+                                    // 12.5 stays "12.5" and not "12,5".
+                                    xmlElement.SetAttribute(fieldInfo.Name, XmlConvert.ToString(value));
+                                }
+                                else
+                                {
+                                    xmlElement.SetAttribute(fieldInfo.Name, value);
                                 }
                             }
                         }
