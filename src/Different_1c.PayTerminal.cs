@@ -28,7 +28,7 @@ namespace NordeTo
             // A new payment or pre-authorisation has no prior transaction, so RRN and
             // authorisation code go out empty; the other commands must refer to an earlier
             // transaction through these codes.
-            if (Command == 0 || Command == 3)
+            if (Command == (int)CommandBank.Payment || Command == (int)CommandBank.Authorisation)
             {
                 param = new Dictionary<string, dynamic>
                 {
@@ -57,22 +57,22 @@ namespace NordeTo
 
             switch (Command)
             {
-                case 0:
+                case (int)CommandBank.Payment:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "PayByPaymentCard", param);
                     break;
-                case 1:
+                case (int)CommandBank.Refund:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "ReturnPaymentByPaymentCard", param);
                     break;
-                case 2:
+                case (int)CommandBank.EmergencyReversal:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "CancelPaymentByPaymentCard", param);
                     break;
-                case 3:
+                case (int)CommandBank.Authorisation:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "AuthorisationByPaymentCard", param);
                     break;
-                case 4:
+                case (int)CommandBank.AuthConfirmation:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "AuthConfirmationByPaymentCard", param);
                     break;
-                case 5:
+                case (int)CommandBank.CancelAuthorisation:
                     Result = Global.DllManger.ExecuteMethod(DllClass, "CancelAuthorisationByPaymentCard", param);
                     break;
 
@@ -91,8 +91,8 @@ namespace NordeTo
 
             // RRN and authorisation code are copied back only for commands 0 to 3; for 4 and 5
             // they stay as they were in RezultCommand.
-            if (Command == 0 || Command == 1
-                || Command == 2 || Command == 3)
+            if (Command == (int)CommandBank.Payment || Command == (int)CommandBank.Refund
+                || Command == (int)CommandBank.EmergencyReversal || Command == (int)CommandBank.Authorisation)
             {
                 RezultCommand.RRNCode = param["RRNCode"];
                 RezultCommand.AuthorizationCode = param["AuthorizationCode"];
