@@ -67,7 +67,7 @@ namespace NordeTo
         }
         public override void CommandPayTerminal(DataCommand DataCommand, RezultCommandProcessing RezultCommand, int Command)
         {
-            dynamic err = false;
+            dynamic Success = false;
             dynamic CardSber = null;
             dynamic NameCard = null;
             // The amount goes to the library in kopecks. For example, 123.45 becomes 12345. The
@@ -118,7 +118,7 @@ namespace NordeTo
                         { "Amount", Summa},
                         { "AuthorizationCode", AuthorizationCode}
                     };
-                    err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
+                    Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                     // The library writes output arguments back into the dictionary, so values must
                     // be read from it after the call.
                     AuthorizationCode = par["AuthorizationCode"];
@@ -142,7 +142,7 @@ namespace NordeTo
                                     { "НазваниеКарты", NameCard},
                                     { "CardNumber", CardNumber}
                               };
-                        err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
+                        Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
                         CardNumber = par["CardNumber"];
@@ -157,7 +157,7 @@ namespace NordeTo
                                         { "AuthorizationCode", AuthorizationCode}                                    
                                         
                                 };
-                        err = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
+                        Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
 
@@ -194,11 +194,11 @@ namespace NordeTo
          
             // The library can report success as a bool or as a number. A number is turned into a
             // bool where any nonzero value means success, so 0 means failure and 1 means success.
-            if (err.GetType() != typeof(bool))
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -241,7 +241,7 @@ namespace NordeTo
         public override void EmergencyReversal(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
 
-            dynamic err = false;
+            dynamic Success = false;
             dynamic Summa = (int)(DataCommand.Amount * 100);
             dynamic AuthorizationCode = DataCommand.AuthorizationCode;
             Dictionary<string, object> par = new Dictionary<string, object>
@@ -249,13 +249,13 @@ namespace NordeTo
                         { "Amount", Summa},
                         { "AuthorizationCode", AuthorizationCode}
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ОтменитьПлатежПоПлатежнойКарте", par);
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ОтменитьПлатежПоПлатежнойКарте", par);
             AuthorizationCode = par["AuthorizationCode"];
-            if (err.GetType() != typeof(bool))
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -289,16 +289,16 @@ namespace NordeTo
         {
             //ИтогиДняПоКартам
 
-            dynamic err = false;
+            dynamic Success = false;
             Dictionary<string, object> par = new Dictionary<string, object>
                     {
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ИтогиДняПоКартам", par);
-            if (err.GetType() != typeof(bool))
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ИтогиДняПоКартам", par);
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -349,7 +349,7 @@ namespace NordeTo
         /// </summary>
         private string GetSlipSBRF()
         {
-            dynamic err = false;
+            dynamic Success = false;
             var СтрочкиСлип = new StringBuilder();            
             int КоличествоСтрок = Global.DllManger.GetProperty(DllClass, "КоличествоСтрокСлипЧека");
             // Slip line indices start at 1 and run up to and including the count the library
@@ -362,14 +362,14 @@ namespace NordeTo
                         { "Индекс", НомерСтроки},
                         { "СтрокаЧека", ""}
                     };
-                err = Global.DllManger.ExecuteMethod(DllClass, "ПолучитьСтрокуСлипЧека", par);
-                if (err.GetType() != typeof(bool))
+                Success = Global.DllManger.ExecuteMethod(DllClass, "ПолучитьСтрокуСлипЧека", par);
+                if (Success.GetType() != typeof(bool))
                 {
-                    err = !(err == 0);
+                    Success = !(Success == 0);
                 }
                 // Lines whose read fails are skipped, not failed, so the slip can come back
                 // shorter than the reported line count.
-                if (err)
+                if (Success)
                 {
                     string СтрокаЧека = (string)par["СтрокаЧека"];
                     
@@ -416,17 +416,17 @@ namespace NordeTo
         /// </summary>
         public bool DeviceTestSBRF(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
-            dynamic err = false;
+            dynamic Success = false;
             var par = new Dictionary<string, object>
                     {
                         { "CardNumber", "" }
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ПрочитатьКарту", par);
-            if (err.GetType() != typeof(bool))
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ПрочитатьКарту", par);
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
