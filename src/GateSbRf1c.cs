@@ -60,13 +60,12 @@ namespace NordeTo
             base.WriteParametsToUnits();
             // The slip width is passed to the library object after the base settings have been
             // applied.
-            dynamic dGwWidthSlip = UnitParamets["ШиринаСлипЧека"];
-            Global.DllManger.SetProperty(DllClass, "ШиринаСлипЧека", dGwWidthSlip);
+            Global.DllManger.SetProperty(DllClass, "ШиринаСлипЧека", UnitParamets["ШиринаСлипЧека"]);
 
         }
         public override void CommandPayTerminal(DataCommand DataCommand, RezultCommandProcessing RezultCommand, int Command)
         {
-            dynamic err = false;
+            dynamic Success = false;
             dynamic CardSber = null;
             dynamic NameCard = null;
             // The amount goes to the library in kopecks. For example, 123.45 becomes 12345. The
@@ -76,12 +75,12 @@ namespace NordeTo
             dynamic AuthorizationCode = DataCommand.AuthorizationCode;
             dynamic ReceiptNumber = DataCommand.ReceiptNumber;
             dynamic CardNumber = "****************";
-            string Command1 = "";
+            string MethodName = "";
             // A payment starts with no RRN, authorization code or receipt number. The terminal
             // fills in the first two. The receipt number stays empty for payments and refunds.
             if (Command == ((int)CommandBank.Payment))
             {
-                Command1 = "ОплатитьПлатежнойКартой";
+                MethodName = "ОплатитьПлатежнойКартой";
                 CardNumber = "****************";
                 RRNCode = "";
                 AuthorizationCode = "";
@@ -90,12 +89,12 @@ namespace NordeTo
             }
             else if (Command == ((int)CommandBank.Refund))
             {
-                Command1 = "ВернутьПлатежПоПлатежнойКарте";
+                MethodName = "ВернутьПлатежПоПлатежнойКарте";
                 ReceiptNumber = "";
             }
             else if (Command == ((int)CommandBank.EmergencyReversal))
             {
-                Command1 = "ОтменитьПлатежПоПлатежнойКарте";
+                MethodName = "ОтменитьПлатежПоПлатежнойКарте";
             }
             else
             {
@@ -117,7 +116,7 @@ namespace NordeTo
                         { "Amount", Summa},
                         { "AuthorizationCode", AuthorizationCode}
                     };
-                    err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                    Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                     // The library writes output arguments back into the dictionary, so values must
                     // be read from it after the call.
                     AuthorizationCode = par["AuthorizationCode"];
@@ -141,7 +140,7 @@ namespace NordeTo
                                     { "НазваниеКарты", NameCard},
                                     { "CardNumber", CardNumber}
                               };
-                        err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                        Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
                         CardNumber = par["CardNumber"];
@@ -156,7 +155,7 @@ namespace NordeTo
                                         { "AuthorizationCode", AuthorizationCode}                                    
                                         
                                 };
-                        err = Global.DllManger.ExecuteMethod(DllClass, Command1, par);
+                        Success = Global.DllManger.ExecuteMethod(DllClass, MethodName, par);
                         RRNCode = par["RRNCode"];
                         AuthorizationCode = par["AuthorizationCode"];
 
@@ -193,11 +192,11 @@ namespace NordeTo
          
             // The library can report success as a bool or as a number. A number is turned into a
             // bool where any nonzero value means success, so 0 means failure and 1 means success.
-            if (err.GetType() != typeof(bool))
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -240,7 +239,7 @@ namespace NordeTo
         public override void EmergencyReversal(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
 
-            dynamic err = false;
+            dynamic Success = false;
             dynamic Summa = (int)(DataCommand.Amount * 100);
             dynamic AuthorizationCode = DataCommand.AuthorizationCode;
             Dictionary<string, object> par = new Dictionary<string, object>
@@ -248,13 +247,13 @@ namespace NordeTo
                         { "Amount", Summa},
                         { "AuthorizationCode", AuthorizationCode}
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ОтменитьПлатежПоПлатежнойКарте", par);
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ОтменитьПлатежПоПлатежнойКарте", par);
             AuthorizationCode = par["AuthorizationCode"];
-            if (err.GetType() != typeof(bool))
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -288,16 +287,16 @@ namespace NordeTo
         {
             //ИтогиДняПоКартам
 
-            dynamic err = false;
+            dynamic Success = false;
             Dictionary<string, object> par = new Dictionary<string, object>
                     {
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ИтогиДняПоКартам", par);
-            if (err.GetType() != typeof(bool))
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ИтогиДняПоКартам", par);
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
@@ -348,7 +347,7 @@ namespace NordeTo
         /// </summary>
         private string GetSlipSBRF()
         {
-            dynamic err = false;
+            dynamic Success = false;
             var СтрочкиСлип = new StringBuilder();            
             int КоличествоСтрок = Global.DllManger.GetProperty(DllClass, "КоличествоСтрокСлипЧека");
             // Slip line indices start at 1 and run up to and including the count the library
@@ -361,14 +360,14 @@ namespace NordeTo
                         { "Индекс", НомерСтроки},
                         { "СтрокаЧека", ""}
                     };
-                err = Global.DllManger.ExecuteMethod(DllClass, "ПолучитьСтрокуСлипЧека", par);
-                if (err.GetType() != typeof(bool))
+                Success = Global.DllManger.ExecuteMethod(DllClass, "ПолучитьСтрокуСлипЧека", par);
+                if (Success.GetType() != typeof(bool))
                 {
-                    err = !(err == 0);
+                    Success = !(Success == 0);
                 }
                 // Lines whose read fails are skipped, not failed, so the slip can come back
                 // shorter than the reported line count.
-                if (err)
+                if (Success)
                 {
                     string СтрокаЧека = (string)par["СтрокаЧека"];
                     
@@ -415,17 +414,17 @@ namespace NordeTo
         /// </summary>
         public bool DeviceTestSBRF(DataCommand DataCommand, RezultCommandProcessing RezultCommand)
         {
-            dynamic err = false;
+            dynamic Success = false;
             var par = new Dictionary<string, object>
                     {
                         { "CardNumber", "" }
                     };
-            err = Global.DllManger.ExecuteMethod(DllClass, "ПрочитатьКарту", par);
-            if (err.GetType() != typeof(bool))
+            Success = Global.DllManger.ExecuteMethod(DllClass, "ПрочитатьКарту", par);
+            if (Success.GetType() != typeof(bool))
             {
-                err = !(err == 0);
+                Success = !(Success == 0);
             }
-            if (err == false)
+            if (Success == false)
             {
                 RezultCommand.CardNumber = "";
                 RezultCommand.ReceiptNumber = "";
