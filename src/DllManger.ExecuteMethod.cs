@@ -12,7 +12,7 @@ namespace NordeTo
         /// Paramerts is passed by ref because the driver may write back into the array, and the
         /// caller sees the updated values after the call.
         /// </summary>
-        public unsafe object ExecuteMethod(DllClass DllClass, string MethodNаме, ref object[] Paramerts)
+        public unsafe object ExecuteMethod(DllClass DllClass, string MethodName, ref object[] Paramerts)
         {
                         object RetValue = default(object);
             object ResRetValue = null;
@@ -78,7 +78,7 @@ namespace NordeTo
             {
                 // Logs the call and each argument with its runtime type before the native call, so
                 // an entry exists even if the call then throws.
-                unit.NetLogs.AppendLine($"< function {MethodNаме} () :");
+                unit.NetLogs.AppendLine($"< function {MethodName} () :");
                 foreach (var i in Paramerts)
                 {
                     if (i == null) unit.NetLogs.AppendLine("- null : null");
@@ -115,18 +115,18 @@ namespace NordeTo
                 int res;
                 
                 try {
-                    res = deleg(new IntPtr(DllClass.PtrClass), MethodNаме, PtrRetPtr, PtrParamertsPtr, Paramerts.Count());
+                    res = deleg(new IntPtr(DllClass.PtrClass), MethodName, PtrRetPtr, PtrParamertsPtr, Paramerts.Count());
                     // A result of 1 is treated as method not found. The same buffers are then
                     // reused to retry under the paired name. If both names fail, res stays 1 and
                     // null is returned.
                     if (res == 1) {
                         string altName = "";
                         foreach (var i in dublDriversMethods) {
-                            if (i[0] == MethodNаме) {
+                            if (i[0] == MethodName) {
                                 altName = i[1];
                                 break;
                             }
-                            if (i[1] == MethodNаме) {
+                            if (i[1] == MethodName) {
                                 altName = i[0];
                                 break;
                             }
@@ -159,7 +159,7 @@ namespace NordeTo
                     RetValue = null;
                 } else if (res == 2) {
                     throw new ArgumentException(
-                        $"Не правильное количество параметров в методе '{MethodNаме}' в dll '{NameDll},");
+                        $"Не правильное количество параметров в методе '{MethodName}' в dll '{NameDll},");
                 } else {
                     RetValue = null;
                 }

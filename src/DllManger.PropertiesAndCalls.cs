@@ -12,7 +12,7 @@ namespace NordeTo
 
         
         
-        public dynamic GetProperty(DllManger.DllClass DllClass, string PropNаме)
+        public dynamic GetProperty(DllManger.DllClass DllClass, string PropName)
         {
             object Value = null;
             // Locking on the DllClass instance serialises all property and name calls on one
@@ -56,7 +56,7 @@ namespace NordeTo
                         // The address of PtrVariant is passed, so the native GetPropVal can write
                         // a different variant pointer back into PtrVariant; the finally block then
                         // reads and frees whatever it ends up pointing to.
-                        Ret = runGetPropVal((IntPtr)DllClass.PtrClass, PropNаме, ptr2);
+                        Ret = runGetPropVal((IntPtr)DllClass.PtrClass, PropName, ptr2);
                     }
                     catch (Exception e1)
                     {
@@ -77,11 +77,11 @@ namespace NordeTo
                     }
                     else if (Ret == 1)
                     {
-                        throw new System.ArgumentException(String.Format("Свойство '{0}' не доступно для чтения в dll '{1},", PropNаме, this.NameDll));
+                        throw new System.ArgumentException(String.Format("Свойство '{0}' не доступно для чтения в dll '{1},", PropName, this.NameDll));
                     }
                     else if (Ret == 3)
                     {
-                        throw new System.ArgumentException(String.Format("Свойство '{0}' не удалось прочитать в dll '{1},", PropNаме, this.NameDll));
+                        throw new System.ArgumentException(String.Format("Свойство '{0}' не удалось прочитать в dll '{1},", PropName, this.NameDll));
                     }
                 }
                 // Return codes other than 0, 1 and 3 are not turned into errors, so the caller
@@ -100,7 +100,7 @@ namespace NordeTo
 
 
 
-        public void SetProperty(DllManger.DllClass DllClass, string PropNаме, Object Value)
+        public void SetProperty(DllManger.DllClass DllClass, string PropName, Object Value)
         {
             lock (DllClass)
             {
@@ -131,7 +131,7 @@ namespace NordeTo
                 {
                     try
                     {
-                        Ret = runSetPropVal((IntPtr)DllClass.PtrClass, PropNаме, PtrVariant);
+                        Ret = runSetPropVal((IntPtr)DllClass.PtrClass, PropName, PtrVariant);
                     }
                     catch (Exception e1)
                     {
@@ -156,11 +156,11 @@ namespace NordeTo
                     {
                         // Code 1 from SetPropVal raises the same read-access message that
                         // GetProperty uses.
-                        throw new System.ArgumentException(String.Format("Свойство '{0}' не доступно для чтения в dll '{1},", PropNаме, this.NameDll));
+                        throw new System.ArgumentException(String.Format("Свойство '{0}' не доступно для чтения в dll '{1},", PropName, this.NameDll));
                     }
                     else if (Ret == 3)
                     {
-                        throw new System.ArgumentException(String.Format("Свойство '{0}' не удалось прочитать в dll '{1},", PropNаме, this.NameDll));
+                        throw new System.ArgumentException(String.Format("Свойство '{0}' не удалось прочитать в dll '{1},", PropName, this.NameDll));
                     }
                 }
             }
@@ -213,12 +213,12 @@ namespace NordeTo
                     long LRet = pRet.ToInt64();
                     if (LRet != 0)
                     {
-                        string PropNаме = Marshal.PtrToStringUni(pRet);
+                        string PropName = Marshal.PtrToStringUni(pRet);
                         // The string is copied into managed memory first and the native buffer is
                         // released afterwards through the library's own FreeMemory, since it was
                         // allocated by that library.
                         FreeMemory(pRet);
-                        return PropNаме;
+                        return PropName;
                     }
                     return "null";
 
@@ -319,26 +319,26 @@ namespace NordeTo
         /// Dictionary form: the values go in as an ordered array and any by-ref results are copied
         /// back into the same dictionary.
         /// </summary>
-        public dynamic ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, System.Collections.Generic.Dictionary<string, object> oParams)
+        public dynamic ExecuteMethod(DllManger.DllClass DllClass, string MethodName, System.Collections.Generic.Dictionary<string, object> oParams)
         {
             object[] Params = CreateParams(oParams);
 
-            object Res = ExecuteMethod(DllClass, MethodNаме, ref Params);
+            object Res = ExecuteMethod(DllClass, MethodName, ref Params);
 
             UpackParams(oParams, Params);
             return Res;
         }
 
-        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме)
+        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodName)
         {
             object[] Params = new object[0];
-            return ExecuteMethod(DllClass, MethodNаме, ref Params);
+            return ExecuteMethod(DllClass, MethodName, ref Params);
         }
 
-        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodNаме, object Paramert1)
+        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodName, object Paramert1)
         {
             object[] Params = new object[1] { Paramert1 };
-            return ExecuteMethod(DllClass, MethodNаме, ref Params);
+            return ExecuteMethod(DllClass, MethodName, ref Params);
         }
 
         #endregion
