@@ -9,10 +9,10 @@ namespace NordeTo
     {
         /// <summary>
         /// Calls one method of a native driver object through its exported CallAsFunc entry.
-        /// Paramerts is passed by ref because the driver may write back into the array, and the
+        /// Parameters is passed by ref because the driver may write back into the array, and the
         /// caller sees the updated values after the call.
         /// </summary>
-        public unsafe object ExecuteMethod(DllClass DllClass, string MethodName, ref object[] Paramerts)
+        public unsafe object ExecuteMethod(DllClass DllClass, string MethodName, ref object[] Parameters)
         {
                         object RetValue = default(object);
             object ResRetValue = null;
@@ -79,7 +79,7 @@ namespace NordeTo
                 // Logs the call and each argument with its runtime type before the native call, so
                 // an entry exists even if the call then throws.
                 unit.NetLogs.AppendLine($"< function {MethodName} () :");
-                foreach (var i in Paramerts)
+                foreach (var i in Parameters)
                 {
                     if (i == null) unit.NetLogs.AppendLine("- null : null");
                     else unit.NetLogs.AppendLine("- " + i.GetType().Name + " : \"" + i.ToString() + "\"");
@@ -110,12 +110,12 @@ namespace NordeTo
                 // this method runs, which is why the native call and the read-back both happen
                 // inside this block.
                 var PtrRetPtr = new IntPtr(&RetPtr);
-                var ParamertsPtr = tVariantSetValue(Paramerts, autoClear, IntPtr.Zero, -1);
-                var PtrParamertsPtr = new IntPtr(&ParamertsPtr);
+                var ParametersPtr = tVariantSetValue(Parameters, autoClear, IntPtr.Zero, -1);
+                var PtrParametersPtr = new IntPtr(&ParametersPtr);
                 int res;
                 
                 try {
-                    res = deleg(new IntPtr(DllClass.PtrClass), MethodName, PtrRetPtr, PtrParamertsPtr, Paramerts.Count());
+                    res = deleg(new IntPtr(DllClass.PtrClass), MethodName, PtrRetPtr, PtrParametersPtr, Parameters.Count());
                     // A result of 1 is treated as method not found. The same buffers are then
                     // reused to retry under the paired name. If both names fail, res stays 1 and
                     // null is returned.
@@ -132,7 +132,7 @@ namespace NordeTo
                             }
                         }
                         if (altName != "") {
-                            res = deleg(new IntPtr(DllClass.PtrClass), altName, PtrRetPtr, PtrParamertsPtr, Paramerts.Count());
+                            res = deleg(new IntPtr(DllClass.PtrClass), altName, PtrRetPtr, PtrParametersPtr, Parameters.Count());
                         }
                     }
                 } 
@@ -142,12 +142,12 @@ namespace NordeTo
                 }
                 finally {
                     // Read-back and release run even when the call throws, so driver output is
-                    // copied into Paramerts and the native memory is freed on every path. The
+                    // copied into Parameters and the native memory is freed on every path. The
                     // parameter array is passed in as the template that the values are read into.
-                    Paramerts = (object[])tVariantGetValue(ParamertsPtr, autoClear, true, Paramerts);
+                    Parameters = (object[])tVariantGetValue(ParametersPtr, autoClear, true, Parameters);
                     ResRetValue = tVariantGetValue(RetPtr, autoClear, true, null);
                     FreetVariant(RetPtr);
-                    FreetVariant(ParamertsPtr);
+                    FreetVariant(ParametersPtr);
                 }
 
                 // 0 means success and the driver's return value is used. 2 means a wrong argument
@@ -170,7 +170,7 @@ namespace NordeTo
                     // changed by reference can be compared with the values logged before it.
                     if (RetValue == null) unit.NetLogs.AppendLine("> return: null");
                     else unit.NetLogs.AppendLine("> return: " + RetValue.GetType().Name + " : \"" + RetValue.ToString() + "\"");
-                    foreach (var i in Paramerts)
+                    foreach (var i in Parameters)
                     {
                         if (i == null) unit.NetLogs.AppendLine("- null : null");
                         else unit.NetLogs.AppendLine("- " + i.GetType().Name + " : \"" + i.ToString() + "\"");

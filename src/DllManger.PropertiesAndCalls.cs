@@ -169,7 +169,7 @@ namespace NordeTo
 
 
 
-        public string GetPropName(DllManger.DllClass DllClass, int NupProp)
+        public string GetPropName(DllManger.DllClass DllClass, int NumProp)
         {
             lock (DllClass)
             {
@@ -197,7 +197,7 @@ namespace NordeTo
                     IntPtr pRet;
                     try
                     {
-                        pRet = runGetPropName((IntPtr)DllClass.PtrClass, NupProp);
+                        pRet = runGetPropName((IntPtr)DllClass.PtrClass, NumProp);
                     }
                     catch (Exception e1)
                     {
@@ -244,7 +244,7 @@ namespace NordeTo
         /// Releases memory handed out by the loaded library; every native pointer returned by it
         /// must pass through here exactly once.
         /// </summary>
-        protected void FreeMemory(IntPtr pMemor)
+        protected void FreeMemory(IntPtr pMemory)
         {
             IntPtr ptr = GetProcAddress(this.ptrDll, "FreeMemory");
             if (ptr == IntPtr.Zero)
@@ -266,7 +266,7 @@ namespace NordeTo
 
             try
             {
-                runFreeMemory(pMemor);
+                runFreeMemory(pMemory);
             }
             catch (Exception e1)
             {
@@ -283,35 +283,35 @@ namespace NordeTo
         }
 
         /// <summary>
-        /// The order of the array follows the dictionary's enumeration order, which UpackParams
+        /// The order of the array follows the dictionary's enumeration order, which UnpackParams
         /// relies on to map the values back to their keys.
         /// </summary>
         protected object[] CreateParams(System.Collections.Generic.Dictionary<string, object> oParams)
         {
             object[] Params = new object[oParams.Count()];
 
-            int ppp = 0;
+            int i = 0;
             foreach (var item in oParams)
             {
-                Params[ppp] = oParams[item.Key];
-                ppp++;
+                Params[i] = oParams[item.Key];
+                i++;
             }
             return Params;
         }
 
         /// <summary>
         /// Writes the values back by position, so Params must not be longer than the dictionary, or
-        /// indexing oParamsKay throws.
+        /// indexing oParamsKeys throws.
         /// </summary>
-        protected void UpackParams(System.Collections.Generic.Dictionary<string, object> oParams, object[] Params)
+        protected void UnpackParams(System.Collections.Generic.Dictionary<string, object> oParams, object[] Params)
         {
 
-            int ppp = 0;
-            var oParamsKay = oParams.Keys.ToList();
+            int i = 0;
+            var oParamsKeys = oParams.Keys.ToList();
             foreach (var item in Params)
             {
-                oParams[oParamsKay[ppp]] = Params[ppp];
-                ppp++;
+                oParams[oParamsKeys[i]] = Params[i];
+                i++;
             }
         }
 
@@ -325,7 +325,7 @@ namespace NordeTo
 
             object Res = ExecuteMethod(DllClass, MethodName, ref Params);
 
-            UpackParams(oParams, Params);
+            UnpackParams(oParams, Params);
             return Res;
         }
 
@@ -335,9 +335,9 @@ namespace NordeTo
             return ExecuteMethod(DllClass, MethodName, ref Params);
         }
 
-        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodName, object Paramert1)
+        public object ExecuteMethod(DllManger.DllClass DllClass, string MethodName, object Parameter)
         {
-            object[] Params = new object[1] { Paramert1 };
+            object[] Params = new object[1] { Parameter };
             return ExecuteMethod(DllClass, MethodName, ref Params);
         }
 

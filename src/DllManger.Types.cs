@@ -25,7 +25,7 @@ namespace NordeTo
             /// <summary>
             /// порядковый номер
             /// </summary>
-            public int Numer { get; set; } = 0;
+            public int Number { get; set; } = 0;
             /// <summary>
             /// Тип COM-объекта
             /// </summary>
@@ -41,7 +41,7 @@ namespace NordeTo
             /// <summary>
             /// Загружена ли Dll 
             /// </summary>
-            public bool IsLosd { get; set; } = false;
+            public bool IsLoaded { get; set; } = false;
             /// <summary>
             /// Количество гружиков
             /// </summary>

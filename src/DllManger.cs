@@ -175,12 +175,12 @@ namespace NordeTo
 				else
 				{
 					Dll = new Dll();
-					Dll.Numer = SettDr.NumDevice;
+					Dll.Number = SettDr.NumDevice;
 					ListDll.Add(SettDr.NumDevice, Dll);
 				}
 				// A driver already loaded is reused, so InitL runs once per device number until
 				// FreeDll.
-				if (Dll.IsLosd) return Dll;
+				if (Dll.IsLoaded) return Dll;
 				// An empty driver name means no driver file; Hi then stays 0, which is accepted
 				// only when the device type is not Native.
 				string DllName = SettDr.TypeDevice.NameDll == "" ? "" : @"Dll/" + SettDr.TypeDevice.NameDll;
@@ -212,7 +212,7 @@ namespace NordeTo
 				// Hi is the handle the manager library returned for the driver; all later calls
 				// for this driver pass it back.
 				Dll.Hi = Hi;
-				Dll.IsLosd = true;
+				Dll.IsLoaded = true;
 			}
 			return Dll;
 		}
@@ -245,8 +245,8 @@ namespace NordeTo
 				{
 					throw (new ArgumentException(string.Format("Ошибка вызова функции '{0}' в dll '{1}, Error # {2}.", "FreeAssembly", NameDll, ex.Message)));
 				}
-				Dll.IsLosd = false;
-				lock (ListDll) ListDll.Remove(Dll.Numer);
+				Dll.IsLoaded = false;
+				lock (ListDll) ListDll.Remove(Dll.Number);
 			}
 			return true;
 		}
@@ -305,7 +305,7 @@ namespace NordeTo
 						Result.Dll.ListDllClass.Remove(Result.ClassId);
 						// On an exception the driver is unloaded too when it has no other objects,
 						// so a failed first creation does not leave it loaded.
-						if (Result.Dll.NumClass == 0 && Result.Dll.IsLosd) FreeDll(Result.Dll);
+						if (Result.Dll.NumClass == 0 && Result.Dll.IsLoaded) FreeDll(Result.Dll);
 						throw (new ArgumentException(string.Format("Ошибка вызова функции '{0}' в dll '{1}, Error # {2}.", "GetClassObjectDll", NameDll, ex.Message)));
 					}
 					if (Cls == 0)

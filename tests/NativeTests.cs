@@ -23,16 +23,16 @@ namespace UnitServer.Tests
         /// <summary>A driver object registered with Global.DllManger as the manager library would see it.</summary>
         static DllManger.DllClass Register(int ClassId)
         {
-            DllManger.Dll Dll = new DllManger.Dll { Numer = 900 + ClassId };
+            DllManger.Dll Dll = new DllManger.Dll { Number = 900 + ClassId };
             DllManger.DllClass Class = new DllManger.DllClass { ClassId = ClassId, Dll = Dll };
             Dll.ListDllClass[ClassId] = Class;
-            lock (Global.DllManger.ListDll) Global.DllManger.ListDll[Dll.Numer] = Dll;
+            lock (Global.DllManger.ListDll) Global.DllManger.ListDll[Dll.Number] = Dll;
             return Class;
         }
 
         static void Unregister(DllManger.DllClass Class)
         {
-            lock (Global.DllManger.ListDll) Global.DllManger.ListDll.Remove(Class.Dll.Numer);
+            lock (Global.DllManger.ListDll) Global.DllManger.ListDll.Remove(Class.Dll.Number);
         }
 
         static bool WithStrings(Func<IntPtr[], bool> Call, params string[] Texts)
