@@ -38,9 +38,9 @@ namespace NordeTo
             object[] Param = new object[] { "" };
             // The driver returns the device handle through the by-ref array, so Param[0] is only
             // meaningful after a successful Open.
-            dynamic Dt1 = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, null, "Ошибка открытия устройства", true)) return false;
+            if (CheckError(Result, null, "Ошибка открытия устройства", true)) return false;
             DeviceID = (string)Param[0];
 
             // The driver writes its outputs back into this dictionary. Each output key must
@@ -48,8 +48,8 @@ namespace NordeTo
             // afterwards.
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID }, { "LineLength", 0 } };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetLineLength", Param1);
-            if (CheckError(Dt1, null, "Ошибка получения ширины строки", true)) return false;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "GetLineLength", Param1);
+            if (CheckError(Result, null, "Ошибка получения ширины строки", true)) return false;
             // Every text line sent to the printer is fitted to this width, so it must be set
             // before any receipt is built.
             Kkm.PrintingWidth = (int)Param1["LineLength"];
@@ -74,9 +74,9 @@ namespace NordeTo
             WriteParametsToUnits();
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
 
@@ -164,7 +164,7 @@ namespace NordeTo
                 // the correction receipt uses.
                 Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID }, { "CheckCorrectionPackage", XMLStr } };
 
-                Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "PrintTextDocument", Param1);
+                Result =  Global.DllManger.ExecuteMethod(DllClass, "PrintTextDocument", Param1);
             }
             else
             if (DataCommand.TypeCheck == 0 || DataCommand.TypeCheck == 1 || DataCommand.TypeCheck == 10 || DataCommand.TypeCheck == 11) //Чек приход // Чек расход
@@ -388,7 +388,7 @@ namespace NordeTo
                                                             {"CheckNumber",0 }, {"SessionNumber",0 },{"FiscalSign","" },
                                                             {"AddressSiteInspections","" }   };
 
-                Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "ProcessCheck", Param1);
+                Result =  Global.DllManger.ExecuteMethod(DllClass, "ProcessCheck", Param1);
             }
             else //Коррекция прихода // Коррекция расхода
             {
@@ -442,10 +442,10 @@ namespace NordeTo
                                                             {"CheckNumber",0 }, {"SessionNumber",0 },{"FiscalSign","" },
                                                             {"AddressSiteInspections","" }   };
 
-                Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "ProcessCorrectionCheck", Param1);
+                Result =  Global.DllManger.ExecuteMethod(DllClass, "ProcessCorrectionCheck", Param1);
             }
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка регистрации чека", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка регистрации чека", true)) return;
 
             // Output values are read only for fiscal documents. The text document call does not
             // return these keys.
@@ -482,9 +482,9 @@ namespace NordeTo
             WriteParametsToUnits();
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
@@ -492,8 +492,8 @@ namespace NordeTo
                                                                                    { "SessionNumber", 0},
                                                                                    {"DocumentNumber",0 }   };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "OpenShift", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия смены", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "OpenShift", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка открытия смены", true)) return;
             // These values are read from the dictionary after the call, because the driver returns
             // its results there and not in the return value.
             RezultCommand.SessionNumber = Param1["SessionNumber"];
@@ -513,9 +513,9 @@ namespace NordeTo
 
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
@@ -523,8 +523,8 @@ namespace NordeTo
                                                                                    { "SessionNumber", 0},
                                                                                    {"DocumentNumber",0 }   };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "CloseShift", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка закрытия смены", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "CloseShift", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка закрытия смены", true)) return;
             RezultCommand.SessionNumber = Param1["SessionNumber"];
             RezultCommand.CheckNumber = Param1["DocumentNumber"];
 
@@ -547,15 +547,15 @@ namespace NordeTo
 
             WriteParametsToUnits();
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Подключить", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Подключить", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства")) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства")) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID } };
 
-             Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "НапечататьОтчетБезГашения", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка печати X отчета")) return;
+             Result =  Global.DllManger.ExecuteMethod(DllClass, "НапечататьОтчетБезГашения", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка печати X отчета")) return;
              Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
         }
@@ -568,15 +568,15 @@ namespace NordeTo
             if (!IsInit) InitDevice();
             WriteParametsToUnits();
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID } };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "ReportCurrentStatusOfSettlements", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка печати отчета", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "ReportCurrentStatusOfSettlements", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка печати отчета", true)) return;
              Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
         }
@@ -586,15 +586,15 @@ namespace NordeTo
             if (!IsInit) InitDevice();
             WriteParametsToUnits();
             object[] Param = new object[] { "" };
-            dynamic Dt1 = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID } };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "OpenCashDrawer", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия денежного ящика", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "OpenCashDrawer", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка открытия денежного ящика", true)) return;
              Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
         }
@@ -609,16 +609,16 @@ namespace NordeTo
             if (!IsInit) InitDevice();
             WriteParametsToUnits();
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                                                                                    { "Amount", (double)DataCommand.Amount} };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "CashInOutcome", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка печати чека внесения", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "CashInOutcome", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка печати чека внесения", true)) return;
              Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
         }
@@ -628,16 +628,16 @@ namespace NordeTo
             if (!IsInit) InitDevice();
             WriteParametsToUnits();
             object[] Param = new object[] { "" };
-            dynamic Dt1 = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result = Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                                                                                    { "Amount", (double)-DataCommand.Amount} };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "CashInOutcome", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка печати чека выемки", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "CashInOutcome", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка печати чека выемки", true)) return;
              Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
         }
@@ -652,15 +652,15 @@ namespace NordeTo
             WriteParametsToUnits();
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID }, { "LineLength", 0 } };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetLineLength", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка получения ширины строки", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "GetLineLength", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка получения ширины строки", true)) return;
             RezultCommand.LineLength = (int)Param1["LineLength"];
 
 
@@ -681,18 +681,18 @@ namespace NordeTo
 
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                 { "CheckNumber",0 }, {"SessionNumber",0 }, {"SessionState",0 }, {"StatusParameters","" }   };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
             // Failure here is reported with no result object, so RezultCommand keeps whatever it
             // had and only the early return marks it.
-            if (CheckError(Dt1, null, "Ошибка получения данных ККТ", true)) return;
+            if (CheckError(Result, null, "Ошибка получения данных ККТ", true)) return;
             // The base fills its part of the result before this method overwrites the check
             // number, the session number and the session state from the driver.
             base.GetDataKKT(DataCommand, RezultCommand);
@@ -799,9 +799,9 @@ namespace NordeTo
 
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, RezultCommand, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, RezultCommand, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
@@ -809,8 +809,8 @@ namespace NordeTo
                                                                                    { "CashierName", DataCommand.CashierName },
                                                                                    { "ParametersFiscal", xmlParameters }};
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "OperationFN", Param1);
-            if (CheckError(Dt1, RezultCommand, "Ошибка регистрации", true)) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "OperationFN", Param1);
+            if (CheckError(Result, RezultCommand, "Ошибка регистрации", true)) return;
 
             Global.DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
             RezultCommand.Status = ExecuteStatus.Ok;
@@ -827,16 +827,16 @@ namespace NordeTo
             WriteParametsToUnits();
 
             object[] Param = new object[] { "" };
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "Open", ref Param);
 
-            if (CheckError(Dt1, null, "Ошибка открытия устройства", true)) return;
+            if (CheckError(Result, null, "Ошибка открытия устройства", true)) return;
             DeviceID = (string)Param[0];
 
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                 { "TableParametersKKT", "" }};
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetDataKKT", Param1);
-            if (CheckError(Dt1, null, "Ошибка получения данных ККТ")) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "GetDataKKT", Param1);
+            if (CheckError(Result, null, "Ошибка получения данных ККТ")) return;
 
             // Every string attribute that is missing from the XML stays "" because of the field
             // initializers, so the Trim calls below do not hit null.
@@ -876,8 +876,8 @@ namespace NordeTo
             Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                 { "CheckNumber",0 }, {"SessionNumber",0 }, {"SessionState",0 }, {"StatusParameters","" }   };
 
-            Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
-            if (CheckError(Dt1, null, "Ошибка получения данных ККТ")) return;
+            Result =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
+            if (CheckError(Result, null, "Ошибка получения данных ККТ")) return;
             SessionOpen = Param1["SessionState"];
 
             tStatusParameters TableStatusParameters = (tStatusParameters)SetXML((string)Param1["StatusParameters"], typeof(tStatusParameters), "StatusParameters");
@@ -909,8 +909,8 @@ namespace NordeTo
             Dictionary<string, dynamic> Param1 = new Dictionary<string, dynamic>() { { "DeviceID", DeviceID },
                 { "CheckNumber",0 }, {"SessionNumber",0 }, {"SessionState",0 }, {"StatusParameters","" }   };
 
-            dynamic Dt1 =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
-            if (CheckError(Dt1, null, "Ошибка получения данных ККТ", true)) return;
+            dynamic Result =  Global.DllManger.ExecuteMethod(DllClass, "GetCurrentStatus", Param1);
+            if (CheckError(Result, null, "Ошибка получения данных ККТ", true)) return;
             if (IsSessionNumber) RezultCommand.SessionNumber = Param1["SessionNumber"];
             if (IsCheckNumber) RezultCommand.CheckNumber = Param1["CheckNumber"];
         }
