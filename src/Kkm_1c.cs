@@ -142,7 +142,7 @@ namespace NordeTo
 			if (CheckError(Result, RezultCommand, "Ошибка закрытия чека")) return;
 			// The result of Close is not checked. Status is set to Ok once CloseCheck has
 			// succeeded.
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)this.DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", this.DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -165,7 +165,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "OpenShift", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка открытия смены")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -188,7 +188,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "PrintZReport", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка печати Z отчета")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -213,7 +213,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "НапечататьОтчетБезГашения", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка печати X отчета")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -234,7 +234,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "OpenCashDrawer", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка открытия денежного ящика")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -258,7 +258,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "CashInOutcome", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка печати чека внесения")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -282,7 +282,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "CashInOutcome", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка печати чека выемки")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -309,7 +309,7 @@ namespace NordeTo
 			// query.
 			Kkm.PrintingWidth = RezultCommand.LineLength;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
@@ -376,7 +376,7 @@ namespace NordeTo
 			Result = DllManger.ExecuteMethod(DllClass, "CloseDocument", DataOut);
 			if (CheckError(Result, RezultCommand, "Ошибка закрытия чека")) return;
 
-			Result = DllManger.ExecuteMethod(DllClass, "Close", (object)DeviceID);
+			Result = DllManger.ExecuteMethod(DllClass, "Close", DeviceID);
 			RezultCommand.Status = ExecuteStatus.Ok;
 		}
 
