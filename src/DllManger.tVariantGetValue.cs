@@ -40,11 +40,6 @@ namespace NordeTo
                 // The type code sits 44 bytes into each block, after the payload.
                 var vt = System.Runtime.InteropServices.Marshal.ReadInt16(new IntPtr(CurPtr.ToInt64() + 44));
 
-                if (TParams != null && TParams.GetType() == typeof(object[]) && TParams[j] != null)
-                {
-                    Type ParamType = TParams[j].GetType();
-                }
-
                 dynamic Result = null;
 
                 switch (vt)

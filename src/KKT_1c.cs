@@ -707,7 +707,6 @@ namespace NordeTo
             // an empty date string.
             tStatusParameters TableStatusParameters = (tStatusParameters)SetXML((string)Param1["StatusParameters"], typeof(tStatusParameters), "StatusParameters");
             Kkm.OFD_NumErrorDoc = TableStatusParameters.BacklogDocumentsCounter;
-            Kkm.OFD_NumErrorDoc = TableStatusParameters.BacklogDocumentsCounter;
             try
             {
                 // An empty or malformed date falls into the catch and becomes DateTime 0, which is
