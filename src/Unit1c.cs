@@ -42,45 +42,45 @@ namespace NordeTo
 
             dynamic Rez;
 
-            string Com = "";
+            string EquipmentType = "";
             // Device types outside this list leave EquipmentType as an empty string.
             switch (SettDr.TypeDevice.Type)
             {
                 case TypeDevice.enType.СканерШтрихкода:
-                    Com = "СканерШтрихкода";
+                    EquipmentType = "СканерШтрихкода";
                     break;
                 case TypeDevice.enType.СчитывательМагнитныхКарт:
-                    Com = "СчитывательМагнитныхКарт";
+                    EquipmentType = "СчитывательМагнитныхКарт";
                     break;
                 case TypeDevice.enType.ФискальныйРегистратор:
-                    Com = "ФискальныйРегистратор";
+                    EquipmentType = "ФискальныйРегистратор";
                     break;
                 case TypeDevice.enType.ПринтерЧеков:
-                    Com = "ПринтерЧеков";
+                    EquipmentType = "ПринтерЧеков";
                     break;
                 case TypeDevice.enType.ПринтерЭтикеток:
-                    Com = "ПринтерЭтикеток";
+                    EquipmentType = "ПринтерЭтикеток";
                     break;
                 case TypeDevice.enType.ДисплейПокупателя:
-                    Com = "ДисплейПокупателя";
+                    EquipmentType = "ДисплейПокупателя";
                     break;
                 case TypeDevice.enType.ТерминалСбораДанных:
-                    Com = "ТерминалСбораДанных";
+                    EquipmentType = "ТерминалСбораДанных";
                     break;
                 case TypeDevice.enType.ЭквайринговыйТерминал:
-                    Com = "ЭквайринговыйТерминал";
+                    EquipmentType = "ЭквайринговыйТерминал";
                     break;
                 case TypeDevice.enType.ЭлектронныеВесы:
-                    Com = "ЭлектронныеВесы";
+                    EquipmentType = "ЭлектронныеВесы";
                     break;
                 case TypeDevice.enType.ВесыСПечатьюЭтикеток:
-                    Com = "ВесыСПечатьюЭтикеток";
+                    EquipmentType = "ВесыСПечатьюЭтикеток";
                     break;
             }
             lock (UnitParamets)
             {
                 // UnitParamets is locked here because other threads may use it.
-                UnitParamets.Add("EquipmentType", Com);
+                UnitParamets.Add("EquipmentType", EquipmentType);
             }
 
             UnitVersion = DllManger.ExecuteMethod(DllClass, "GetVersion");
