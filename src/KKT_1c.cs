@@ -145,7 +145,7 @@ namespace NordeTo
                             tDocument.tPosition Position = new tDocument.tPosition();
                             Position.TextString = new tDocument.tPosition.tTextString();
                             // Text is fitted to the line width read at initialization.
-                            Position.TextString.Text = GetPringString(CS.PrintText.Text, Kkm.PrintingWidth);
+                            Position.TextString.Text = GetPrintString(CS.PrintText.Text, Kkm.PrintingWidth);
 
                             TableDocument.Positions[CountString++] = (Position);
                         }
@@ -354,7 +354,7 @@ namespace NordeTo
                         {
                             tCheckPackage.tPosition Position = new tCheckPackage.tPosition();
                             Position.TextString = new tCheckPackage.tPosition.tTextString();
-                            Position.TextString.Text = GetPringString(CS.PrintText.Text, Kkm.PrintingWidth);
+                            Position.TextString.Text = GetPrintString(CS.PrintText.Text, Kkm.PrintingWidth);
 
                             TableCheckPackage.Positions[CountString++] = (Position);
                         }

@@ -94,7 +94,7 @@ namespace NordeTo
 						// Text is fitted to the cached print width. For example, with a width of
 						// 32 the string is formatted for 32 characters.
 						DataOut = new Dictionary<string, dynamic>() { { "DeviceID", this.DeviceID },
-                                                        { "TextString", GetPringString(CheckString.PrintText.Text, Kkm.PrintingWidth) } };
+                                                        { "TextString", GetPrintString(CheckString.PrintText.Text, Kkm.PrintingWidth) } };
 						Result = DllManger.ExecuteMethod(DllClass, "PrintNonFiscalString", DataOut);
 						if (CheckError(Result, RezultCommand, "Ошибка печати не фискальной строки")) return;
 					}

@@ -150,7 +150,7 @@ namespace NordeTo
         /// <summary>
         /// Строка для печати шириной Width: каждая строка текста переносится по словам, перенесенные строки дополняются пробелами до Width
         /// </summary>
-        public static string GetPringString(string Text, int Width)
+        public static string GetPrintString(string Text, int Width)
         {
             Text = Text ?? "";
             if (Width <= 0) return Text;

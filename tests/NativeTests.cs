@@ -272,11 +272,11 @@ namespace UnitServer.Tests
         [Fact]
         public void TextIsFittedToTheLineWidth()
         {
-            Assert.Equal("Итого: 100", Unit.GetPringString("Итого: 100", 32));
-            Assert.Equal("Молоко    пастеризованное", Unit.GetPringString("Молоко пастеризованное", 10).Substring(0, 25));
-            string Long = Unit.GetPringString("1234567890123 конец", 5);
+            Assert.Equal("Итого: 100", Unit.GetPrintString("Итого: 100", 32));
+            Assert.Equal("Молоко    пастеризованное", Unit.GetPrintString("Молоко пастеризованное", 10).Substring(0, 25));
+            string Long = Unit.GetPrintString("1234567890123 конец", 5);
             Assert.Equal(new[] { "12345", "67890", "123  ", "конец" }, Enumerable.Range(0, 4).Select(i => Long.Substring(i * 5, 5)));
-            Assert.Equal("", Unit.GetPringString(null, 10));
+            Assert.Equal("", Unit.GetPrintString(null, 10));
         }
 
         [Fact]
