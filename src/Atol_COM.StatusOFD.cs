@@ -17,10 +17,10 @@ namespace NordeTo
     {
         /// <summary>
         /// Reads storage and operator status into Kkm; Full adds the registration report, and
-        /// ReadInfoGer adds registration date and document numbers. Any exception clears
+        /// ReadInfoReg adds registration date and document numbers. Any exception clears
         /// OfdStatusFullRead, so the next Full call repeats the long read.
         /// </summary>
-        public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
+        public override void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false)
         {
             // Only NewModel devices are queried; for others every Kkm field keeps its previous
             // value.
@@ -497,7 +497,7 @@ namespace NordeTo
                 }
 
 
-                if (ReadInfoGer)
+                if (ReadInfoReg)
                 { 
                     try
                     {

@@ -820,7 +820,7 @@ namespace NordeTo
         /// and marks the fiscal data as read only when both driver calls succeed. NoInit lets
         /// InitDevice call this before IsInit is set.
         /// </summary>
-        public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
+        public override void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false)
         {
             if (!IsInit && !NoInit) InitDevice();
             WriteParametsToUnits();

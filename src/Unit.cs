@@ -144,7 +144,7 @@ namespace NordeTo
         public virtual void KkmRegOfd(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void PrintDocument(DataCommand DataCommand, RezultCommandKKm RezultCommand) { NotSupported(RezultCommand); }
         public virtual void GetCheckAndSession(RezultCommandKKm RezultCommand, bool IsSessionNumber = true, bool IsCheckNumber = true) { }
-        public virtual void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false) { }
+        public virtual void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false) { }
 
         // Сканер, весы, дисплей, ТСД, эквайринг, принтер этикеток
         public virtual void GetBarcode(DataCommand DataCommand, RezultCommandBarCode RezultCommand) { NotSupported(RezultCommand); }
