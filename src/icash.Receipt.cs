@@ -15,15 +15,15 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostReceipt(HttpRequest Request, string UnitPassword, bool Correction)
         {
-            RezReceipt agr = new RezReceipt();
+            RezReceipt arg = new RezReceipt();
             Unit.DataCommand dataCommand;
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezReceipt>(s);
-                dataCommand = ReceiptCommand(agr, Correction);
+                arg = JsonConvert.DeserializeObject<RezReceipt>(s);
+                dataCommand = ReceiptCommand(arg, Correction);
             }
             catch (Exception exc)
             {
@@ -55,7 +55,7 @@ namespace NordeTo
                 rezReceipt.ok = true;
                 rezReceipt.document_number = r.CheckNumber;
                 rezReceipt.data.T1038 = r.SessionNumber;
-                rezReceipt.data.T1054 = agr.T1054;
+                rezReceipt.data.T1054 = arg.T1054;
                 Dictionary<string, string> QrDic = new Dictionary<string, string>();
                 foreach (string Param in (r.QRCode ?? "").Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
                 {
@@ -86,46 +86,46 @@ namespace NordeTo
         /// RegisterCheck command from the receipt tags. T1054 1..4 (income, income return, expense,
         /// expense return) gives TypeCheck 0, 1, 10, 11, or for a correction 2, 12, 3, 13.
         /// </summary>
-        static Unit.DataCommand ReceiptCommand(RezReceipt agr, bool Correction)
+        static Unit.DataCommand ReceiptCommand(RezReceipt arg, bool Correction)
         {
             Unit.DataCommand dc = new Unit.DataCommand();
             dc.Command = "RegisterCheck";
             dc.IsFiscalCheck = true;
             int[] Types = Correction ? new[] { 2, 12, 3, 13 } : new[] { 0, 1, 10, 11 };
-            if (agr.T1054 < 1 || agr.T1054 > 4) throw new ArgumentException("Неверный тип расчета (1054): " + agr.T1054);
-            dc.TypeCheck = Types[agr.T1054 - 1];
-            dc.TaxVariant = agr.T1055.ToString();
-            dc.CashierName = agr.T1021;
-            dc.CashierVATIN = agr.T1203;
-            dc.ClientAddress = agr.T1008;
-            dc.ClientInfo = agr.T1227;
-            dc.ClientINN = agr.T1228;
-            dc.SenderEmail = agr.T1075 as string ?? "";
-            dc.PlaceMarket = agr.T1074 as string ?? "";
-            if (agr.T1084 != null) dc.UserAttribute = new Unit.DataCommand.UserAttributeType { Name = agr.T1084.T1085, Value = agr.T1084.T1086 };
-            if (agr.T1057 != null && agr.T1057.Count > 0) dc.AgentSign = agr.T1057[0];
-            if (agr.T1026 != "" || agr.T1005 != "" || agr.T1016 != "" || agr.T1044 != "")
-                dc.AgentData = new Unit.DataCommand.AgentDataType { PayingAgentOperation = agr.T1044, MoneyTransferOperatorName = agr.T1026, MoneyTransferOperatorAddress = agr.T1005, MoneyTransferOperatorVATIN = agr.T1016 };
-            if (agr.T1192 != "") dc.PurveyorData = new Unit.DataCommand.PurveyorDataType { PurveyorPhone = agr.T1192 };
+            if (arg.T1054 < 1 || arg.T1054 > 4) throw new ArgumentException("Неверный тип расчета (1054): " + arg.T1054);
+            dc.TypeCheck = Types[arg.T1054 - 1];
+            dc.TaxVariant = arg.T1055.ToString();
+            dc.CashierName = arg.T1021;
+            dc.CashierVATIN = arg.T1203;
+            dc.ClientAddress = arg.T1008;
+            dc.ClientInfo = arg.T1227;
+            dc.ClientINN = arg.T1228;
+            dc.SenderEmail = arg.T1075 as string ?? "";
+            dc.PlaceMarket = arg.T1074 as string ?? "";
+            if (arg.T1084 != null) dc.UserAttribute = new Unit.DataCommand.UserAttributeType { Name = arg.T1084.T1085, Value = arg.T1084.T1086 };
+            if (arg.T1057 != null && arg.T1057.Count > 0) dc.AgentSign = arg.T1057[0];
+            if (arg.T1026 != "" || arg.T1005 != "" || arg.T1016 != "" || arg.T1044 != "")
+                dc.AgentData = new Unit.DataCommand.AgentDataType { PayingAgentOperation = arg.T1044, MoneyTransferOperatorName = arg.T1026, MoneyTransferOperatorAddress = arg.T1005, MoneyTransferOperatorVATIN = arg.T1016 };
+            if (arg.T1192 != "") dc.PurveyorData = new Unit.DataCommand.PurveyorDataType { PurveyorPhone = arg.T1192 };
 
-            dc.Cash = agr.T1031;
-            dc.ElectronicPayment = agr.T1081;
-            dc.AdvancePayment = agr.T1215;
-            dc.Credit = agr.T1216;
-            dc.CashProvision = agr.T1217;
-            dc.Amount = agr.T1031 + agr.T1081 + agr.T1215 + agr.T1216 + agr.T1217;
+            dc.Cash = arg.T1031;
+            dc.ElectronicPayment = arg.T1081;
+            dc.AdvancePayment = arg.T1215;
+            dc.Credit = arg.T1216;
+            dc.CashProvision = arg.T1217;
+            dc.Amount = arg.T1031 + arg.T1081 + arg.T1215 + arg.T1216 + arg.T1217;
 
             if (Correction)
             {
-                if (agr.T1173 != null && int.TryParse(agr.T1173.ToString(), out int CorrectionType)) dc.CorrectionType = CorrectionType;
-                if (agr.T1174 != null)
+                if (arg.T1173 != null && int.TryParse(arg.T1173.ToString(), out int CorrectionType)) dc.CorrectionType = CorrectionType;
+                if (arg.T1174 != null)
                 {
-                    dc.CorrectionBaseDate = agr.T1174.T1178;
-                    dc.CorrectionBaseNumber = agr.T1174.T1179;
+                    dc.CorrectionBaseDate = arg.T1174.T1178;
+                    dc.CorrectionBaseNumber = arg.T1174.T1179;
                 }
             }
 
-            dc.CheckStrings = (agr.T1059 ?? new List<RezReceipt.tT1059>()).Select(Item => new Unit.DataCommand.CheckString { Register = ReceiptLine(Item) }).ToArray();
+            dc.CheckStrings = (arg.T1059 ?? new List<RezReceipt.tT1059>()).Select(Item => new Unit.DataCommand.CheckString { Register = ReceiptLine(Item) }).ToArray();
             return dc;
         }
 

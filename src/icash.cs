@@ -177,7 +177,7 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostSettings(HttpRequest Request, string UnitPassword)
         {
-            RezGetSettings agr = new RezGetSettings();
+            RezGetSettings arg = new RezGetSettings();
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
@@ -185,7 +185,7 @@ namespace NordeTo
             {
                 // JsGs keeps the untrimmed body, and that is what goes into the error log and
                 // command log.
-                agr = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -222,8 +222,8 @@ namespace NordeTo
             dataPost.IdCommand = Guid.NewGuid().ToString();
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             typeRegKkmOfd.Command = "ChangeOFD";
-            typeRegKkmOfd.UrlServerOfd = agr.ofdHost;
-            typeRegKkmOfd.PortServerOfd = agr.ofdPort.ToString();
+            typeRegKkmOfd.UrlServerOfd = arg.ofdHost;
+            typeRegKkmOfd.PortServerOfd = arg.ofdPort.ToString();
             typeRegKkmOfd.NameOFD = r.Info.NameOFD;
             typeRegKkmOfd.UrlOfd = r.Info.UrlOfd;
             typeRegKkmOfd.InnOfd = r.Info.InnOfd;
@@ -267,13 +267,13 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostRegister(HttpRequest Request, string UnitPassword)
         {
-            RezPostRegister agr = new RezPostRegister();
+            RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -307,52 +307,52 @@ namespace NordeTo
             dataPost.Command = "KkmRegOfd";
             dataPost.NumDevice = NumDevice;
             dataPost.IdCommand = Guid.NewGuid().ToString();
-            dataPost.CashierName = agr.T1021;
-            dataPost.CashierVATIN = agr.T1203;
+            dataPost.CashierName = arg.T1021;
+            dataPost.CashierVATIN = arg.T1203;
 
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             // T1101 picks the registration kind: below 1 is Open, then 1 to 4 are ChangeFN,
             // ChangeOFD, ChangeOrganization and ChangeKkm. Values above 4 set no Command.
-            if (agr.T1101 < 1) typeRegKkmOfd.Command = "Open";           // Регистрация нового KKM  Open (Open)
-            else if (agr.T1101 == 1) typeRegKkmOfd.Command = "ChangeFN"; // Замена ФН               ChangeFN(Замена ФН)
-            else if (agr.T1101 == 2) typeRegKkmOfd.Command = "ChangeOFD"; // Смена ОФД               ChangeOFD (Смена ОФД)
-            else if (agr.T1101 == 3) typeRegKkmOfd.Command = "ChangeOrganization";  // Перерегистрация организации
-            else if (agr.T1101 == 4) typeRegKkmOfd.Command = "ChangeKkm";      // Смена исполнения ККТ    ChangeKkm (Смена исполнения ККТ)
+            if (arg.T1101 < 1) typeRegKkmOfd.Command = "Open";           // Регистрация нового KKM  Open (Open)
+            else if (arg.T1101 == 1) typeRegKkmOfd.Command = "ChangeFN"; // Замена ФН               ChangeFN(Замена ФН)
+            else if (arg.T1101 == 2) typeRegKkmOfd.Command = "ChangeOFD"; // Смена ОФД               ChangeOFD (Смена ОФД)
+            else if (arg.T1101 == 3) typeRegKkmOfd.Command = "ChangeOrganization";  // Перерегистрация организации
+            else if (arg.T1101 == 4) typeRegKkmOfd.Command = "ChangeKkm";      // Смена исполнения ККТ    ChangeKkm (Смена исполнения ККТ)
 
-            typeRegKkmOfd.NameOrganization = agr.T1048;
-            typeRegKkmOfd.InnOrganization = agr.T1018;
-            typeRegKkmOfd.AddressSettle = agr.T1009;
-            typeRegKkmOfd.PlaceSettle = agr.T1187;
-            typeRegKkmOfd.SenderEmail = agr.T1117;
+            typeRegKkmOfd.NameOrganization = arg.T1048;
+            typeRegKkmOfd.InnOrganization = arg.T1018;
+            typeRegKkmOfd.AddressSettle = arg.T1009;
+            typeRegKkmOfd.PlaceSettle = arg.T1187;
+            typeRegKkmOfd.SenderEmail = arg.T1117;
 
             typeRegKkmOfd.TaxVariant = "";
             // Each client value is decreased by one and joined with commas. Example: [1, 3]
             // becomes "0,2". An empty list leaves an empty string.
-            foreach (Int32 Ta in agr.T1062) typeRegKkmOfd.TaxVariant += (typeRegKkmOfd.TaxVariant == "" ? "" : ",") + (Ta - 1).ToString();
+            foreach (Int32 Ta in arg.T1062) typeRegKkmOfd.TaxVariant += (typeRegKkmOfd.TaxVariant == "" ? "" : ",") + (Ta - 1).ToString();
 
-            typeRegKkmOfd.RegNumber = agr.T1037;
+            typeRegKkmOfd.RegNumber = arg.T1037;
             // The OFD server host, port and URL are taken from the device, not from the request.
             // Registration therefore keeps the server settings made through PostSettings.
             typeRegKkmOfd.UrlServerOfd = r.Info.UrlServerOfd;
             typeRegKkmOfd.PortServerOfd = r.Info.PortServerOfd;
-            typeRegKkmOfd.NameOFD = agr.T1046;
+            typeRegKkmOfd.NameOFD = arg.T1046;
             typeRegKkmOfd.UrlOfd = r.Info.UrlOfd;
-            typeRegKkmOfd.InnOfd = agr.T1017;
-            typeRegKkmOfd.EncryptionMode = agr.T1056;
-            typeRegKkmOfd.OfflineMode = agr.T1002;
-            typeRegKkmOfd.AutomaticMode = agr.T1001;
-            typeRegKkmOfd.AutomaticNumber = agr.T1036;
-            typeRegKkmOfd.InternetMode = agr.T1108;
-            typeRegKkmOfd.BSOMode = agr.T1110;
-            typeRegKkmOfd.ServiceMode = agr.T1109;
-            typeRegKkmOfd.PrinterAutomatic = agr.T1221;
-            typeRegKkmOfd.SignOfGambling = agr.T1193;
-            typeRegKkmOfd.SignOfLottery = agr.T1126;
-            typeRegKkmOfd.SaleExcisableGoods = agr.T1207;
+            typeRegKkmOfd.InnOfd = arg.T1017;
+            typeRegKkmOfd.EncryptionMode = arg.T1056;
+            typeRegKkmOfd.OfflineMode = arg.T1002;
+            typeRegKkmOfd.AutomaticMode = arg.T1001;
+            typeRegKkmOfd.AutomaticNumber = arg.T1036;
+            typeRegKkmOfd.InternetMode = arg.T1108;
+            typeRegKkmOfd.BSOMode = arg.T1110;
+            typeRegKkmOfd.ServiceMode = arg.T1109;
+            typeRegKkmOfd.PrinterAutomatic = arg.T1221;
+            typeRegKkmOfd.SignOfGambling = arg.T1193;
+            typeRegKkmOfd.SignOfLottery = arg.T1126;
+            typeRegKkmOfd.SaleExcisableGoods = arg.T1207;
             typeRegKkmOfd.SignOfAgent = "";
             // This is the same shift-by-one, comma-joined encoding as TaxVariant. Example: [2]
             // becomes "1".
-            foreach (Int32 Sa in agr.T1057) typeRegKkmOfd.SignOfAgent += (typeRegKkmOfd.SignOfAgent == "" ? "" : ",") + (Sa - 1).ToString();
+            foreach (Int32 Sa in arg.T1057) typeRegKkmOfd.SignOfAgent += (typeRegKkmOfd.SignOfAgent == "" ? "" : ",") + (Sa - 1).ToString();
 
             dataPost.RegKkmOfd = typeRegKkmOfd;
 
@@ -399,13 +399,13 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostFinalize(HttpRequest Request, string UnitPassword)
         {
-            RezPostRegister agr = new RezPostRegister();
+            RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -424,8 +424,8 @@ namespace NordeTo
             dataPost.Command = "KkmRegOfd";
             dataPost.NumDevice = NumDevice;
             dataPost.IdCommand = Guid.NewGuid().ToString();
-            dataPost.CashierName = agr.T1021;
-            dataPost.CashierVATIN = agr.T1203;
+            dataPost.CashierName = arg.T1021;
+            dataPost.CashierVATIN = arg.T1203;
 
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             typeRegKkmOfd.Command = "Close";           // Закрытие фискального режима
@@ -470,13 +470,13 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostShiftOpen(HttpRequest Request, string UnitPassword)
         {
-            RezCashier agr = new RezCashier();
+            RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -496,8 +496,8 @@ namespace NordeTo
             dataCommand.Command = "OpenShift";
             dataCommand.NumDevice = NumDevice;
             dataCommand.IdCommand = Guid.NewGuid().ToString();
-            dataCommand.CashierName = agr.T1021;
-            dataCommand.CashierVATIN = agr.T1203;
+            dataCommand.CashierName = arg.T1021;
+            dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
@@ -559,13 +559,13 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostShiftClose(HttpRequest Request, string UnitPassword)
         {
-            RezCashier agr = new RezCashier();
+            RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
             string JsGs = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
@@ -585,8 +585,8 @@ namespace NordeTo
             dataCommand.Command = "CloseShift";
             dataCommand.NumDevice = NumDevice;
             dataCommand.IdCommand = Guid.NewGuid().ToString();
-            dataCommand.CashierName = agr.T1021;
-            dataCommand.CashierVATIN = agr.T1203;
+            dataCommand.CashierName = arg.T1021;
+            dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
             r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
