@@ -18,7 +18,7 @@ namespace NordeTo
             RezReceipt arg = new RezReceipt();
             Unit.DataCommand dataCommand;
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
@@ -30,7 +30,7 @@ namespace NordeTo
                 Unit.RezultCommand rez = new Unit.RezultCommand();
                 rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rez.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rez.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rez.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
             }
 
@@ -41,7 +41,7 @@ namespace NordeTo
             dataCommand.IdCommand = Guid.NewGuid().ToString();
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
+            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Body + "</b>\r\n" + Js, "");
 
             RezSReceipt rezReceipt = new RezSReceipt();
             if (r.Status != Unit.ExecuteStatus.Ok)

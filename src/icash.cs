@@ -179,11 +179,11 @@ namespace NordeTo
         {
             RezGetSettings arg = new RezGetSettings();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                // JsGs keeps the untrimmed body, and that is what goes into the error log and
+                // Body keeps the untrimmed text, and that is what goes into the error log and
                 // command log.
                 arg = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
@@ -192,7 +192,7 @@ namespace NordeTo
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
@@ -231,7 +231,7 @@ namespace NordeTo
             // The log text is the raw client body, then the separator, then the change command
             // JSON. A device error comes back as ok=false with code 9, as on registration.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -269,7 +269,7 @@ namespace NordeTo
         {
             RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
@@ -280,7 +280,7 @@ namespace NordeTo
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
@@ -359,7 +359,7 @@ namespace NordeTo
             // Js is rebuilt here so the log holds the full registration command, not the earlier
             // status query.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -401,7 +401,7 @@ namespace NordeTo
         {
             RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
@@ -412,7 +412,7 @@ namespace NordeTo
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
@@ -432,7 +432,7 @@ namespace NordeTo
             dataPost.RegKkmOfd = typeRegKkmOfd;
 
             string Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -472,7 +472,7 @@ namespace NordeTo
         {
             RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
@@ -483,7 +483,7 @@ namespace NordeTo
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
@@ -500,7 +500,7 @@ namespace NordeTo
             dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Body + "</b>\r\n" + Js, "");
 
             RezShiftOpen rez = new RezShiftOpen();
             if (r.Status != Unit.ExecuteStatus.Ok)
@@ -561,7 +561,7 @@ namespace NordeTo
         {
             RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
@@ -572,7 +572,7 @@ namespace NordeTo
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
                 return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
             }
 
@@ -589,7 +589,7 @@ namespace NordeTo
             dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Body + "</b>\r\n" + Js, "");
 
             // The shift-open result type is reused so both shift endpoints return an identical
             // JSON layout.
