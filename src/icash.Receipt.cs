@@ -31,7 +31,7 @@ namespace NordeTo
                 rez.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rez.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rez.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rez, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rez, "application/json");
             }
 
             dataCommand.UnitPassword = UnitPassword;
@@ -79,7 +79,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rezReceipt, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rezReceipt, "application/json");
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace NordeTo
             // Any route not matched above gets 200 with a null result object serialized as the
             // body, not a 404.
             Unit.RezultCommand rez = null;
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
 
 
@@ -116,7 +116,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Статус ККТ
 
@@ -165,7 +165,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Просмотр Настроек
 
@@ -193,7 +193,7 @@ namespace NordeTo
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -255,7 +255,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Изменить настройки ККТ
 
@@ -281,7 +281,7 @@ namespace NordeTo
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -387,7 +387,7 @@ namespace NordeTo
                     }
                     catch { }
 
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Регистрация
 
@@ -413,7 +413,7 @@ namespace NordeTo
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -458,7 +458,7 @@ namespace NordeTo
                     }
                     catch { }
 
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Перерегистрация-закрытие
 
@@ -484,7 +484,7 @@ namespace NordeTo
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -509,7 +509,7 @@ namespace NordeTo
                 rez.code = 9;
                 rez.message = r.Error;
                 // On device failure this returns early, so the log entry gets no result appended.
-                return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
             }
             // The QR string is read as '&'-separated key=value pairs. Example: "fn=123&i=5&fp=77"
             // gives i→"5", fn→"123", fp→"77".
@@ -548,7 +548,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Открытие смены
 
@@ -573,7 +573,7 @@ namespace NordeTo
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessagee(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
                 Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -599,7 +599,7 @@ namespace NordeTo
                 rez.ok = false;
                 rez.code = 9;
                 rez.message = r.Error;
-                return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
             }
             // Parsed the same way as on shift open: '&'-separated key=value pairs, looked up by i,
             // fn and fp.
@@ -634,7 +634,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Закрытие смены
     }
