@@ -12,7 +12,7 @@ namespace NordeTo
         /// path segment. Print selects one copy (true) or zero copies (false); the same device
         /// command is queued either way.
         /// </summary>
-        public static  HttpResponse PostPrint(HttpRequest Request, string UnitPassword, bool Print = true)
+        public static HttpResponse PostPrint(HttpRequest Request, string UnitPassword, bool Print = true)
         {
             var data = new RezOk();
 
@@ -32,7 +32,7 @@ namespace NordeTo
             // With zero copies the command only fetches receipt data; with one it prints the
             // receipt again.
             dc.NumberCopies = (Print) ? 1 : 0;
-            var dataJSON = Newtonsoft.Json.JsonConvert.SerializeObject(
+            var dataJSON = JsonConvert.SerializeObject(
                 dc,
                 new JsonSerializerSettings()
                 {
@@ -75,12 +75,12 @@ namespace NordeTo
                         {
                             // The serialized reply is appended to the entry's result with the same
                             // non-ASCII escaping used for the command.
-                            v.Rezult += "</b>\r\n" + Newtonsoft.Json.JsonConvert.SerializeObject(
+                            v.Rezult += "</b>\r\n" + JsonConvert.SerializeObject(
                 data,
                 new JsonSerializerSettings()
                 {
                     StringEscapeHandling = StringEscapeHandling.EscapeNonAscii,
-                }); ;
+                });
                             // Only the first matching entry is updated.
                             break;
                         }
