@@ -112,24 +112,24 @@ namespace NordeTo
 
                 string sHostsText = System.IO.File.ReadAllText(pathHost);
                 string[] rows = sHostsText.Split(new string[] { System.Environment.NewLine }, StringSplitOptions.None);
-                var findKkserver = false;
-                var strTic = true;
+                var nameFound = false;
+                var lastLineBlank = true;
                 foreach (var row in rows)
                 {
                     var s = row.Trim();
                     // Tracks whether the last line of the file is blank, so a new entry is
                     // appended without adding an extra line break.
-                    strTic = s == "";
+                    lastLineBlank = s == "";
                     // An entry counts only when the line is not a comment and contains the name
                     // anywhere, so a longer name containing Name also counts as present.
                     if (s.IndexOf(Name) != -1 && s.Length > 0 && s[0] != '#')
                     {
-                        findKkserver = true;
+                        nameFound = true;
                     }
                 }
-                if (!findKkserver)
+                if (!nameFound)
                 {
-                    var sp = (strTic ? "" : System.Environment.NewLine) + "127.0.0.1  " + Name;
+                    var sp = (lastLineBlank ? "" : System.Environment.NewLine) + "127.0.0.1  " + Name;
                     sHostsText = sHostsText + sp;
                     System.IO.File.WriteAllText(pathHost, sHostsText);
                 }
@@ -213,13 +213,13 @@ namespace NordeTo
         public static X509Certificate2 GetCertFromFile(string NameCert)
         {
             string s = System.IO.Path.Combine(Global.GerPahtSettings(), NameCert);
-            X509Certificate2 x509CertificateSucurity = null;
+            X509Certificate2 x509Certificate = null;
 
             if (System.IO.File.Exists(s))
             {
-                x509CertificateSucurity = new X509Certificate2(s, "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                x509Certificate = new X509Certificate2(s, "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
-            return x509CertificateSucurity;
+            return x509Certificate;
         }
         public static X509Certificate2 GetCert(X509Store store, string NameCert = "", string DistinguishedName = "")
         {
@@ -314,9 +314,8 @@ namespace NordeTo
             }
             if (Global.IsAdmin())
             {
-                X509Certificate2 UnitServerCertCa = null;
-                UnitServerCertCa = GetCert(OpenMy, NameSert);
-                if (UnitServerCertCa == null)
+                X509Certificate2 UnitServerCert = GetCert(OpenMy, NameSert);
+                if (UnitServerCert == null)
                 {
                     Global.Logers.AddError("HttpServer_GetCertAndKey", "Не удалось найти сертификат: " + NameSert, "<Нет>", "<Нет>");
                     return null;
@@ -327,7 +326,7 @@ namespace NordeTo
                 {
                     // A certificate found without any readable private key cannot serve HTTPS, so
                     // it is logged and rejected instead of being saved.
-                    if (UnitServerCertCa.GetRSAPrivateKey() == null && UnitServerCertCa.GetDSAPrivateKey() == null && UnitServerCertCa.GetECDsaPrivateKey() == null)
+                    if (UnitServerCert.GetRSAPrivateKey() == null && UnitServerCert.GetDSAPrivateKey() == null && UnitServerCert.GetECDsaPrivateKey() == null)
                     {
                         throw new Exception("");
                     }
@@ -340,7 +339,7 @@ namespace NordeTo
 
                 // The store certificate is exported to the file, and then read back below so both
                 // paths return a file-loaded instance.
-                SaveSertificate(UnitServerCertCa, X509ContentType.Pfx, "UnitServer.p12");
+                SaveSertificate(UnitServerCert, X509ContentType.Pfx, "UnitServer.p12");
             }
 
 
@@ -366,15 +365,15 @@ namespace NordeTo
 
         public static void DeleteSerts(bool LocalMachine)
         {
-            var store_src = System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser;
-            if (LocalMachine) { store_src = StoreLocalMachine(); }
+            var storeLocation = System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser;
+            if (LocalMachine) { storeLocation = StoreLocalMachine(); }
             // Pass 0 clears the Root store, pass 1 clears the My store.
             for (int i = 0; i < 2; i++)
             {
-                var trg_my = StoreNameMy();
-                if (i == 0) { trg_my = StoreName.Root; }
+                var storeName = StoreNameMy();
+                if (i == 0) { storeName = StoreName.Root; }
 
-                var store = new X509Store(trg_my, store_src);
+                var store = new X509Store(storeName, storeLocation);
                 store.Open(OpenFlags.ReadWrite);
                 var certificates = store.Certificates;
                 // Removal happens on the store while iterating a collection snapshot taken before
@@ -403,12 +402,12 @@ namespace NordeTo
 
         public static void AddSerts(X509Certificate2 Cert, bool ca, bool LocalMachine)
         {
-            var store_src = System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser;
-            if (LocalMachine) { store_src = StoreLocalMachine(); }
-            var trg_my = StoreNameMy();
-            if (ca) { trg_my = StoreName.Root; }
+            var storeLocation = System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser;
+            if (LocalMachine) { storeLocation = StoreLocalMachine(); }
+            var storeName = StoreNameMy();
+            if (ca) { storeName = StoreName.Root; }
 
-            var store = new X509Store(trg_my, store_src);
+            var store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadWrite);
             store.Add(Cert);
             store.Close();
