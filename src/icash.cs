@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
-using System.Windows.Forms;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.Drawing.Printing;
-using Logers;
-using System.Security.Cryptography;
 
 namespace NordeTo
 {
