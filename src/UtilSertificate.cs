@@ -150,9 +150,9 @@ namespace NordeTo
             // Clearing the current-user stores only when a manager already existed; a freshly
             // created manager means this call is the elevated re-run.
             if (!UnitManagerIsNull)
-                {
-                    DeleteSerts(false);
-                }
+            {
+                DeleteSerts(false);
+            }
 
 
             // A non-admin process asks for elevation, passing this command and name so the
@@ -163,33 +163,33 @@ namespace NordeTo
                 Global.RightsUp("InstallNewSertificate " + Name);
             }
             if (Global.IsAdmin())
-        {
-            try
             {
+                try
+                {
                     // Old certificates go from both machine and user stores before new ones are
                     // made, so lookups by OU find only the new pair.
                     DeleteSerts(true);
-                    UtilSertificate.DeleteSerts(false);
+                    DeleteSerts(false);
 
                     Global.WriteLine("Generate CA Certificate ....");
-                var RootSertificate = GenerateRootSertificate();
-                SaveSertificate(RootSertificate, X509ContentType.Cert, "UnitServer.crt");
+                    var RootSertificate = GenerateRootSertificate();
+                    SaveSertificate(RootSertificate, X509ContentType.Cert, "UnitServer.crt");
                     SaveSertificate(RootSertificate, X509ContentType.SerializedCert, "UnitServer.pem");
                     // The root goes into the machine Root store so that the server certificate
                     // signed by it builds a trusted chain.
                     AddSerts(RootSertificate, true, true);
 
                     Global.WriteLine("Generate UnitServer Certificate ....");
-                var serverCertificate = GenerateSertificate(RootSertificate,Name);
-                SaveSertificate(serverCertificate, X509ContentType.Pfx, "UnitServer.p12");
+                    var serverCertificate = GenerateSertificate(RootSertificate, Name);
+                    SaveSertificate(serverCertificate, X509ContentType.Pfx, "UnitServer.p12");
                     AddSerts(serverCertificate, false, true);
                     if (Name == "kkmserver")
                     {
                         AddNameDomenInHosts(Name);
                     }
                 }
-            catch (System.Exception e)
-            {
+                catch (System.Exception e)
+                {
                     Console.WriteLine(Global.GetInnerErrorMessagee(e));
                 }
             }
