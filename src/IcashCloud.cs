@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace NordeTo
 {
@@ -12,7 +11,7 @@ namespace NordeTo
         /// path segment. Print selects one copy (true) or zero copies (false); the same device
         /// command is queued either way.
         /// </summary>
-        public static  HttpResponse PostPrint(HttpRequest Request, string UnitPassword, bool Print = true)
+        public static HttpResponse PostPrint(HttpRequest Request, string UnitPassword, bool Print = true)
         {
             var data = new RezOk();
 
@@ -32,7 +31,7 @@ namespace NordeTo
             // With zero copies the command only fetches receipt data; with one it prints the
             // receipt again.
             dc.NumberCopies = (Print) ? 1 : 0;
-            var dataJSON = Newtonsoft.Json.JsonConvert.SerializeObject(
+            var dataJSON = JsonConvert.SerializeObject(
                 dc,
                 new JsonSerializerSettings()
                 {
@@ -75,12 +74,12 @@ namespace NordeTo
                         {
                             // The serialized reply is appended to the entry's result with the same
                             // non-ASCII escaping used for the command.
-                            v.Rezult += "</b>\r\n" + Newtonsoft.Json.JsonConvert.SerializeObject(
+                            v.Rezult += "</b>\r\n" + JsonConvert.SerializeObject(
                 data,
                 new JsonSerializerSettings()
                 {
                     StringEscapeHandling = StringEscapeHandling.EscapeNonAscii,
-                }); ;
+                });
                             // Only the first matching entry is updated.
                             break;
                         }
@@ -150,21 +149,21 @@ namespace NordeTo
             public string T1203 = "";// При отсутствии имени кассира "1021" необходимо передать "1203". Формат: 12 цифр
             public string T1009 = "";// Адрес торговли 256 знаков
             public string T1187 = "";// Адрес установки в торговле 256 шестн. Где ККТ применяется — торговый зал, сеть в торговом комплексе, подключение через кабельный канал и т. д.
-            public string T1117 = "";// 18 шестн., 12 цифр. Адреса компьютеров и модемов в сети, только для АУФД
-            public string T1017 = "";// Не содержит переносов строк. Число с разделителем. Модели без ФА: До 48 символов, примеры:2,547тыс.1.900тыс.Модели с ФА: -,19200,00
-            public string T1046 = "";// Не обязат. Далее до 289 2000003, 64
-            public bool T1110;// Основная, Шифрованная
-            public bool T1126;// ККТ в Интернет
-            public bool T1056;// На предприятии ННМ
-            public bool T1221;// Автономный режим
-            public bool T1207; // Платежный агент (по-правилам)
-            public bool T1109;// Атуомат
-            public bool T1108;// Ломбард
-            public bool T1001; // шифрование
-            public bool T1002;
-            public bool T1193;// Применяется исключительно при расчётах в сети интернет
+            public string T1117 = "";// Адрес электронной почты отправителя чека
+            public string T1017 = "";// ИНН ОФД
+            public string T1046 = "";// Наименование ОФД
+            public bool T1110;// АС БСО
+            public bool T1126;// Проведение лотереи
+            public bool T1056;// Шифрование
+            public bool T1221;// Установка принтера в автомате
+            public bool T1207;// Продажа подакцизного товара
+            public bool T1109;// Расчеты за услуги
+            public bool T1108;// ККТ для расчетов только в сети Интернет
+            public bool T1001;// Автоматический режим
+            public bool T1002;// Автономный режим
+            public bool T1193;// Проведение азартных игр
             public List<int> T1062;// СНО, можно передавать список.
-            public List<int> T1057;// Акцизы, суб агент. Можно передавать список.
+            public List<int> T1057;// Признаки агента, можно передавать список.
             /// <summary>
             /// Leave at 0 unless a backup register is being registered on purpose.
             /// </summary>
@@ -198,7 +197,7 @@ namespace NordeTo
         {
             public RezData data = new RezData();
         }
-        // Закрыть смену
+        // Чек - ответ
         class RezSReceipt : RezOk
         {
             

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
-using System.Windows.Forms;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.Drawing.Printing;
-using Logers;
-using System.Security.Cryptography;
 
 namespace NordeTo
 {
@@ -47,7 +41,7 @@ namespace NordeTo
             // Any route not matched above gets 200 with a null result object serialized as the
             // body, not a 404.
             Unit.RezultCommand rez = null;
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
 
 
@@ -116,7 +110,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Статус ККТ
 
@@ -165,7 +159,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Просмотр Настроек
 
@@ -177,23 +171,23 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostSettings(HttpRequest Request, string UnitPassword)
         {
-            RezGetSettings agr = new RezGetSettings();
+            RezGetSettings arg = new RezGetSettings();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                // JsGs keeps the untrimmed body, and that is what goes into the error log and
+                // Body keeps the untrimmed text, and that is what goes into the error log and
                 // command log.
-                agr = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezGetSettings>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -222,8 +216,8 @@ namespace NordeTo
             dataPost.IdCommand = Guid.NewGuid().ToString();
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             typeRegKkmOfd.Command = "ChangeOFD";
-            typeRegKkmOfd.UrlServerOfd = agr.ofdHost;
-            typeRegKkmOfd.PortServerOfd = agr.ofdPort.ToString();
+            typeRegKkmOfd.UrlServerOfd = arg.ofdHost;
+            typeRegKkmOfd.PortServerOfd = arg.ofdPort.ToString();
             typeRegKkmOfd.NameOFD = r.Info.NameOFD;
             typeRegKkmOfd.UrlOfd = r.Info.UrlOfd;
             typeRegKkmOfd.InnOfd = r.Info.InnOfd;
@@ -231,7 +225,7 @@ namespace NordeTo
             // The log text is the raw client body, then the separator, then the change command
             // JSON. A device error comes back as ok=false with code 9, as on registration.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -255,7 +249,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Изменить настройки ККТ
 
@@ -267,21 +261,21 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostRegister(HttpRequest Request, string UnitPassword)
         {
-            RezPostRegister agr = new RezPostRegister();
+            RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -307,59 +301,59 @@ namespace NordeTo
             dataPost.Command = "KkmRegOfd";
             dataPost.NumDevice = NumDevice;
             dataPost.IdCommand = Guid.NewGuid().ToString();
-            dataPost.CashierName = agr.T1021;
-            dataPost.CashierVATIN = agr.T1203;
+            dataPost.CashierName = arg.T1021;
+            dataPost.CashierVATIN = arg.T1203;
 
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             // T1101 picks the registration kind: below 1 is Open, then 1 to 4 are ChangeFN,
             // ChangeOFD, ChangeOrganization and ChangeKkm. Values above 4 set no Command.
-            if (agr.T1101 < 1) typeRegKkmOfd.Command = "Open";           // Регистрация нового KKM  Open (Open)
-            else if (agr.T1101 == 1) typeRegKkmOfd.Command = "ChangeFN"; // Замена ФН               ChangeFN(Замена ФН)
-            else if (agr.T1101 == 2) typeRegKkmOfd.Command = "ChangeOFD"; // Смена ОФД               ChangeOFD (Смена ОФД)
-            else if (agr.T1101 == 3) typeRegKkmOfd.Command = "ChangeOrganization";  // Перерегистрация организации
-            else if (agr.T1101 == 4) typeRegKkmOfd.Command = "ChangeKkm";      // Смена исполнения ККТ    ChangeKkm (Смена исполнения ККТ)
+            if (arg.T1101 < 1) typeRegKkmOfd.Command = "Open";           // Регистрация нового KKM  Open (Open)
+            else if (arg.T1101 == 1) typeRegKkmOfd.Command = "ChangeFN"; // Замена ФН               ChangeFN(Замена ФН)
+            else if (arg.T1101 == 2) typeRegKkmOfd.Command = "ChangeOFD"; // Смена ОФД               ChangeOFD (Смена ОФД)
+            else if (arg.T1101 == 3) typeRegKkmOfd.Command = "ChangeOrganization";  // Перерегистрация организации
+            else if (arg.T1101 == 4) typeRegKkmOfd.Command = "ChangeKkm";      // Смена исполнения ККТ    ChangeKkm (Смена исполнения ККТ)
 
-            typeRegKkmOfd.NameOrganization = agr.T1048;
-            typeRegKkmOfd.InnOrganization = agr.T1018;
-            typeRegKkmOfd.AddressSettle = agr.T1009;
-            typeRegKkmOfd.PlaceSettle = agr.T1187;
-            typeRegKkmOfd.SenderEmail = agr.T1117;
+            typeRegKkmOfd.NameOrganization = arg.T1048;
+            typeRegKkmOfd.InnOrganization = arg.T1018;
+            typeRegKkmOfd.AddressSettle = arg.T1009;
+            typeRegKkmOfd.PlaceSettle = arg.T1187;
+            typeRegKkmOfd.SenderEmail = arg.T1117;
 
             typeRegKkmOfd.TaxVariant = "";
             // Each client value is decreased by one and joined with commas. Example: [1, 3]
             // becomes "0,2". An empty list leaves an empty string.
-            foreach (Int32 Ta in agr.T1062) typeRegKkmOfd.TaxVariant += (typeRegKkmOfd.TaxVariant == "" ? "" : ",") + (Ta - 1).ToString();
+            foreach (Int32 Ta in arg.T1062) typeRegKkmOfd.TaxVariant += (typeRegKkmOfd.TaxVariant == "" ? "" : ",") + (Ta - 1).ToString();
 
-            typeRegKkmOfd.RegNumber = agr.T1037;
+            typeRegKkmOfd.RegNumber = arg.T1037;
             // The OFD server host, port and URL are taken from the device, not from the request.
             // Registration therefore keeps the server settings made through PostSettings.
             typeRegKkmOfd.UrlServerOfd = r.Info.UrlServerOfd;
             typeRegKkmOfd.PortServerOfd = r.Info.PortServerOfd;
-            typeRegKkmOfd.NameOFD = agr.T1046;
+            typeRegKkmOfd.NameOFD = arg.T1046;
             typeRegKkmOfd.UrlOfd = r.Info.UrlOfd;
-            typeRegKkmOfd.InnOfd = agr.T1017;
-            typeRegKkmOfd.EncryptionMode = agr.T1056;
-            typeRegKkmOfd.OfflineMode = agr.T1002;
-            typeRegKkmOfd.AutomaticMode = agr.T1001;
-            typeRegKkmOfd.AutomaticNumber = agr.T1036;
-            typeRegKkmOfd.InternetMode = agr.T1108;
-            typeRegKkmOfd.BSOMode = agr.T1110;
-            typeRegKkmOfd.ServiceMode = agr.T1109;
-            typeRegKkmOfd.PrinterAutomatic = agr.T1221;
-            typeRegKkmOfd.SignOfGambling = agr.T1193;
-            typeRegKkmOfd.SignOfLottery = agr.T1126;
-            typeRegKkmOfd.SaleExcisableGoods = agr.T1207;
+            typeRegKkmOfd.InnOfd = arg.T1017;
+            typeRegKkmOfd.EncryptionMode = arg.T1056;
+            typeRegKkmOfd.OfflineMode = arg.T1002;
+            typeRegKkmOfd.AutomaticMode = arg.T1001;
+            typeRegKkmOfd.AutomaticNumber = arg.T1036;
+            typeRegKkmOfd.InternetMode = arg.T1108;
+            typeRegKkmOfd.BSOMode = arg.T1110;
+            typeRegKkmOfd.ServiceMode = arg.T1109;
+            typeRegKkmOfd.PrinterAutomatic = arg.T1221;
+            typeRegKkmOfd.SignOfGambling = arg.T1193;
+            typeRegKkmOfd.SignOfLottery = arg.T1126;
+            typeRegKkmOfd.SaleExcisableGoods = arg.T1207;
             typeRegKkmOfd.SignOfAgent = "";
             // This is the same shift-by-one, comma-joined encoding as TaxVariant. Example: [2]
             // becomes "1".
-            foreach (Int32 Sa in agr.T1057) typeRegKkmOfd.SignOfAgent += (typeRegKkmOfd.SignOfAgent == "" ? "" : ",") + (Sa - 1).ToString();
+            foreach (Int32 Sa in arg.T1057) typeRegKkmOfd.SignOfAgent += (typeRegKkmOfd.SignOfAgent == "" ? "" : ",") + (Sa - 1).ToString();
 
             dataPost.RegKkmOfd = typeRegKkmOfd;
 
             // Js is rebuilt here so the log holds the full registration command, not the earlier
             // status query.
             Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -387,7 +381,7 @@ namespace NordeTo
                     }
                     catch { }
 
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Регистрация
 
@@ -399,21 +393,21 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostFinalize(HttpRequest Request, string UnitPassword)
         {
-            RezPostRegister agr = new RezPostRegister();
+            RezPostRegister arg = new RezPostRegister();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezPostRegister>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -424,15 +418,15 @@ namespace NordeTo
             dataPost.Command = "KkmRegOfd";
             dataPost.NumDevice = NumDevice;
             dataPost.IdCommand = Guid.NewGuid().ToString();
-            dataPost.CashierName = agr.T1021;
-            dataPost.CashierVATIN = agr.T1203;
+            dataPost.CashierName = arg.T1021;
+            dataPost.CashierVATIN = arg.T1203;
 
             Unit.DataCommand.TypeRegKkmOfd typeRegKkmOfd = new Unit.DataCommand.TypeRegKkmOfd();
             typeRegKkmOfd.Command = "Close";           // Закрытие фискального режима
             dataPost.RegKkmOfd = typeRegKkmOfd;
 
             string Js = JsonConvert.SerializeObject(dataPost, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", JsGs + "</b>\r\n" + Js, "");
+            Unit.RezultCommandKKm r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataPost, "sync", Body + "</b>\r\n" + Js, "");
             RezOk rez = new RezOk();
             if (r.Status == Unit.ExecuteStatus.Ok)
             {
@@ -458,7 +452,7 @@ namespace NordeTo
                     }
                     catch { }
 
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Перерегистрация-закрытие
 
@@ -470,21 +464,21 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostShiftOpen(HttpRequest Request, string UnitPassword)
         {
-            RezCashier agr = new RezCashier();
+            RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -496,11 +490,11 @@ namespace NordeTo
             dataCommand.Command = "OpenShift";
             dataCommand.NumDevice = NumDevice;
             dataCommand.IdCommand = Guid.NewGuid().ToString();
-            dataCommand.CashierName = agr.T1021;
-            dataCommand.CashierVATIN = agr.T1203;
+            dataCommand.CashierName = arg.T1021;
+            dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Body + "</b>\r\n" + Js, "");
 
             RezShiftOpen rez = new RezShiftOpen();
             if (r.Status != Unit.ExecuteStatus.Ok)
@@ -509,7 +503,7 @@ namespace NordeTo
                 rez.code = 9;
                 rez.message = r.Error;
                 // On device failure this returns early, so the log entry gets no result appended.
-                return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
             }
             // The QR string is read as '&'-separated key=value pairs. Example: "fn=123&i=5&fp=77"
             // gives i→"5", fn→"123", fp→"77".
@@ -548,7 +542,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Открытие смены
 
@@ -559,21 +553,21 @@ namespace NordeTo
         /// </summary>
         public static HttpResponse PostShiftClose(HttpRequest Request, string UnitPassword)
         {
-            RezCashier agr = new RezCashier();
+            RezCashier arg = new RezCashier();
             string s = Request.GetBodyAsString();
-            string JsGs = s;
+            string Body = s;
             while (s.Length > 0 && s[0] != '{') s = s.Substring(1);
             try
             {
-                agr = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
+                arg = JsonConvert.DeserializeObject<RezCashier>(s) ?? throw new JsonSerializationException("Пустая команда");
             }
             catch (Exception exc)
             {
                 Unit.RezultCommand rezError = new Unit.RezultCommand();
                 rezError.Error = "Ошибка разбора (парсинга) команды: " + Global.GetErrorMessage(exc);
                 rezError.Status = Unit.ExecuteStatus.Error;
-                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", JsGs, rezError.Error);
-                return new HttpResponse(Request, HttpStatusCode.BadRequest, (object)rezError, "application/json");
+                Global.Logers.AddError("<Не опознана>", "Ошибка разбора (парсинга) команды", Body, rezError.Error);
+                return new HttpResponse(Request, HttpStatusCode.BadRequest, rezError, "application/json");
             }
 
 
@@ -585,11 +579,11 @@ namespace NordeTo
             dataCommand.Command = "CloseShift";
             dataCommand.NumDevice = NumDevice;
             dataCommand.IdCommand = Guid.NewGuid().ToString();
-            dataCommand.CashierName = agr.T1021;
-            dataCommand.CashierVATIN = agr.T1203;
+            dataCommand.CashierName = arg.T1021;
+            dataCommand.CashierVATIN = arg.T1203;
 
             string Js = JsonConvert.SerializeObject(dataCommand, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeNonAscii });
-            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", JsGs + "</b>\r\n" + Js, "");
+            r = (Unit.RezultCommandKKm)Global.UnitManager.AddCommand(dataCommand, "sync", Body + "</b>\r\n" + Js, "");
 
             // The shift-open result type is reused so both shift endpoints return an identical
             // JSON layout.
@@ -599,7 +593,7 @@ namespace NordeTo
                 rez.ok = false;
                 rez.code = 9;
                 rez.message = r.Error;
-                return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+                return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
             }
             // Parsed the same way as on shift open: '&'-separated key=value pairs, looked up by i,
             // fn and fp.
@@ -634,7 +628,7 @@ namespace NordeTo
                         }
                     }
                     catch { }
-            return new HttpResponse(Request, HttpStatusCode.OK, (object)rez, "application/json");
+            return new HttpResponse(Request, HttpStatusCode.OK, rez, "application/json");
         }
         #endregion Закрытие смены
     }
